@@ -1,0 +1,12 @@
+// Keys for Message Pass
+namespace Acme.DNA.Common
+{
+    /// <summary>
+    /// Shared message keys used to pass data between components.
+    /// </summary>
+    public class Constants
+    {
+        // Common Keys to Pass data between communication
+        public const string NotificationCleared = "NotificationCleared";
+    }
+}

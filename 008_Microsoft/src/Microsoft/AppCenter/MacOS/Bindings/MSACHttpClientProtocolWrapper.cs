@@ -1,0 +1,18 @@
+using System;
+using Foundation;
+using ObjCRuntime;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Microsoft.AppCenter.MacOS.Bindings {
+	unsafe internal sealed class MSACHttpClientProtocolWrapper : BaseWrapper, IMSACHttpClientProtocol {
+		/// <summary>
+		/// The linker keeps this constructor only while it keeps the class.
+		/// </summary>
+		[Preserve (Conditional = true)]
+		public MSACHttpClientProtocolWrapper (IntPtr handle, bool owns) : 
+				base (handle, owns)
+		{
+		}
+		
+	}
+}
