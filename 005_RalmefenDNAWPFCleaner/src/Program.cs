@@ -84,10 +84,9 @@ namespace Ralmefen.DNA.WPFCleaner
                 Directory.Delete(logDirectory);
             }
 
-            // Directory.Delete without recursion throws IOException if anything remains, such as a
-            // file whose delete failed above or any subfolder other than Logs, so the clean can
-            // end with an unhandled exception.
-            Directory.Delete(directoryName);
+            // Recursive, so the app's other subfolders (FaceImages, the face photos) go too; a file
+            // whose delete failed above still makes this throw.
+            Directory.Delete(directoryName, true);
 
             Console.WriteLine("Clean completed");
         }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     /// <summary>
     /// Creates and checks opaque one-time codes whose plain form is a fixed marker followed by a

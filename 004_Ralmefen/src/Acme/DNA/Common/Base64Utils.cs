@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     /// <summary>
     /// URL-safe Base64 helpers, UTF-8 text conversion and an MD5 hex digest.

@@ -1,4 +1,4 @@
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     public class CommonAppSettings
     {

@@ -1,5 +1,5 @@
 // Keys for Message Pass
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     /// <summary>
     /// Shared message keys used to pass data between components.

@@ -1,13 +1,13 @@
 using System;
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
-    public class ExceptionUtil
+    public static class ExceptionUtil
     {
         /// <summary>
         /// Joins every message along the InnerException chain, outermost first, then appends only
         /// the outermost stack trace.
         /// </summary>
-        public static string GetMessage(Exception exception)
+        public static string GetMessage(this Exception exception)
         {
             string message = "";
             var tempException = exception;

@@ -2,12 +2,12 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common.Fido2
 {
     /// <summary>
     /// https://www.w3.org/TR/webauthn/#registering-a-new-credential
     /// </summary>
-    public class Fido2
+    public static class Fido2Constants
     {
         /// <summary>
         /// Numeric result codes reported in the ErrorCode fields of the service results below.
@@ -44,6 +44,7 @@ namespace Acme.DNA.Common
         public const string UVRequired = "required";
         public const string UVDiscouraged = "discouraged";
         public const string UVPreferred = "preferred";
+    }
 
         public class AllowCredential
         {
@@ -74,14 +75,14 @@ namespace Acme.DNA.Common
             /// True only for "required" or "preferred". Null, empty, "discouraged" or any other
             /// value gives false.
             /// </summary>
-            public bool IsUVRequiredOrPreferred { get => !string.IsNullOrEmpty(UserVerification) && (UserVerification.Equals(UVRequired) || UserVerification.Equals(UVPreferred)); }
+            public bool IsUVRequiredOrPreferred { get => !string.IsNullOrEmpty(UserVerification) && (UserVerification.Equals(Fido2Constants.UVRequired) || UserVerification.Equals(Fido2Constants.UVPreferred)); }
             /// <summary>
             /// The null-conditional with ?? false makes these properties return false rather than
             /// throw when UserVerification is null.
             /// </summary>
-            public bool IsUVRequired { get => UserVerification?.Equals(UVRequired) ?? false; }
-            public bool IsUVDiscuraged { get => UserVerification?.Equals(UVDiscouraged) ?? false; }
-            public bool IsUVPreferred { get => UserVerification?.Equals(UVPreferred) ?? false; }
+            public bool IsUVRequired { get => UserVerification?.Equals(Fido2Constants.UVRequired) ?? false; }
+            public bool IsUVDiscuraged { get => UserVerification?.Equals(Fido2Constants.UVDiscouraged) ?? false; }
+            public bool IsUVPreferred { get => UserVerification?.Equals(Fido2Constants.UVPreferred) ?? false; }
 
         }
 
@@ -197,10 +198,10 @@ namespace Acme.DNA.Common
             /// Reads the setting from AuthenticatorSelection. A missing selection is treated like a
             /// missing value and gives false.
             /// </summary>
-            public bool IsUVRequiredOrPreferred { get => !string.IsNullOrEmpty(AuthenticatorSelection?.UserVerification) && (AuthenticatorSelection.UserVerification.Equals(UVRequired) || AuthenticatorSelection.UserVerification.Equals(UVPreferred)); }
-            public bool IsUVRequired { get => AuthenticatorSelection?.UserVerification?.Equals(UVRequired) ?? false; }
-            public bool IsUVDiscuraged { get => AuthenticatorSelection?.UserVerification?.Equals(UVDiscouraged) ?? false; }
-            public bool IsUVPreferred { get => AuthenticatorSelection?.UserVerification?.Equals(UVPreferred) ?? false; }
+            public bool IsUVRequiredOrPreferred { get => !string.IsNullOrEmpty(AuthenticatorSelection?.UserVerification) && (AuthenticatorSelection.UserVerification.Equals(Fido2Constants.UVRequired) || AuthenticatorSelection.UserVerification.Equals(Fido2Constants.UVPreferred)); }
+            public bool IsUVRequired { get => AuthenticatorSelection?.UserVerification?.Equals(Fido2Constants.UVRequired) ?? false; }
+            public bool IsUVDiscuraged { get => AuthenticatorSelection?.UserVerification?.Equals(Fido2Constants.UVDiscouraged) ?? false; }
+            public bool IsUVPreferred { get => AuthenticatorSelection?.UserVerification?.Equals(Fido2Constants.UVPreferred) ?? false; }
 
         }
 
@@ -377,6 +378,5 @@ namespace Acme.DNA.Common
             public bool HasPIN { get; set; }
 
         }
-    }
 
 }

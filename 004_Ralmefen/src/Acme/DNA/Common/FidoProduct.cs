@@ -1,4 +1,4 @@
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     /// <summary>
     /// USB vendor and product id pair that identifies a device model.

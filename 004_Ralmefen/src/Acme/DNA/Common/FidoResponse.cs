@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     /// <summary>
     /// Device outcome, with the raw result text alongside its status.

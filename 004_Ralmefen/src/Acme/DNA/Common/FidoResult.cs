@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     /// <summary>
     /// Wire model holding lists of authentication and registration challenges, with lowercase

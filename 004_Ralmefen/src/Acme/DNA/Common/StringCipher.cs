@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Linq;
 
-namespace Acme.DNA.Common
+namespace Ralmefen.DNA.Common
 {
     public static class StringCipher
     {
@@ -94,9 +94,11 @@ namespace Acme.DNA.Common
                                 // The ciphertext length is an upper bound for the plaintext,
                                 // because PKCS7 only adds bytes.
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                // A single Read call is trusted to return all the plaintext. The
-                                // count it returns trims the padding space.
-                                var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                // Read until the stream ends: one Read call may return only part
+                                // of the plaintext. The total count trims the padding space.
+                                int decryptedByteCount = 0, read;
+                                while ((read = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                                    decryptedByteCount += read;
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 return System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);

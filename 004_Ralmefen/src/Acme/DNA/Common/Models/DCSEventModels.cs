@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Acme.DNA.Common.Models
+namespace Ralmefen.DNA.Common.Models
 {
     /// <summary>
     /// Event message sent through the channel send endpoint, addressed to a target.

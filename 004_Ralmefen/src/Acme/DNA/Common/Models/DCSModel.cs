@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Acme.DNA.Common.Models
+namespace Ralmefen.DNA.Common.Models
 {
     /// <summary>
     /// Token pair plus the channel service URL to use next.

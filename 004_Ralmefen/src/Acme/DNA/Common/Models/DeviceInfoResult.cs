@@ -1,4 +1,4 @@
-namespace Acme.DNA.Common.Models
+namespace Ralmefen.DNA.Common.Models
 {
     /// <summary>
     /// Device registration status. Its start and expiry times stay as strings, so callers must
