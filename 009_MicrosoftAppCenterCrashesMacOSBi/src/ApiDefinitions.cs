@@ -60,4 +60,10 @@ namespace Microsoft.AppCenter.Crashes.MacOS.Bindings
         [Export("type")]
         string Type { get; set; }
     }
+
+    // @interface MSACWrapperExceptionModel : MSACExceptionModel
+    [BaseType(typeof(MSACExceptionModel))]
+    interface MSACWrapperExceptionModel
+    {
+    }
 }
