@@ -1,5 +1,4 @@
 using System;
-using Ralmefen.DNA.Policy;
 using Newtonsoft.Json;
 using SQLite;
 namespace Ralmefen.DNA.Base.Database

@@ -818,6 +818,24 @@ namespace Ralmefen.DNA.Base.Database
         }
 
         /// <summary>
+        /// The websocket connection details of every stored account. Tokens are returned as
+        /// stored (device-encrypted); an error gives null.
+        /// </summary>
+        public async Task<List<WssUrlItem>> GetConnectionModels()
+        {
+            var accounts = await GetAccounts();
+            return accounts?.Select(i => new WssUrlItem
+            {
+                DcsUrl = i.DcsUrl,
+                DNARegistrationId = i.DNARegistrationId,
+                AccessToken = i.AccessToken,
+                RefreshToken = i.RefreshToken,
+                BaseUrl = i.BaseUrl,
+                AccountId = i.AccountId
+            }).ToList();
+        }
+
+        /// <summary>
         /// Adds each account without a policy. Failures only show as AddAccount returning false,
         /// and that result is ignored here.
         /// </summary>

@@ -22,7 +22,7 @@ namespace Ralmefen.DNA.Base.Helpers
             }
             if (platformService.IsMac())
             {
-                if (platformService.Theme == PlatformTheme.Light)
+                if (platformService.Theme == Enums.Themes.Light)
                 {
                     // The light theme uses the black variant; only file names containing "white"
                     // or "black" are affected.

@@ -253,7 +253,7 @@ namespace Ralmefen.DNA.Base.Helpers
 			// canSupportAuth stays false and no SetupLocalAuth action is added.
 			if (platformService.IsIOS() || platformService.IsAndroid())
 			{
-				canSupportAuth = localAuthenticateService.CanSupportAuthentication() != default(AuthSupportedType);
+				canSupportAuth = localAuthenticateService.CanSupportAuthentication() != default(LocalAuthentications);
 			}
 
             bool changePinNeed = false;

@@ -9,6 +9,21 @@ namespace Ralmefen.DNA.Base.Models
     public class Token
     {
         /// <summary>
+        /// Id, uid, description and product describe a server token (TokenAssignment.Token).
+        /// </summary>
+        [JsonProperty("id")]
+        public string Id { get; set; }
+
+        [JsonProperty("uid")]
+        public string Uid { get; set; }
+
+        [JsonProperty("description")]
+        public string Description { get; set; }
+
+        [JsonProperty("product")]
+        public Newtonsoft.Json.Linq.JObject Product { get; set; }
+
+        /// <summary>
         /// The device id reported inside the issue-token response.
         /// </summary>
         [JsonProperty("deviceId")]

@@ -14,7 +14,6 @@ namespace Ralmefen.DNA.Base.ViewModels
     using Ralmefen.DNA.Base.Services;
     using Ralmefen.DNA.Base.Util;
     using Ralmefen.DNA.Common;
-    using Ralmefen.DNA.Common.Constants;
     using Ralmefen.DNA.Common.Exceptions;
     using Ralmefen.DNA.Common.Interfaces;
     using Ralmefen.DNA.Common.Logger;
@@ -29,7 +28,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         private async Task UpdateUIForU2F()
         {
-            LoggerService.Info(Tag, "U2F UI update starting");
+            LoggerService.Info(LogLevel.Info, Tag, "U2F UI update starting");
             IsBusy = true;
             IsHardwareAuthentication = true;
             TryAgainVisible = false;
@@ -44,17 +43,17 @@ namespace Ralmefen.DNA.Base.ViewModels
             _u2fResponseData = null;
 
             _waitingForTokenRegister = false;
-            LoggerService.Info(Tag, "timer stopping from u2f");
+            LoggerService.Info(LogLevel.Info, Tag, "timer stopping from u2f");
             // Any countdown from a previous attempt is stopped here, before a new one is started
             // below with the policy timeout.
             StopTimer("UpdateUIForU2F");
             OnPropertyChanged("TryAgainVisibleFido");
-            ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.OTP_PIN_VISIBILITY_CHANGED, true);
+            ElementVisibilityChangeCallback?.Invoke(2, true);
             DisplayMessage(TextProvider.GetValue("waiting_for_server"));
 
             try
             {
-                LoggerService.Info(Tag, "getting u2f policy");
+                LoggerService.Info(LogLevel.Info, Tag, "getting u2f policy");
 
                 var policyOptions = await GetPolicyAsyncUI<FidoU2FOptions>("FIDO U2F").ConfigureAwait(true);
 
@@ -62,7 +61,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // cause, so no error text is set.
                 if (policyOptions == null)
                 {
-                    ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.OTP_PIN_VISIBILITY_CHANGED, true);
+                    ElementVisibilityChangeCallback?.Invoke(2, true);
                     return;
                 }
                 _fidoU2FPolicy = policyOptions;
@@ -71,7 +70,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 _standByTokenRegisterRequest.RequestActivationCode = policyOptions.RequestActivationCode;
                 _standByTokenRegisterRequest.ActivationCodeContactInfo = policyOptions.ContactInfo;              
 
-                LoggerService.Info(Tag, "preauthnticate u2f");
+                LoggerService.Info(LogLevel.Info, Tag, "preauthnticate u2f");
 
                 var preAuthResponse = await _authenticationService
                     .PreAuthenticate("DN", "U2F", "U2F").ConfigureAwait(true);
@@ -79,20 +78,20 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // An unknown key is not an error. The user chooses between registering it and
                 // going back to the default view, and the attempt ends without waiting for the
                 // answer.
-                if (preAuthResponse.Data?.Error == (int)ServerErrorCodeEnum.DNA_E_SSL_TOKEN_NOT_FOUND)
+                if (preAuthResponse.Data?.Error == 160)
                 {
-                    LoggerService.Info(Tag, "u2f token not found. showing to register new one");
+                    LoggerService.Info(LogLevel.Info, Tag, "u2f token not found. showing to register new one");
                     PlatformService.DisplayYesNoOnUI(TextProvider.GetValue("token_not_found"), TextProvider.GetValue("new_token_message"),
                           (x) =>
                           {
                               if (x)
                               {
-                                  LoggerService.Info(Tag, "yes");
+                                  LoggerService.Info(LogLevel.Info, Tag, "yes");
                                   AuthenticationUIState = AuthenticationUIStateEnum.REGISTER_HARDWARE_UI;
                               }
                               else
                               {
-                                  LoggerService.Info(Tag, "no");
+                                  LoggerService.Info(LogLevel.Info, Tag, "no");
                                   AuthenticationUIState = AuthenticationUIStateEnum.DEFAULT_VIEW_UI;
                               }
 
@@ -102,7 +101,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                 if ((preAuthResponse.Data?.Result == null || preAuthResponse.Data.Result.AuthenticateRequestData == null))
                 {
-                    LoggerService.Info(Tag, "preauth u2f is null");
+                    LoggerService.Info(LogLevel.Info, Tag, "preauth u2f is null");
                     IsHardwareAuthentication = false;
                     IsBusy = false;
                     TryAgainVisible = true;
@@ -114,11 +113,11 @@ namespace Ralmefen.DNA.Base.ViewModels
                     else
                         ErrorMessage = TextProvider.GetServerErrorMessage(preAuthResponse.Data?.Error, TextProvider.GetValue("failed_to_get_correct_data"));
 
-                    ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.OTP_PIN_VISIBILITY_CHANGED, true);
+                    ElementVisibilityChangeCallback?.Invoke(2, true);
                     return;
                 }
 
-                LoggerService.Info(Tag, "got preauth u2f data");
+                LoggerService.Info(LogLevel.Info, Tag, "got preauth u2f data");
 
                 var fidoChallangeData =
                     JsonConvert.DeserializeObject<FidoChallangeData>(preAuthResponse.Data.Result.AuthenticateRequestData);
@@ -133,7 +132,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     IsBusy = false;
                     TryAgainVisible = true;
                     ErrorMessage = TextProvider.GetValue("failed_to_get_correct_data") + ": " + preAuthResponse.Data.Message;
-                    ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.OTP_PIN_VISIBILITY_CHANGED, true);
+                    ElementVisibilityChangeCallback?.Invoke(2, true);
                     return;
                 }
 
@@ -141,12 +140,12 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // is read.
                 if (preAuthResponse.Data.Result.KeyPinInfo.Count == 0)
                 {
-                    LoggerService.Info(Tag, "preauth data keypinfo is empty");
+                    LoggerService.Info(LogLevel.Info, Tag, "preauth data keypinfo is empty");
                     IsHardwareAuthentication = false;
                     IsBusy = false;
                     TryAgainVisible = true;
                     ErrorMessage = TextProvider.GetValue("cannot_get_key_pin_info");
-                    ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.OTP_PIN_VISIBILITY_CHANGED, true);
+                    ElementVisibilityChangeCallback?.Invoke(2, true);
                     return;
                 }
 
@@ -154,18 +153,18 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // before its token source is replaced.
                 if (_fidoTaskCancellationTokenSource != null && !_fidoTaskCancellationTokenSource.IsCancellationRequested)
                 {
-                    LoggerService.Info(Tag, "u2f cancellation token is not null and not requested. cancelling u2f from update UI method");
+                    LoggerService.Info(LogLevel.Info, Tag, "u2f cancellation token is not null and not requested. cancelling u2f from update UI method");
                     _fidoTaskCancellationTokenSource.Cancel();
                 }
 
                 _fidoTaskCancellationTokenSource = new CancellationTokenSource();
-                LoggerService.Info(Tag, "time out update starting for u2f");
+                LoggerService.Info(LogLevel.Info, Tag, "time out update starting for u2f");
                 // The on-screen countdown and the key read below both use RegisterDataTimeout, so
                 // they end together.
                 StartTimeOutUpdate((int)policyOptions.RegisterDataTimeout);
                 DisplayMessage(PlatformService.IsMobile ? TextProvider.GetValue("touch_fido_mobile") : TextProvider.GetValue("touch_fido_desktop"));
 
-                LoggerService.Info(Tag, "starting u2f reader");
+                LoggerService.Info(LogLevel.Info, Tag, "starting u2f reader");
                 var fidoResult = await _fidoU2FService.AuthenticateListWithChallenge( fidoChallangeData
                     .AuthenticateRequests, (int)policyOptions.RegisterDataTimeout,
                      (message) =>
@@ -183,11 +182,11 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // state.
                 if (_fidoTaskCancellationTokenSource.IsCancellationRequested)
                 {
-                    LoggerService.Info(Tag, "u2f result received but cancellation is requested");
+                    LoggerService.Info(LogLevel.Info, Tag, "u2f result received but cancellation is requested");
                     return;
                 }
 
-                LoggerService.Info(Tag, "cancelling u2f from update UI method");
+                LoggerService.Info(LogLevel.Info, Tag, "cancelling u2f from update UI method");
                 // The source is cancelled after use so that a later call does not cancel a newer
                 // read by mistake.
                 _fidoTaskCancellationTokenSource?.Cancel();
@@ -196,14 +195,14 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // method that is no longer selected is ignored.
                 if (_selectedAuthMethod?.Name != AuthMethodEnum.U2F)
                 {
-                    LoggerService.Info(Tag, "got u2f result but active method isn't u2f and stoping timer");
+                    LoggerService.Info(LogLevel.Info, Tag, "got u2f result but active method isn't u2f and stoping timer");
                     StopTimer("UpdateUIForU2F_WRONG_AUTHM");
                     return;
                 }
 
                 if (fidoResult.Status == FidoResultStatus.Success)
                 {
-                    LoggerService.Info(Tag, "got success u2f result");
+                    LoggerService.Info(LogLevel.Info, Tag, "got success u2f result");
                     TryAgainVisible = false;
 
                     IsHardwareAuthentication = false;
@@ -221,23 +220,23 @@ namespace Ralmefen.DNA.Base.ViewModels
                     // in.
                     if (policyOptions.EnablePin)
                     {
-                        LoggerService.Info(Tag, "pin is required and making the UI for pin");
+                        LoggerService.Info(LogLevel.Info, Tag, "pin is required and making the UI for pin");
                         IsTokenPinVisible = true;
                         OtpPin = _verifiedFidoPin;
                         IsEnabledVerifyButton = !string.IsNullOrEmpty(OtpPin);
                         
                         DisplayMessage(TextProvider.GetValue("authenticated_with_token"));
-                        ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.OTP_PIN_VISIBILITY_CHANGED, true);
+                        ElementVisibilityChangeCallback?.Invoke(2, true);
                         return;
                     }
-                    LoggerService.Info(Tag, "no pin required and cancelling timer and continue with logon");
+                    LoggerService.Info(LogLevel.Info, Tag, "no pin required and cancelling timer and continue with logon");
                     StopTimer("UpdateUIForU2F_STATUS_SUCC");
                     ContinueWithLoginCommand.Execute(null);
                     return;
 
                 }
 
-                LoggerService.Info(Tag, "u2f status isn't success and cancelling timer");
+                LoggerService.Info(LogLevel.Info, Tag, "u2f status isn't success and cancelling timer");
 
                 StopTimer("UpdateUIForU2F_STATUS_INV");
 
@@ -247,7 +246,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 if (fidoResult.Status == FidoResultStatus.Timeout ||
                     fidoResult.Status == FidoResultStatus.Fail)
                 {
-                    LoggerService.Info(Tag, "possibly a new u2f device");
+                    LoggerService.Info(LogLevel.Info, Tag, "possibly a new u2f device");
                     TryAgainVisibleFido = true;
                     OnPropertyChanged("TryAgainVisibleFido");
                 }
@@ -255,22 +254,22 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // An unsupported device gets no retry, because trying again cannot succeed.
                 if (fidoResult.Status == FidoResultStatus.NotSupported)
                 {
-                    LoggerService.Info(Tag, "u2f not supported");
+                    LoggerService.Info(LogLevel.Info, Tag, "u2f not supported");
                     HardwareResultSuccess = false;
                     IsHardwareAuthentication = false;
                     TryAgainVisible = false;
                     IsEnabledVerifyButton = false;
                     DisplayMessage(TextProvider.GetValue("device_not_support_error"));
-                    ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.REQ_AUTH_BUTTON_VISIBILITY_CHANGED, true);
+                    ElementVisibilityChangeCallback?.Invoke(3, true);
                     return;
                 }
 
                 HardwareResultSuccess = false;
-                LoggerService.Info(Tag, "u2f result is failed");
+                LoggerService.Info(LogLevel.Info, Tag, "u2f result is failed");
                 IsEnabledVerifyButton = false;
                 TryAgainVisible = true;
                 DisplayMessage(TextProvider.GetValue("device_read_error"));
-                ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.REQ_AUTH_BUTTON_VISIBILITY_CHANGED, true);
+                ElementVisibilityChangeCallback?.Invoke(3, true);
 
             }
             catch (Exception e)
@@ -280,7 +279,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 IsEnabledVerifyButton = false;
                 TryAgainVisible = true;
                 IsHardwareAuthentication = false;
-                ElementVisibilityChangeCallback?.Invoke(AuthenticationUIElementEnum.REQ_AUTH_BUTTON_VISIBILITY_CHANGED, true);
+                ElementVisibilityChangeCallback?.Invoke(3, true);
             }
             finally
             {
@@ -289,7 +288,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // and no restart is pending.
                 if (_restartTask)
                 {
-                    LoggerService.Info(Tag, "restarting u2f auth again in update UI method");
+                    LoggerService.Info(LogLevel.Info, Tag, "restarting u2f auth again in update UI method");
                     TryHardwareAuthenticationAgain();
                 }
                 else if (_authenticationService.LogonProcedure != null)

@@ -91,7 +91,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             if (_authenticationService?.LogonProcedure == null)
             {
                 // this is the first time
-                await ConinueWithLoginAsyncUI();
+                await StartServerLogonAsync();
             }
             else
             {
@@ -110,12 +110,12 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             IsBusy = true;
 
-            LoggerService.Info(3, Tag, "getting accounts from database");
+            LoggerService.Info(LogLevel.Info, Tag, "getting accounts from database");
             List<AccountItem> baseAccounts = await _localDatabaseService.GetAccounts().ConfigureAwait(true);
 
             if (baseAccounts == null || baseAccounts.Count == 0)
             {
-                LoggerService.Info(3, Tag, "no accounts found in database");
+                LoggerService.Info(LogLevel.Info, Tag, "no accounts found in database");
 
                 IsBusy = false;
                 return;
@@ -138,7 +138,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 baseAccounts = accounts;
             }
 
-            LoggerService.Info(3, Tag, $"{accounts.Count} accounts found with baseurl matched");
+            LoggerService.Info(LogLevel.Info, Tag, $"{accounts.Count} accounts found with baseurl matched");
 
             AccountList = new ObservableCollection<AccountItem>(baseAccounts);
 
@@ -165,7 +165,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                 log = AccountList.Count == 1;
 
-                LoggerService.Info(3, Tag, log ? "can continue with login with first account" : "no valid account found");
+                LoggerService.Info(LogLevel.Info, Tag, log ? "can continue with login with first account" : "no valid account found");
             }
             else
             {
@@ -175,14 +175,14 @@ namespace Ralmefen.DNA.Base.ViewModels
                 AccountItem item = baseAccounts.FirstOrDefault(i => i.ServerUserId == _authcParameter.UserId);
                 if (item == null)
                 {
-                    LoggerService.Info(3, Tag, "didn't find a matching account with userid");
+                    LoggerService.Info(LogLevel.Info, Tag, "didn't find a matching account with userid");
 
                     await PlatformService.DisplayAlert(TextProvider.GetValue("account_not_found"), TextProvider.GetValue("account_not_found_with_matching_user"));
                     await PlatformService.NavigateFromAsync();
                     return;
                 }
 
-                LoggerService.Info(3, Tag, "found a matching account with userid");
+                LoggerService.Info(LogLevel.Info, Tag, "found a matching account with userid");
                 _selectedAccount = item;
 
                 log = true;
@@ -200,7 +200,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             if (log)
             {
-                await ConinueWithLoginAsyncUI();
+                await StartServerLogonAsync();
             }
         }
 
@@ -215,7 +215,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 return;
             }
 
-            LoggerService.Info(3, Tag, "ready to update UI with logon methods");
+            LoggerService.Info(LogLevel.Info, Tag, "ready to update UI with logon methods");
             await UpdateUIWithLoginMethodsAsyncUI();
         }
 
@@ -245,7 +245,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                 IsAuthMethodsVisible = true;
 
-                LoggerService.Info(3, Tag, "logon method list is valid");
+                LoggerService.Info(LogLevel.Info, Tag, "logon method list is valid");
 
                 // The challenge-response flag is always taken from the first step in the list,
                 // whatever the current step is.
@@ -253,13 +253,13 @@ namespace Ralmefen.DNA.Base.ViewModels
                     .GetValueOrDefault();
                 AuthenticationTypes =
                     new ObservableCollection<AuthMethodObj>(_authenticationService.FirstAuthMethodList);
-                LoggerService.Info(3, Tag, "getting the first method list");
+                LoggerService.Info(LogLevel.Info, Tag, "getting the first method list");
 
                 IsAuthMethodEnabled = true;
 
                 ClearLogonMethodsForPlatfrom();
 
-                LoggerService.Info(3, Tag, "logon method filtered");
+                LoggerService.Info(LogLevel.Info, Tag, "logon method filtered");
 
                 AuthMethodObj selectedStoredLogonMethod = null;
 
@@ -271,13 +271,13 @@ namespace Ralmefen.DNA.Base.ViewModels
                     AuthMethodPreference localPref = _accountPreference.AuthMethodPreferences.FirstOrDefault(i =>
                         i.StepNumber == _authenticationService.LogonProcedure.CurrentStep);
                     selectedStoredLogonMethod = _authenticationService.FirstAuthMethodList.FirstOrDefault(i => i.Name.ToString() == localPref.AuthMethodName);
-                    LoggerService.Info(3, Tag, "load selected from preferences");
+                    LoggerService.Info(LogLevel.Info, Tag, "load selected from preferences");
                 }
 
                 if (AuthenticationTypes.Count > 0)
                 {
                     OnPropertyChanged("AuthenticationTypes");
-                    LoggerService.Info(3, Tag, "auth method list loaded to UI");
+                    LoggerService.Info(LogLevel.Info, Tag, "auth method list loaded to UI");
 
                     SelectedAuthMethod = selectedStoredLogonMethod ?? AuthenticationTypes[0];
 
@@ -301,7 +301,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         async Task<Credential> GetCredentialForAuthMethodAsyncUI()
         {
-            LoggerService.Info(3, Tag, "getting credentials for selected method");
+            LoggerService.Info(LogLevel.Info, Tag, "getting credentials for selected method");
 
             if (_selectedAuthMethod == null)
             {
@@ -360,7 +360,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // returned, so verification stops for this tap.
                 if (_isTrainingMode)
                 {
-                    PhotosCompleted(() =>
+                    DoVerifyTrain(() =>
                     {
                     });
 
@@ -378,7 +378,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 return GetFingerprintCredentialAsync();
             }
 
-            LoggerService.Info(3, Tag, "getting with generic credentials");
+            LoggerService.Info(LogLevel.Info, Tag, "getting with generic credentials");
 
             Credential creds = new Credential
             {
@@ -409,7 +409,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             _verifing = true;
 
-            LoggerService.Info(3, Tag, "login verification start");
+            LoggerService.Info(LogLevel.Info, Tag, "login verification start");
             ErrorMessage = "";
 
             // When the password field is shown, an empty entry is rejected here before any
@@ -417,7 +417,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             if (IsPasswordVisible && string.IsNullOrEmpty(_credential))
             {
                 ErrorMessage = TextProvider.GetValue("credentials_not_entered");
-                LoggerService.Info(3, Tag, "credentials not enterted");
+                LoggerService.Info(LogLevel.Info, Tag, "credentials not enterted");
                 _verifing = false;
                 return;
             }
@@ -445,7 +445,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             try
             {
-                LoggerService.Info(3, Tag, "got credentials and starting verify");
+                LoggerService.Info(LogLevel.Info, Tag, "got credentials and starting verify");
                 var result = await _authenticationService.VerifyAsync(credentials).ConfigureAwait(true);
 
                 // A step counts as passed only when Error is 0 and a Result is present. A null
@@ -459,7 +459,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     // from the transport result code instead.
                     if (result.Data == null)
                     {
-                        LoggerService.Info(3, Tag, string.Format("VerifyAsync data empty {0}", result.Code));
+                        LoggerService.Info(LogLevel.Info, Tag, string.Format("VerifyAsync data empty {0}", result.Code));
 
                         ErrorMessage = TextProvider.GetNetworkErrorMessage(result.Code, result.ErrorMessage);
                         DisplayTryAgainOnServerError();
@@ -473,13 +473,13 @@ namespace Ralmefen.DNA.Base.ViewModels
                         _verifingStaticPass = false;
                         _verifiedStaticPass = null;
 
-                        LoggerService.Info(3, Tag, "cleaning spass");
+                        LoggerService.Info(LogLevel.Info, Tag, "cleaning spass");
                     }
 
                     // this is inactive token error so flow changes to token registration
                     if (result.Data.Error == 170 || result.Data.Error == 160)
                     {
-                        LoggerService.Info(3, Tag, "inactive token or new token");
+                        LoggerService.Info(LogLevel.Info, Tag, "inactive token or new token");
 
                         PlatformService.DisplayYesNo(TextProvider.GetValue(result.Data.Error == 160 ? "token_not_found" : "token_inactive"), TextProvider.GetValue(result.Data.Error == 160 ? "new_token_message" : "token_inactive_dialog_message"), (bool dialogResult) =>
                         {
@@ -508,7 +508,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     return;
                 }
 
-                LoggerService.Info(3, Tag, "step verify complete");
+                LoggerService.Info(LogLevel.Info, Tag, "step verify complete");
 
                 // spass verification done
                 if (_verifingStaticPass)
@@ -524,7 +524,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 await SaveVerifiedPinAsync().ConfigureAwait(true);
                 await UpdatePreferencesAsync().ConfigureAwait(true);
 
-                LoggerService.Info(3, Tag, "perf updated");
+                LoggerService.Info(LogLevel.Info, Tag, "perf updated");
 
                 await OnSubmitCredentialSuccessAsyncUI(result.Data.Result);
             }
@@ -543,7 +543,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         private async Task UpdatePreferencesAsync()
         {
-            LoggerService.Info(3, Tag, "updating prefs");
+            LoggerService.Info(LogLevel.Info, Tag, "updating prefs");
 
             // Exactly one preference per step is the expected state. Any other count, zero or
             // duplicates, is replaced by a single new entry. CurrentStep.Value throws if the step
@@ -555,7 +555,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 if (pref.AuthMethodName != _selectedAuthMethod.Name.ToString())
                 {
                     pref.AuthMethodName = _selectedAuthMethod.Name.ToString();
-                    LoggerService.Info(5, Tag, "changed prefs");
+                    LoggerService.Info(LogLevel.Info, Tag, "changed prefs");
                 }
             }
             else
@@ -568,12 +568,12 @@ namespace Ralmefen.DNA.Base.ViewModels
                     StepNumber = _authenticationService.LogonProcedure.CurrentStep.Value,
                 });
 
-                LoggerService.Info(5, Tag, "new prefs");
+                LoggerService.Info(LogLevel.Info, Tag, "new prefs");
             }
 
             if (_selectedTokenAssignment != null)
             {
-                LoggerService.Info(3, Tag, "got a token id to save");
+                LoggerService.Info(LogLevel.Info, Tag, "got a token id to save");
 
                 // Token preferences are kept one per method name, with the same
                 // replace-on-mismatch rule as the step preferences.
@@ -583,7 +583,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     if (item.TokenId != _selectedTokenAssignment.TokenAssignmentId)
                     {
                         item.TokenId = _selectedTokenAssignment.TokenAssignmentId;
-                        LoggerService.Info(5, Tag, "changed token prefs");
+                        LoggerService.Info(LogLevel.Info, Tag, "changed token prefs");
                     }
                 }
                 else
@@ -595,7 +595,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                         TokenId = _selectedTokenAssignment.TokenAssignmentId,
                     });
 
-                    LoggerService.Info(5, Tag, "new token prefs");
+                    LoggerService.Info(LogLevel.Info, Tag, "new token prefs");
                 }
             }
 
@@ -610,7 +610,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         private async Task SaveVerifiedPinAsync()
         {
-            LoggerService.Info(3, Tag, "saving part creds");
+            LoggerService.Info(LogLevel.Info, Tag, "saving part creds");
 
             // With no PIN entered there is nothing to store. FIDO2 still records an entry with a
             // null value.
@@ -712,7 +712,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                         value = OtpPin;
                         v = false;
                         await UpdateKeyModelAsync(tokenid, value, v, _selectedAuthMethod.Name.ToString());
-                        _verifiedFaceSensePin = OtpPin;
+                        _verifiedFingerprintPin = OtpPin;
                         break;
                 }
             }

@@ -11,7 +11,6 @@ using Ralmefen.DNA.Base.Services;
 using Ralmefen.DNA.Common;
 using Ralmefen.DNA.Common.Exceptions;
 using Ralmefen.DNA.Common.Models;
-using Ralmefen.DNA.Common.Requests;
 using Ralmefen.DNA.Common.Responses;
 using IO.Swagger.Api;
 using IO.Swagger.Model;
@@ -20,9 +19,8 @@ using Newtonsoft.Json;
 using AccessCardAssignment = IO.Swagger.Model.AccessCardAssignment;
 using AuthMethodObj = IO.Swagger.Model.AuthMethodObj;
 using AuthMethodsList = IO.Swagger.Model.AuthMethodsList;
-using GeoLocation = Ralmefen.DNA.Common.Models.GeoLocation;
+using GeoLocationModel = Ralmefen.DNA.Common.Models.GeoLocation;
 using IFidoAuthenticatorService = Ralmefen.DNA.Base.Services.IFidoAuthenticatorService;
-using LogonRequest = Ralmefen.DNA.Common.Requests.LogonRequest;
 using LogonIdentity = IO.Swagger.Model.LogonIdentity;
 using OtpResponse = IO.Swagger.Model.OtpResponse;
 using OTPTokenAssignment = IO.Swagger.Model.OTPTokenAssignment;
@@ -107,7 +105,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         private void ClearFailedPin()
         {
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "failed part cred clearing");
+            LoggerService.Info(LogLevel.Debug, Tag, "failed part cred clearing");
             switch (_selectedAuthMethod.Name)
             {
                 //clear mobility or pc dna pin on failure
@@ -147,7 +145,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         private void OnSubmitCredentialError(string message, int errorCode, IO.Swagger.Model.VerifyResult result)
         {
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "showing cred error on UI");
+            LoggerService.Info(LogLevel.Debug, Tag, "showing cred error on UI");
             // A 401 shows the generic invalid-credentials text instead of the server message; a
             // detail error 168 overrides both.
             var errorMessage = errorCode == 401 ? TextProvider.GetValue("invalid_credentials") : message;
@@ -160,7 +158,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 _selectedAuthMethod.Name == IO.Swagger.Model.AuthMethodEnum.U2F)
             {
                 TryAgainVisible = true;
-                ElementVisibilityChangeCallback(ElementVisibilityName.ButtonLowerRow, true);
+                ElementVisibilityChangeCallback(3, true);
                 // For access cards, error 168 is replaced again with the token-assignment-disabled
                 // text, so this is the message shown.
                 if (_selectedAuthMethod.Name == IO.Swagger.Model.AuthMethodEnum.ACCESS_CARD 
@@ -169,13 +167,13 @@ namespace Ralmefen.DNA.Base.ViewModels
                     ErrorMessage = TextProvider.GetValue("token_assignment_disabled");
 
                 }
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "enable try again");
+                LoggerService.Info(LogLevel.Debug, Tag, "enable try again");
 
             }
             else if (_selectedAuthMethod.Name == IO.Swagger.Model.AuthMethodEnum.QNA)
             {
                 IsEnabledVerifyButton = true;
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "enable verify button");
+                LoggerService.Info(LogLevel.Debug, Tag, "enable verify button");
             }
             else if (_selectedAuthMethod.Name == IO.Swagger.Model.AuthMethodEnum.FPR)
             {
@@ -188,8 +186,8 @@ namespace Ralmefen.DNA.Base.ViewModels
                     // The message is saved and put back so the visibility calls cannot leave it
                     // changed.
                     var tmpErr = ErrorMessage;
-                    ElementVisibilityChangeCallback(ElementVisibilityName.ImageCard, true);
-                    ElementVisibilityChangeCallback(ElementVisibilityName.ButtonLowerRow, true);
+                    ElementVisibilityChangeCallback(3, true);
+                    ElementVisibilityChangeCallback(3, true);
                     ErrorMessage = tmpErr;
                 }
             }
@@ -255,7 +253,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             if (result.LogonSuccess.Value)
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "logon success");
+                LoggerService.Info(LogLevel.Debug, Tag, "logon success");
                 // The pending login notification matching the pass-back key is removed, and the
                 // system notification is cleared only when a row was actually deleted.
                 if (!string.IsNullOrEmpty(_authcParameter?.PassBack))
@@ -288,19 +286,19 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             if (_authenticationService.LogonProcedure.LogonStepList == null)
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag,
+                LoggerService.Info(LogLevel.Debug, Tag,
                     "logon steps are empty");
                 return;
             }
             // The server's procedure replaces the local one before any branch below reads it.
             _authenticationService.LogonProcedure = result.LogonProcedure;
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "got logon procedure");
+            LoggerService.Info(LogLevel.Debug, Tag, "got logon procedure");
 
             // An external error sends the user to change security codes instead of the next logon
             // step.
             if (result.ExternalError != null)
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "got ext error after complete logon");
+                LoggerService.Info(LogLevel.Debug, Tag, "got ext error after complete logon");
 
                 var model = new ChangeSecurityCodesRequest()
                 {
@@ -329,7 +327,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             // The typed credential is cleared before the next step's methods are loaded.
             Credential = "";
             await LoadLoginMethodsAsyncUI();
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "logon methods updated on UI");
+            LoggerService.Info(LogLevel.Debug, Tag, "logon methods updated on UI");
         }
 
         /// <summary>
@@ -355,7 +353,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         public async Task HandleRefreshResume()
         {
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "refreshing after resume");
+            LoggerService.Info(LogLevel.Debug, Tag, "refreshing after resume");
             // Key callbacks are attached again on every resume.
             PlatformService.KeyDownCallback = KeyDownOnPlatformCallback;
             PlatformService.KeyUpCallback = KeyUpOnPlatformCallback;
@@ -363,7 +361,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             ProgressRefresh = !ProgressRefresh; // this will trigger progresscirlce refresh in the android/UWP
             if (_selectedAuthMethod==null)
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "no auth method selected and nothing to refresh");
+                LoggerService.Info(LogLevel.Debug, Tag, "no auth method selected and nothing to refresh");
                 return;
             }
                 
@@ -376,28 +374,28 @@ namespace Ralmefen.DNA.Base.ViewModels
                 if (PlatformService.IsMac()) return;
                 if (!_fprTokenNeedsUpdate) return;
                 AuthMethodChanged();
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "authmethod changed invoked from refreshresume for fpr");
-                ElementVisibilityChangeCallback(ElementVisibilityName.ImageCard, true);
+                LoggerService.Info(LogLevel.Debug, Tag, "authmethod changed invoked from refreshresume for fpr");
+                ElementVisibilityChangeCallback(3, true);
                 return;
             }
-            if (PlatformService.IsMac()) { ElementVisibilityChangeCallback(ElementVisibilityName.ImageCard, true); }
+            if (PlatformService.IsMac()) { ElementVisibilityChangeCallback(3, true); }
             if (_selectedAuthMethod.Name == IO.Swagger.Model.AuthMethodEnum.U2F)
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "U2f is slected");
+                LoggerService.Info(LogLevel.Debug, Tag, "U2f is slected");
                 // On Android, U2F is refreshed only while waiting for token registration; on other
                 // platforms it always is.
                 if (PlatformService.IsAndroid())
                 {
                     if(_waitingForTokenRegister)
-                        await UpdateUIForU2FAsyncUI();
+                        await UpdateUIForU2F();
                     return;
                 }
-                await UpdateUIForU2FAsyncUI();
+                await UpdateUIForU2F();
                 return;
             }
             if (_selectedAuthMethod.Name == IO.Swagger.Model.AuthMethodEnum.FIDO2)
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "U2f is slected");
+                LoggerService.Info(LogLevel.Debug, Tag, "U2f is slected");
                 // Same Android rule as for U2F.
                 if (PlatformService.IsAndroid())
                 {
@@ -414,7 +412,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // is.
                 if (PlatformService.IsAndroid()&& !_waitingForTokenRegister)
                 {
-                    LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "access card is selected and it wasn't waiting for reigster");
+                    LoggerService.Info(LogLevel.Debug, Tag, "access card is selected and it wasn't waiting for reigster");
                     return;
                 }
             }
@@ -427,7 +425,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 return;
 
             AuthMethodChanged();
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "authmethod changed invoked from refreshresume");
+            LoggerService.Info(LogLevel.Debug, Tag, "authmethod changed invoked from refreshresume");
         }
 
         /// <summary>
@@ -439,7 +437,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             try
             {
                 IsBusy = true;
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "cancelling request");
+                LoggerService.Info(LogLevel.Debug, Tag, "cancelling request");
                 await _authenticationService.CancelLogon().ConfigureAwait(true);
                 // Device waits are stopped after the server logon is cancelled, and busy is
                 // cleared before navigating away.
@@ -473,28 +471,28 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             try
             {
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "canceling device wating");
+                LoggerService.Info(LogLevel.Debug, Tag, "canceling device wating");
                 // Sources that are already cancelled are skipped.
                 if (_fidoTaskCancellationTokenSource != null && !_fidoTaskCancellationTokenSource.IsCancellationRequested)
                 {
-                    LoggerService.Info((int)LogConstants.Level.VERBOSE, Tag, "fidou2f is not cancelled and start cancelling");
+                    LoggerService.Info(LogLevel.Verbose, Tag, "fidou2f is not cancelled and start cancelling");
                     _fidoTaskCancellationTokenSource.Cancel();
                 }
                 // NFC listening is only stopped when an access card is the selected method.
                 if (_selectedAuthMethod?.Name == AuthMethodEnum.ACCESS_CARD)
                 {
-                    LoggerService.Info((int)LogConstants.Level.VERBOSE, Tag, "stoping nfc listning for accesscard");
+                    LoggerService.Info(LogLevel.Verbose, Tag, "stoping nfc listning for accesscard");
                     _accessCardService.StopNFCListening();
                 }
                 if (_devicePassCancellationTokenSource != null && !_devicePassCancellationTokenSource.IsCancellationRequested)
                 {
-                    LoggerService.Info((int)LogConstants.Level.VERBOSE, Tag, "device pass is not cancelled and start cancelling");
+                    LoggerService.Info(LogLevel.Verbose, Tag, "device pass is not cancelled and start cancelling");
                     _devicePassCancellationTokenSource?.Cancel();
                 }
                 StopTimer("CancelDeviceWaiting");
-                LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "timer stopped from canceldevicewaiting");
+                LoggerService.Info(LogLevel.Debug, Tag, "timer stopped from canceldevicewaiting");
                 if(IsBusy && !keepBusy){
-                    LoggerService.Info((int)LogConstants.Level.VERBOSE, Tag, "canceldevicewaiting updated the busy to false");
+                    LoggerService.Info(LogLevel.Verbose, Tag, "canceldevicewaiting updated the busy to false");
                     IsBusy = false;
                 }
             }
@@ -509,13 +507,13 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         public void HardwareTokenAuthenticationCancel()
         {
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "Hardware token cancelling");
+            LoggerService.Info(LogLevel.Debug, Tag, "Hardware token cancelling");
             CancelDeviceWaiting();
             GuideMessage = "";
             ErrorMessage = "";
             TryAgainVisible = true;
-            ElementVisibilityChangeCallback(ElementVisibilityName.ButtonLowerRow, true);
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "harware token cancelled and ui upadated");
+            ElementVisibilityChangeCallback(3, true);
+            LoggerService.Info(LogLevel.Debug, Tag, "harware token cancelled and ui upadated");
         }
 
         /// <summary>
@@ -524,12 +522,12 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         private async Task<string> CreateJWTTokenAsync(JwtPayload payload)
         {
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "jwt creation started");
+            LoggerService.Info(LogLevel.Debug, Tag, "jwt creation started");
             if (_selectedAccount == null) return null;
             var deviceId = await this._encryptionKeyService.GetDeviceId(PlatformService.GetDecryptDataForPlatform, PlatformService.GetEncryptDataForPlatform);
             var dnaId = _selectedAccount.DNARegistrationId;
             string key = dnaId + deviceId;
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "JWT signing key prepared");
+            LoggerService.Info(LogLevel.Debug, Tag, "JWT signing key prepared");
             
             // Token creation and encoding run on a worker thread.
             var encodedJWT =
@@ -541,7 +539,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                          payload);
 
                      var handler = new JwtSecurityTokenHandler();
-                     LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "jwt token created");
+                     LoggerService.Info(LogLevel.Debug, Tag, "jwt token created");
                      return handler.WriteToken(jwtToken);
                  });
 
@@ -562,15 +560,15 @@ namespace Ralmefen.DNA.Base.ViewModels
             // Parts are joined with ", " and empty ones are skipped; for example city Oslo, no
             // region and country Norway give "Oslo, Norway".
             _geoLocation = string.Empty;
-            if (!GeoLocation.IsNullOrEmpty(LogonDeviceInfo.GeoLocation.CityName))
+            if (!GeoLocationModel.IsNullOrEmpty(LogonDeviceInfo.GeoLocation.CityName))
                 _geoLocation = LogonDeviceInfo.GeoLocation.CityName;
 
-            if (!GeoLocation.IsNullOrEmpty(LogonDeviceInfo.GeoLocation.RegionName))
+            if (!GeoLocationModel.IsNullOrEmpty(LogonDeviceInfo.GeoLocation.RegionName))
                 _geoLocation = _geoLocation.Length > 0
                     ? _geoLocation + ", " + LogonDeviceInfo.GeoLocation.RegionName
                     : LogonDeviceInfo.GeoLocation.RegionName;
 
-            if (!GeoLocation.IsNullOrEmpty(LogonDeviceInfo.GeoLocation.CountryName))
+            if (!GeoLocationModel.IsNullOrEmpty(LogonDeviceInfo.GeoLocation.CountryName))
                 _geoLocation = _geoLocation.Length > 0
                     ? _geoLocation + ", " + LogonDeviceInfo.GeoLocation.CountryName
                     : LogonDeviceInfo.GeoLocation.CountryName;
@@ -735,7 +733,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         private void HideAuthMethods(string callingMethodName)
         {
-            LoggerService.Info((int)LogConstants.Level.DEBUG, Tag, "HideAuthMethods called :" + callingMethodName);
+            LoggerService.Info(LogLevel.Debug, Tag, "HideAuthMethods called :" + callingMethodName);
             IsBusy = false;
             // reset all views
             ContinueBtnText = TextProvider.GetValue("continue");
@@ -779,6 +777,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             IsOTPVisible = false;
             IsTokenPinVisible = false;
             IsFingerprint = false;
+            IsFido2 = false;
             _matchingAccessCardToken = null;
             _fidoU2FPolicy = null;
             _fido2PreAuthServerResponse = null;

@@ -1,7 +1,9 @@
+using System.Net;
 using System.Threading.Tasks;
 using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Base.Services;
 using Ralmefen.DNA.Common.Fido2;
+using Credential = IO.Swagger.Model.Credential;
 using Ralmefen.DNA.Common.Models;
 using Ralmefen.DNA.Common.Services;
 using Ralmefen.DNA.Common.Utility;
@@ -155,7 +157,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             // A non-200 code is reported as a network error. A 200 with missing data or a server
             // error code is reported as a server error further down. Every early return clears
             // IsBusy.
-            if (getQandAResponse.Code != StatusCodes.Status200OK)
+            if (getQandAResponse.Code != (int)HttpStatusCode.OK)
             {
                 ErrorMessage = TextProvider.GetNetworkErrorMessage(getQandAResponse.Code, getQandAResponse.ErrorMessage);
                 IsBusy = false;
@@ -163,7 +165,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
 
             if (getQandAResponse.Data is null ||
-                getQandAResponse.Data.Error != ServerErrorMessageCode.NoError)
+                getQandAResponse.Data.Error != 0)
             {
                 ErrorMessage = TextProvider.GetServerErrorMessage(getQandAResponse.Data?.Error, TextProvider.GetValue("failed_to_get_correct_data") + ":" + getQandAResponse.Data?.Message);
                 IsBusy = false;
@@ -300,7 +302,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 				// otherwise the server error code gives the message.
 				if (response.Data?._Result == null)
 				{
-					if (response.Code != StatusCodes.Status200OK)
+					if (response.Code != (int)HttpStatusCode.OK)
 					{
 						ErrorMessage = TextProvider.GetNetworkErrorMessage(response.Code, response.ErrorMessage);
 					}
@@ -308,7 +310,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 					{
 						ErrorMessage = TextProvider.GetServerErrorMessage(response.Data?.Error, TextProvider.GetValue("sitestamp_failed"));
 					}
-					DisplayErrorForAuthMethodInitiate((int)AuthMethodStep.DispalySecondaryActionPage, ErrorMessage);
+					DisplayErrorForAuthMethodInitiate(2, ErrorMessage);
 					return;
 				}
 
@@ -317,7 +319,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 				var temp = ((JObject)response.Data._Result).ToObject<SiteStampResult>();
 				if (temp.Rows == null)
 				{
-					DisplayErrorForAuthMethodInitiate((int)AuthMethodStep.DispalySecondaryActionPage, TextProvider.GetValue("sitestamp_failed"));
+					DisplayErrorForAuthMethodInitiate(2, TextProvider.GetValue("sitestamp_failed"));
 					return;
 				}
 				// No rows means no sitestamp is set up for the user. Verify is still enabled here,
@@ -325,7 +327,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 				if (temp.Rows.Length == 0)
 				{
 					IsEnabledVerifyButton = true;
-					DisplayErrorForAuthMethodInitiate((int)AuthMethodStep.DispalySecondaryActionPage, TextProvider.GetValue("sitestamp_not_setuped"));
+					DisplayErrorForAuthMethodInitiate(2, TextProvider.GetValue("sitestamp_not_setuped"));
 					return;
 				}
 				// Only the first row is used; any further rows are ignored.
@@ -338,7 +340,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 			catch (Exception ex)
 			{
 				LoggerService.Error(Tag, ex);
-				DisplayErrorForAuthMethodInitiate((int)AuthMethodStep.DispalySecondaryActionPage, TextProvider.GetValue("sitestamp_failed"));
+				DisplayErrorForAuthMethodInitiate(2, TextProvider.GetValue("sitestamp_failed"));
 			}
 			finally
 			{

@@ -19,7 +19,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// ErrorMessage, disables verify and clears IsBusy, and any exception from any step ends in
         /// the outer catch, which does the same and passes the exception to OnExceptionAsyncUI.
         /// </summary>
-        public async Task StartServerLogonAsync(bool emergency)
+        public async Task StartServerLogonAsync(bool emergency = false)
         {
             try
             {
@@ -27,7 +27,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                 if (_selectedAccount == null)
                 {
-                    LoggerService.Info(Tag, "selected account is empty");
+                    LoggerService.Info(LogLevel.Info, Tag, "selected account is empty");
                     ErrorMessage = TextProvider.GetValue("account_not_selected");
                     IsEnabledVerifyButton = false;
                     return;
@@ -63,9 +63,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                             // variable inside the lambda.
                             if (keyItems != null)
                             {
-                                KeyMangementServiceFactory keySvcFactory = new KeyMangementServiceFactory();
-                                var keyMgntSvc = keySvcFactory.Create();
-                                await keyMgntSvc.InitKeysFromDB(keyItems).ConfigureAwait(true);
+                                await InitKeysFromDBAsync(keyItems).ConfigureAwait(true);
                             }
 
                         }
@@ -90,7 +88,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // The procedure from any earlier attempt is cleared first, so a failed run never
                 // leaves a stale procedure in place.
                 _authenticationService.LogonProcedure = null;
-                LoggerService.Info(Tag, "cleaning logon procedure");
+                LoggerService.Info(LogLevel.Info, Tag, "cleaning logon procedure");
 
                 // The token and service initialization happen only once per view model. Later
                 // retries reuse the cached _jwtToken and skip Initialize, so a change to
@@ -110,13 +108,13 @@ namespace Ralmefen.DNA.Base.ViewModels
                     string tokenString = await CreateJWTTokenAsync(payload).ConfigureAwait(true);
                     _jwtToken = tokenString;
 
-                    LoggerService.Info(Tag, "token created");
+                    LoggerService.Info(LogLevel.Info, Tag, "token created");
 
                     await System.Threading.Tasks.Task.Factory.StartNew(() => _authenticationService.Initialize(_authcParameter)).ConfigureAwait(true);
-                    LoggerService.Info(Tag, "service initialized");
+                    LoggerService.Info(LogLevel.Info, Tag, "service initialized");
                 }
 
-                LoggerService.Info(Tag, "Calling StartLogonAsync: " + _authcParameter.Sid +
+                LoggerService.Info(LogLevel.Info, Tag, "Calling StartLogonAsync: " + _authcParameter.Sid +
                     "," + _authcParameter.ApplicationName +
                     "," + _authcParameter.DnaRegistrationId);
 
@@ -184,7 +182,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     }
                 }
 
-                LoggerService.Info(Tag, "start logon completed");
+                LoggerService.Info(LogLevel.Info, Tag, "start logon completed");
 
                 // The ICE check runs once per view model, even if a retry happens later.
                 if (!_iceCheked)
@@ -197,7 +195,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                             ChangeLogonModeUIUpdateCallback?.Invoke();
                     }
                     _iceCheked = true;
-                    LoggerService.Info(Tag, "ice logon checked");
+                    LoggerService.Info(LogLevel.Info, Tag, "ice logon checked");
                 }
 
                 //calling user logon procedure
@@ -216,7 +214,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     IsEnabledVerifyButton = false;
                     return;
                 }
-                LoggerService.Info(Tag, "user logon procedure get completed");
+                LoggerService.Info(LogLevel.Info, Tag, "user logon procedure get completed");
 
                 // A failed policy fetch does not stop sign-in. A missing or unreadable result only
                 // means no merge flag is set.
@@ -274,7 +272,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                         
 
 
-                        LoggerService.Info(Tag, "preference data found");
+                        LoggerService.Info(LogLevel.Info, Tag, "preference data found");
                     }
                 }
                 // When no preference row exists, _accountPreference keeps whatever value it

@@ -21,7 +21,6 @@ using IO.Swagger.Model;
 using Newtonsoft.Json;
 using DNAPolicy = Ralmefen.DNA.Base.Models.DNAPolicy;
 using TokenChannel = Ralmefen.DNA.Client.dualshieldswaggerclient.Model.TokenChannel;
-using LogonSummary = Ralmefen.DNA.Common.Models.LogonSummary;
 using Ralmefen.DNA.Base.Exceptions;
 
 namespace Ralmefen.DNA.Base.ViewModels
@@ -305,7 +304,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 }
 
                 // Counts tokens that can be used now: ACTIVE, or any status that does not need
-                // activation. The cast throws if SafeNeedActivation is null.
+                // activation.
                 var countOfTokens = tokenList.Where(i => i.Status == "ACTIVE" || !(bool)i.SafeNeedActivation).Count();
                 // Only INACTIVE tokens that need activation count here, so a token can fall in
                 // both counts or in neither. For example, three tokens (ACTIVE, INACTIVE needing
@@ -399,7 +398,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     {
                         // The token list and policy captured here are the ones fetched for this
                         // attempt. A later attempt starts a new read with fresh values.
-                        DidCompleteAccessCardRead(tagid, uuid, tokenList, policyOptions);
+                        HandleAccessCardResult(tagid, uuid, tokenList, policyOptions);
                     });
                 });
                 LoggerService.Info(LogLevel.Info, Tag, "accesscard reader started");
@@ -639,6 +638,10 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 FingerprintTokenChanged(_selectedTokenAssignment);
             }
+            else if (IsFido2)
+            {
+                TryHardwareAuthenticationAgain();
+            }
 
         }
 
@@ -821,7 +824,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // under the new mode.
                 CancelDeviceWaiting(true);
 
-                // ConinueWithLoginAsyncUI receives the mode being entered, true when going into
+                // StartServerLogonAsync receives the mode being entered, true when going into
                 // ICE mode. InIceMode is flipped only after that call, so during the call it still
                 // holds the old mode.
                 if (!InIceMode)
@@ -829,12 +832,12 @@ namespace Ralmefen.DNA.Base.ViewModels
                     // Invoked without a null check, unlike the other callback calls, so the
                     // callback must be set before this command runs.
                     ElementVisibilityChangeCallback(1, false);
-                    await ConinueWithLoginAsyncUI(true);
+                    await StartServerLogonAsync(true);
                 }
                 else
                 {
                     ElementVisibilityChangeCallback(1, false);
-                    await ConinueWithLoginAsyncUI(false);
+                    await StartServerLogonAsync(false);
                 }
 
                 InIceMode = !InIceMode;

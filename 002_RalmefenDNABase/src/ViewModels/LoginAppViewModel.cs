@@ -299,7 +299,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
 
             var enc = _encryptionKeyService.EncryptMainKeyRegisterModeOnly(mainKey, pin);
-            await _localDatabaseService.AddKeyValuePair("app_login_pin_key", enc, doNotBackup: false);
+            await _localDatabaseService.AddKeyValuePair("app_login_pin_key", enc);
             return mainKey;
         }
 
@@ -315,8 +315,8 @@ namespace Ralmefen.DNA.Base.ViewModels
             // the new key.
             _encryptionService.SetKey(mainKeyToBeEncrypt);
             var encryptCheckValue = _encryptionService.EncryptString("DNACLIENT");
-            await _localDatabaseService.AddKeyValuePair("app_login_pin_key", encryptedMainKeyResult, doNotBackup: false);
-            await _localDatabaseService.AddKeyValuePair("app_login_encryptcheck_key", encryptCheckValue, doNotBackup: false);
+            await _localDatabaseService.AddKeyValuePair("app_login_pin_key", encryptedMainKeyResult);
+            await _localDatabaseService.AddKeyValuePair("app_login_encryptcheck_key", encryptCheckValue);
             return true;
         }
 

@@ -50,7 +50,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         public ICommand CloseCommand { get; private set; }
 
         public OtpViewModel(ILoggerService loggerService, IPlatformService platformService, IAppStyles appStyles,
-			IDeviceService deviceService, IFirebaseService firebaseService, string url)
+			IDeviceService deviceService, IFirebaseService firebaseService, Func<OTPParameter, IOTPAuthenticatorService> otpAuthenticatorServiceFactory, string url)
             : base(loggerService, appStyles, platformService, "OtpVM")
         {
 			_deviceService = deviceService;
@@ -68,10 +68,8 @@ namespace Ralmefen.DNA.Base.ViewModels
             }catch(Exception e){
                 ErrorMessage = e.Message;
             }
-            // Nothing in this class assigns the authenticator service, so every call through it
-            // depends on a value set elsewhere; onDestroy is the only place that checks it for
-            // null.
-            _otpAuthenticatorService = null;
+            // The service listens and submits for this link's parameters, so it is made for them.
+            _otpAuthenticatorService = otpAuthenticatorServiceFactory(_parameter);
 
             // The null-conditional keeps the name labels empty when the url could not be parsed;
             // they are still made visible.

@@ -126,7 +126,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             _cancellationTokenSource = new CancellationTokenSource();
             var registerResponse = await _restService.Post<RegisterAPIQueryInfoResponse>(accountRegisterData.BaseUrl,
                 "dsc/api/register/queryDnaRegistrationInfo", requestObject,
-                 token: _cancellationTokenSource.Token);
+                 null, _cancellationTokenSource.Token);
             // Both an OK status and a zero server error with a valid result are needed; everything
             // else falls through to the error alert below.
             if (registerResponse.Code == (int)HttpStatusCode.OK)

@@ -6,7 +6,7 @@ namespace Ralmefen.DNA.Base.ViewModels
     using Models;
     using Util;
     using Services;
-    using Common.Interfaces;
+    using Ralmefen.DNA.Common.Interfaces;
     using Timer = System.Timers.Timer;
 
 	public class SuccessViewModel : BaseViewModel

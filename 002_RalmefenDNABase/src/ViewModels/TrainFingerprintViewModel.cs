@@ -105,6 +105,8 @@ namespace Ralmefen.DNA.Base.ViewModels
                 Similarity = _trainFingerprintRequest.Similarity
             }, () => SubmitAction());
             ResetFingerCommand = new ActionCommand(ResetFinger);
+            ResetTokenCommand = new AsyncCommand(ResetTokenAsync);
+            TrainTokenCommand = new ActionCommand(AcceptNextFinger);
             _trainingCompletedCount = 0;
             _currentFinger = null;
             ChangeFingerForTrainingCommand = new ActionParamCommand(ChangeFingerForTraining);
@@ -366,6 +368,40 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
 
         }
+        /// <summary>
+        /// Drops every finger trained on the token, on the server and here, and goes back to
+        /// finger selection.
+        /// </summary>
+        private async Task ResetTokenAsync()
+        {
+            try
+            {
+                IsBusy = true;
+                ErrorMessage = string.Empty;
+                var apiResult = await _authenticationService.RestToken<FingerprintToken>(_trainFingerprintRequest.TokenId).ConfigureAwait(true);
+                if (apiResult.Code != 200 || apiResult.Data?.Error != 0)
+                {
+                    ErrorMessage = apiResult.Code != 200
+                        ? TextProvider.GetNetworkErrorMessage(apiResult.Code, apiResult.ErrorMessage)
+                        : TextProvider.GetServerErrorMessage(apiResult.Data?.Error, apiResult.Data?.Message);
+                    return;
+                }
+                _fingersEnabled = Enumerable.Repeat(true, 10).ToArray();
+                _trainingCompletedCount = 0;
+                _progressOfCurrentFinger = 0;
+                OnPropertyChanged(nameof(ProgressOfCurrentFinger));
+                FingerprintImageStream = null;
+                Message = string.Empty;
+                TryAgainVisible = false;
+                SelecteFingerTitle = TextProvider.GetValue("select_finger_for_train");
+                SetupDisplayFingerChangeView();
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
         #region private
         /// <summary>
         /// finger is the index of the tapped finger button, from 0 to 9, into

@@ -75,11 +75,32 @@ namespace Ralmefen.DNA.Base.ViewModels
             });
         }
 
-        private void DenyLogin()
+        /// <summary>
+        /// Drops the stored request, if it came from a notification, and closes the page.
+        /// </summary>
+        private async void DenyLogin()
         {
+            if (!string.IsNullOrEmpty(LoginRequest?.PassBack))
+            {
+                await _localDatabaseService.RemoveLoginNotificationByKey(LoginRequest.PassBack).ConfigureAwait(true);
+                await PlatformService.UpdateAccountsDetails().ConfigureAwait(true);
+            }
+            await PlatformService.NavigateFromAsync();
         }
-        private void ApproveLogin()
+
+        /// <summary>
+        /// Signs the request in with the chosen account: the sign-in page picks the account whose
+        /// server user id the request names.
+        /// </summary>
+        private async void ApproveLogin()
         {
+            if (SelectedAccount == null)
+            {
+                ErrorMessage = TextProvider.GetValue("account_not_selected");
+                return;
+            }
+            LoginRequest.UserId = SelectedAccount.ServerUserId;
+            await PlatformService.NavigateToAsync(typeof(AppAuthenticationViewModel), LoginRequest, true);
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
 
-using Ralmefen.DNA.Client.Pages;
-using Ralmefen.DNA.Client.ViewModles;
 using Xamarin.Forms;
 
 namespace Ralmefen.DNA.Client.Renderers

@@ -1,5 +1,4 @@
 using Ralmefen.DNA.Client.Converters;
-using Ralmefen.DNA.Client.ViewModles;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

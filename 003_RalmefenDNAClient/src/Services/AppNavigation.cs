@@ -8,7 +8,7 @@ using Ralmefen.DNA.Common.Models;
 using Ralmefen.DNA.Base.Interfaces;
 using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Base.Services;
-using Ralmefen.DNA.Base.Utils;
+using Ralmefen.DNA.Base.Util;
 using Ralmefen.DNA.Base.ViewModels;
 using Ralmefen.DNA.Base.ViewModels.Common;
 using Xamarin.Essentials;

@@ -1,6 +1,5 @@
 using System;
 using Ralmefen.DNA.Base.Models;
-using Ralmefen.DNA.Base.ViewModels.Auth;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Ralmefen.DNA.Base.Navigation;
 using Ralmefen.DNA.Base.ViewModels;
 
 namespace Ralmefen.DNA.Client.Views

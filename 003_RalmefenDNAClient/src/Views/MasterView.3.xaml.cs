@@ -2,17 +2,19 @@ using Autofac;
 using Ralmefen.DNA.Base.ViewModels;
 using Ralmefen.DNA.Client.Extensions;
 using Ralmefen.DNA.Client.Renderers;
-using Ralmefen.DNA.Client.ViewModels;
 using Ralmefen.DNA.Common;
-using ImageCircle.Forms.Plugin.Abstractions;
+using Ralmefen.DNA.Client.Components;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace Ralmefen.DNA.Client.Views
 {
     public partial class MasterView : ContentPage
     {
-        private sealed partial class aj
+        private sealed partial class AccountTemplateLoader
         {
+            internal MasterView root;
+            internal object[] parentValues;
+
             /// <summary>
             /// Create a data template of the ListView template
             /// </summary>
@@ -111,7 +113,7 @@ namespace Ralmefen.DNA.Client.Views
                 var letterLabel = new Label
                 {
                     FontAttributes = FontAttributes.Bold,
-                    FontSize = (double)FindResource("DnaLargeSize"),
+                    FontSize = (OnPlatform<double>)FindResource("DnaLargeSize"),
                     TextColor = (Color)FindResource("AppTextColor"),
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.Center
@@ -124,7 +126,7 @@ namespace Ralmefen.DNA.Client.Views
                 var nameLabel = new Label
                 {
                     FontAttributes = FontAttributes.Bold,
-                    FontSize = (double)FindResource("DnaSmallSize"),
+                    FontSize = (OnPlatform<double>)FindResource("DnaSmallSize"),
                     LineBreakMode = LineBreakMode.TailTruncation,
                     TextColor = (Color)FindResource("AppTextColor"),
                     VerticalOptions = LayoutOptions.End
@@ -140,7 +142,7 @@ namespace Ralmefen.DNA.Client.Views
                 var descriptionLabel = new Label
                 {
                     Margin = new Thickness(0, 5, 0, 0),
-                    FontSize = (double)FindResource("DnaSmallSize"),
+                    FontSize = (OnPlatform<double>)FindResource("DnaSmallSize"),
                     LineBreakMode = LineBreakMode.TailTruncation,
                     TextColor = (Color)FindResource("AppTextColor"),
                     VerticalOptions = LayoutOptions.Start
@@ -166,7 +168,7 @@ namespace Ralmefen.DNA.Client.Views
                 warningImage.SetBinding(VisualElement.IsVisibleProperty, "IsSocketWarning");
                 // ProvideValue is given null, so the extension gets no service provider and must
                 // resolve the platform file by name alone.
-                warningImage.Source = (ImageSource)((IMarkupExtension)new PlatformImageExtension { FileName = "ic_connection_warning" }).ProvideValue(null);
+                warningImage.Source = (ImageSource)(string)((IMarkupExtension)new PlatformImageExtension { FileName = "ic_connection_warning" }).ProvideValue(null);
                 var warningTap = new TapGestureRecognizer();
                 // The tap runs the bound retry command from the row's binding context. Tapping
                 // does nothing while the warning is hidden.
@@ -177,7 +179,7 @@ namespace Ralmefen.DNA.Client.Views
                 var settingsLabel = new Label
                 {
                     FontAttributes = FontAttributes.Bold,
-                    FontSize = (double)FindResource("DnaSmallSize"),
+                    FontSize = (OnPlatform<double>)FindResource("DnaSmallSize"),
                     LineBreakMode = LineBreakMode.TailTruncation,
                     TextColor = (Color)FindResource("AppTextColor"),
                     VerticalOptions = LayoutOptions.Center,
@@ -209,7 +211,7 @@ namespace Ralmefen.DNA.Client.Views
                 var notificationLabel = new Label
                 {
                     FontAttributes = FontAttributes.Bold,
-                    FontSize = (double)FindResource("DnaMicroSize"),
+                    FontSize = (OnPlatform<double>)FindResource("DnaMicroSize"),
                     TextColor = Color.White,
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.Center

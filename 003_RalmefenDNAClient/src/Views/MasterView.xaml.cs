@@ -4,10 +4,12 @@ using Xamarin.Forms.Xaml;
 using Ralmefen.DNA.Base.ViewModels;
 using Ralmefen.DNA.Base.Services;
 using Ralmefen.DNA.Common;
+#if MASTERVIEW_AUTHCODE_TIMER
 using PCLCrypto;
-using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Client.ViewModels;
 using Ralmefen.DNA.Base.Services.Authentication;
+#endif
+using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Client.Converters;
 using Ralmefen.DNA.Client.Extensions;
 
@@ -16,6 +18,31 @@ namespace Ralmefen.DNA.Client.Views
 {
     public partial class MasterView : ContentPage
     {
+        ListView MasterListView;
+
+        public MasterView(MasterViewModel viewModel)
+        {
+            InitializeComponent();
+            BindingContext = viewModel;
+        }
+
+        /// <summary>
+        /// The shell starts with a loading placeholder as Detail; the first appearance of the menu
+        /// after a shell is built lets the view model choose the first real page.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (!BasePlatformService.NavigationChecked && BindingContext is MasterViewModel masterViewModel)
+            {
+                BasePlatformService.NavigationChecked = true;
+                masterViewModel.CheckMasterNavigation();
+            }
+        }
+
+#if MASTERVIEW_AUTHCODE_TIMER
+        // Left out of the build: this timer and auth-code block uses types found nowhere in the
+        // project (AppCenterService, ICrypto, Duration, ViewModelBase, AccountItem.DnaKey ...).
         /// <summary>
         /// Created in the constructor and again in OnAppearing after CloseAuthCodeUpdateTimer has
         /// nulled it, so each time the page appears it runs a fresh one-second timer.
@@ -23,7 +50,6 @@ namespace Ralmefen.DNA.Client.Views
         Timer authCodeUpdateTimer;
         bool refreshTimeZone;
         AppCenterService analytics;
-        ListView MasterListView;
 
         public MasterView()
         {
@@ -126,6 +152,7 @@ namespace Ralmefen.DNA.Client.Views
             }
         }
         #endregion
+#endif
 
         #region Layout
 
@@ -139,7 +166,7 @@ namespace Ralmefen.DNA.Client.Views
             BackgroundColor = Resource<Color>("DrawerBackgroundColor");
             if (Device.RuntimePlatform == Device.iOS)
             {
-                Icon = (FileImageSource)PlatformImage("ic_menu_black");
+                Icon = (FileImageSource)(string)PlatformImage("ic_menu_black");
             }
             Resources.Add("MarkerColorConverter", new DefaultMarkerColorConverter());
 
@@ -168,7 +195,8 @@ namespace Ralmefen.DNA.Client.Views
                 VerticalScrollBarVisibility = Device.RuntimePlatform == Device.WPF ? ScrollBarVisibility.Never : ScrollBarVisibility.Default
             };
             Grid.SetColumnSpan(MasterListView, 2);
-            MasterListView.ItemSelected += ListView_ItemSelected;
+            // A tapped account goes to the view model, which navigates to it.
+            MasterListView.SetBinding(ListView.SelectedItemProperty, "SelectedItem");
             MasterListView.SetBinding(ListView.ItemsSourceProperty, "AccountList");
             var templateLoader = new AccountTemplateLoader { root = this };
             var accountTemplate = new DataTemplate(templateLoader.LoadDataTemplate);
@@ -229,7 +257,7 @@ namespace Ralmefen.DNA.Client.Views
                 WidthRequest = 24,
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
-                Source = (ImageSource)PlatformImage(fileName)
+                Source = (ImageSource)(string)PlatformImage(fileName)
             };
             Grid.SetRow(image, row);
             return image;
@@ -239,7 +267,7 @@ namespace Ralmefen.DNA.Client.Views
         {
             var label = new Label
             {
-                FontSize = Resource<double>("DnaSmallSize"),
+                FontSize = Resource<OnPlatform<double>>("DnaSmallSize"),
                 LineBreakMode = LineBreakMode.TailTruncation,
                 Text = (string)((IMarkupExtension)new TextProviderExtension { Key = textKey }).ProvideValue(null),
                 TextColor = Resource<Color>("AppTextColor"),

@@ -7,10 +7,7 @@ namespace Ralmefen.DNA.Client.Views
 {
     public partial class RegisterAppView : ContentPage
     {
-        public RegisterAppView()
-        {
-            InitializeComponent();
-        }
+        Entry TxtPin;
 
         /// <summary>
         /// Builds the whole page in code; bindings resolve against whatever BindingContext is set
@@ -57,7 +54,7 @@ namespace Ralmefen.DNA.Client.Views
                 Margin = new Thickness(0, 10, 0, 0),
                 FontAttributes = FontAttributes.Bold,
                 TextColor = GetResource<Color>("AppTextColor"),
-                FontSize = GetResource<double>("DnaMediumSize"),
+                FontSize = GetResource<OnPlatform<double>>("DnaMediumSize"),
                 HorizontalOptions = LayoutOptions.Center
             });
 
@@ -69,7 +66,7 @@ namespace Ralmefen.DNA.Client.Views
                 Text = GetText("createpassword_title"),
                 HorizontalOptions = LayoutOptions.Center,
                 TextColor = GetResource<Color>("AppTextColor"),
-                FontSize = GetResource<double>("DnaMediumSize"),
+                FontSize = GetResource<OnPlatform<double>>("DnaMediumSize"),
                 FontAttributes = FontAttributes.Bold
             });
 
@@ -81,7 +78,7 @@ namespace Ralmefen.DNA.Client.Views
                 Text = GetText("password"),
                 HorizontalOptions = LayoutOptions.Center,
                 TextColor = GetResource<Color>("AppTextColor"),
-                FontSize = GetResource<double>("DnaMicroSize")
+                FontSize = GetResource<OnPlatform<double>>("DnaMicroSize")
             });
 
             TxtPin = new Entry
@@ -93,7 +90,7 @@ namespace Ralmefen.DNA.Client.Views
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 HorizontalTextAlignment = TextAlignment.Center,
                 IsPassword = true,
-                FontSize = GetResource<double>("DnaEntryTextSize"),
+                FontSize = GetResource<OnPlatform<double>>("DnaEntryTextSize"),
                 Placeholder = GetEntryPlaceholder()
             };
             TxtPin.SetBinding(Entry.TextProperty, "Pin.Value", BindingMode.TwoWay);
@@ -108,7 +105,7 @@ namespace Ralmefen.DNA.Client.Views
                 Text = GetText("confirm_password"),
                 TextColor = GetResource<Color>("AppTextColor"),
                 HorizontalOptions = LayoutOptions.Center,
-                FontSize = GetResource<double>("DnaMicroSize")
+                FontSize = GetResource<OnPlatform<double>>("DnaMicroSize")
             });
 
             var confirmPinEntry = new Entry
@@ -119,7 +116,7 @@ namespace Ralmefen.DNA.Client.Views
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 HorizontalTextAlignment = TextAlignment.Center,
                 IsPassword = true,
-                FontSize = GetResource<double>("DnaEntryTextSize"),
+                FontSize = GetResource<OnPlatform<double>>("DnaEntryTextSize"),
                 Placeholder = GetEntryPlaceholder()
             };
             confirmPinEntry.SetBinding(Entry.TextProperty, "ConfirmPin.Value", BindingMode.TwoWay);
@@ -277,7 +274,7 @@ namespace Ralmefen.DNA.Client.Views
             return new Frame
             {
                 WidthRequest = 270,
-                MinimumHeightRequest = GetResource<double>("AppInputHeight"),
+                MinimumHeightRequest = GetResource<OnPlatform<double>>("AppInputHeight"),
                 HorizontalOptions = LayoutOptions.Center,
                 Style = GetResource<Style>("AppTextFrameStyle"),
                 Content = row
@@ -315,7 +312,7 @@ namespace Ralmefen.DNA.Client.Views
 
         private static ImageSource GetImage(string fileName)
         {
-            return (ImageSource)((IMarkupExtension)new PlatformImageExtension { FileName = fileName }).ProvideValue(null);
+            return (ImageSource)(string)((IMarkupExtension)new PlatformImageExtension { FileName = fileName }).ProvideValue(null);
         }
     }
 }

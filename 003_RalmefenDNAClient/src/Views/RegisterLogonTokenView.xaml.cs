@@ -1,13 +1,43 @@
 namespace Ralmefen.DNA.Client.Views
 {
+    using Ralmefen.DNA.Base.ViewModels;
     using Ralmefen.DNA.Client.Extensions;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class RegisterLogonTokenView : ContentPage
     {
+        private readonly RegisterLogonTokenViewModel _viewModel;
+
+        public RegisterLogonTokenView(RegisterLogonTokenViewModel viewModel)
+        {
+            InitializeComponent();
+            var deviceTemplate = new DeviceCellTemplate { parentValues = new object[] { this } };
+            DeviceListView.ItemTemplate = new DataTemplate(deviceTemplate.LoadDataTemplate);
+            _viewModel = viewModel;
+            BindingContext = _viewModel;
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _viewModel.PlatformService.CurrentType = _viewModel.GetType();
+            _ = _viewModel.InitAsync();
+        }
+
+        /// <summary>
+        /// Stops the key operations still running when the page is left.
+        /// </summary>
+        public void ClearTasks()
+        {
+            _viewModel.ClearTasks();
+        }
+
         private sealed partial class DeviceCellTemplate
         {
+            internal object[] parentValues;
+
             /// <summary>
             /// Builds the cell for each token entry: name on top, verification and readiness below
             /// it, and the action column on the right.

@@ -1,7 +1,37 @@
+using Ralmefen.DNA.Base.ViewModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Ralmefen.DNA.Client.Views {
+	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class SettingsView : ContentPage {
+
+		private readonly SettingsViewModel _viewModel;
+
+		public SettingsView(SettingsViewModel viewModel)
+		{
+			InitializeComponent();
+			PolicyDemandAccountList.ItemTemplate = new DataTemplate(CreateSettingsItemCell);
+			_viewModel = viewModel;
+			BindingContext = _viewModel;
+		}
+
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+			_viewModel.PlatformService.CurrentType = _viewModel.GetType();
+			_ = _viewModel.LoadSettingsAsyncUI();
+		}
+
+		/// <summary>
+		/// The view model leaves the page itself when it has to (policy merge); otherwise back
+		/// does nothing on this root page.
+		/// </summary>
+		protected override bool OnBackButtonPressed()
+		{
+			_viewModel.OnBack();
+			return true;
+		}
 
 		private ViewCell CreateSettingsItemCell()
 		{

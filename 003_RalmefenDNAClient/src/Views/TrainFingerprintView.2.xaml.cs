@@ -13,7 +13,7 @@ namespace Ralmefen.DNA.Client.Views
             var label = new Label
             {
                 BackgroundColor = (Color)FindResource("AppBackgroundColor"),
-                FontSize = (double)FindResource("DnaSmallSize")
+                FontSize = (OnPlatform<double>)FindResource("DnaSmallSize")
             };
             label.SetBinding(Label.TextProperty, "ValidationMessage");
             // Colour follows IsValid through the converter, so text changes colour as validity

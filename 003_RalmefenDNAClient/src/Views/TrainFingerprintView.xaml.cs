@@ -46,6 +46,7 @@ namespace Ralmefen.DNA.Client.Views
         private void Setup(TrainFingerprintViewModel viewModel)
         {
             InitializeComponent();
+            ValidationRulesList.ItemTemplate = new DataTemplate(CreateValidationMessageCell);
             BindingContext = viewModel;
             _viewModel = viewModel;
         }

@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using Ralmefen.DNA.Base.ViewModels;
-using Ralmefen.DNA.Common.Helpers;
 using System.Threading.Tasks;
  
 

@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
-using Ralmefen.DNA.API.V1.Users.Responses;
 using Ralmefen.DNA.Base;
-using Ralmefen.DNA.Client.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

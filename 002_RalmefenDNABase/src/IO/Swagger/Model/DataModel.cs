@@ -210,7 +210,12 @@ namespace IO.Swagger.Model
         /// Enum FIDO2 for value: FIDO2
         /// </summary>
         [EnumMember(Value = "FIDO2")]
-        FIDO2 = 40
+        FIDO2 = 40,
+        /// <summary>
+        /// Enum GridPocketId for value: GridPocketId (named by the client's views)
+        /// </summary>
+        [EnumMember(Value = "GridPocketId")]
+        GridPocketId = 41
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace Ralmefen.DNA.Common.Interfaces
     {
         Task<bool> CheckIsLockedForLogin(Action<string> showLockMessageCallback);
         Task InvalidLoginPin(Action<string> showLockMessageCallback);
-        Task<string> DecryptMainKey(string encryptedMainKey, string pin, string encryptedCheckValue, bool isNoAuthenticateMode);
+        Task<string> DecryptMainKey(string encryptedMainKey, string pin, string encryptedCheckValue, bool isNoAuthenticateMode = false);
         string EncryptMainKeyRegisterModeOnly(string mainKeyToBeEncrypted, string pin);
         void Setup(int maxTries, int pinLockTime);
         Task<string> GetDeviceId(Func<string, string> getDecryptedValueCallback,

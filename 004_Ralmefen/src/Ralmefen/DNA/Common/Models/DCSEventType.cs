@@ -7,6 +7,10 @@ namespace Ralmefen.DNA.Common.Models
         DNA_PUSH_REGISTERED,
         DNA_DEVICE_REGISTERED,
         DNA_ERROR_OCCURRED,
+        /// <summary>
+        /// A plain message event (e.g. "dna.reginfo_obtained" sent after an enrolment QR is read).
+        /// </summary>
+        Message,
     }
 
     /// <summary>
@@ -17,6 +21,11 @@ namespace Ralmefen.DNA.Common.Models
         Active,
         Failed,
         Disconnected,
-        Connecting
+        Connecting,
+        /// <summary>
+        /// Other names of Active and Disconnected, used by the WPF head's socket service.
+        /// </summary>
+        Connected = Active,
+        Closed = Disconnected
     }
 }

@@ -1,0 +1,9 @@
+namespace Ralmefen.DNA.Base.Interfaces
+{
+    /// <summary>
+    /// Firebase push messaging of the mobile heads; the view models call no member of it.
+    /// </summary>
+    public interface IFirebaseService
+    {
+    }
+}
