@@ -14,14 +14,15 @@ using System.Threading.Tasks;
 namespace DNAService
 {
     /// <summary>
-    /// PerSession gives each client channel its own instance, so callback and _fingerprintService
-    /// belong to that one session.
+    /// PerSession gives each client channel its own instance, so callback belongs to that one
+    /// session. The fingerprint scanner is shared, so a cancel sent on a new channel reaches the
+    /// running scan.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
     public class DNAAuthService : IDNAAuthServiceContract
     {
         private IDNAServiceDuplexCallback callback = null;
-        private FingerprintService _fingerprintService = null;
+        private static FingerprintService _fingerprintService = null;
         private Ralmefen.DNA.Common.Interfaces.ILoggerService _loggerService = null;
 
         /// <summary>
@@ -286,7 +287,7 @@ namespace DNAService
                 return result;
             }
 
-            // The scanner is created lazily, once per session. The second check under the lock
+            // The scanner is created lazily, once per process. The second check under the lock
             // keeps two overlapping calls from each building one.
             if (_fingerprintService == null)
             {
@@ -555,7 +556,7 @@ namespace DNAService
 
                 var fido2Service = Fido2Service.GetService();
 
-                IList<SupportedDevice> deviceList = fido2Service.GetDeviceList();
+                DeviceListServiceResult deviceList = fido2Service.GetDeviceList();
                 string jsonDeviceList = JsonConvert.SerializeObject(deviceList);
                 result.Result = jsonDeviceList;
 
