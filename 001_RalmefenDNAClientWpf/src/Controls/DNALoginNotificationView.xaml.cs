@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Ralmefen.DNA.Common.Models;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -2,6 +2,8 @@ using System.Windows.Controls;
 using Ralmefen.DNA.Client.Renderers;
 using Xamarin.Forms.Platform.WPF;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.ScrollView), typeof(Ralmefen.DNA.Client.Wpf.Renderers.DNAScrolViewRenderer))]
+
 namespace Ralmefen.DNA.Client.Wpf.Renderers
 {
     /// <summary>

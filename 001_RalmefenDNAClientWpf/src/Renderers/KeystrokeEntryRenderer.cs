@@ -5,6 +5,8 @@ using System.Windows.Input;
 using Keys = System.Windows.Forms.Keys;
 using KeysConverter = System.Windows.Forms.KeysConverter;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(KeystrokeEntry), typeof(Ralmefen.DNA.Client.Wpf.Renderers.KeystrokeEntryRenderer))]
+
 namespace Ralmefen.DNA.Client.Wpf.Renderers
 {
     /// <summary>

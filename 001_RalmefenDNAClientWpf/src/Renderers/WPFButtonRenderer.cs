@@ -2,6 +2,8 @@ using System.Windows;
 using Ralmefen.DNA.Client.Renderers;
 using Xamarin.Forms.Platform.WPF;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Button), typeof(Ralmefen.DNA.Client.Wpf.Renderers.WPFButtonRenderer))]
+
 namespace Ralmefen.DNA.Client.Wpf.Renderers
 {
     public class WPFButtonRenderer : ButtonRenderer

@@ -3,6 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Xamarin.Forms.Platform.WPF;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Entry), typeof(Ralmefen.DNA.Client.Wpf.Renderers.WPFTextboxRenderer))]
+
 namespace Ralmefen.DNA.Client.Wpf.Renderers
 {
     public class WPFTextboxRenderer : Xamarin.Forms.Platform.WPF.EntryRenderer

@@ -2,6 +2,8 @@ using Ralmefen.DNA.Client.Renderers;
 using System.Windows;
 using Xamarin.Forms.Platform.WPF;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Picker), typeof(Ralmefen.DNA.Client.Wpf.Renderers.WpfPicker))]
+
 namespace Ralmefen.DNA.Client.Wpf.Renderers
 {
     public class WpfPicker : PickerRenderer

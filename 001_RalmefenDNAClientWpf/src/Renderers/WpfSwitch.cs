@@ -2,6 +2,8 @@ using System.Windows;
 using Ralmefen.DNA.Client.Renderers;
 using Xamarin.Forms.Platform.WPF;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Switch), typeof(Ralmefen.DNA.Client.Wpf.Renderers.WpfSwitch))]
+
 namespace Ralmefen.DNA.Client.Wpf.Renderers
 {
     public class WpfSwitch : SwitchRenderer
