@@ -368,13 +368,13 @@ namespace Ralmefen.DNA.Base.ViewModels
             _pinReqired = false;
             ContinueBtnText = TextProvider.GetValue("continue");
             InputItemLabelString = TextProvider.GetValue("enter_otp_code");
-            ButtonBelowCredentialText = TextProvider.GetValue("change_channel");
+            ButtonBelowCredentialText = TextProvider.GetValue("select_message_channel");
             ButtonBelowCredentialVisible = true;
             Credential = "";
             ElementVisibilityChangeCallback?.Invoke(2, true);
             if (!string.IsNullOrEmpty(recipient))
             {
-                DisplayMessage(TextProvider.GetValue("otp_sent_to") + " " + recipient, true);
+                DisplayMessage(TextProvider.GetValue("otp_message_sent") + " " + recipient, true);
             }
 
             return Task.CompletedTask;
@@ -456,7 +456,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 }
                 else
                 {
-                    DisplayMessage(TextProvider.GetValue("otp_sent_to") + " " + tokenChannel.Recipient, true);
+                    DisplayMessage(TextProvider.GetValue("otp_message_sent") + " " + tokenChannel.Recipient, true);
                 }
             }
             catch (Exception e)
@@ -839,7 +839,6 @@ namespace Ralmefen.DNA.Base.ViewModels
         private void UpdateUIForLocalAuthAsyncUI()
         {
             _locallyAuthenticated = false;
-            GuideMessage = TextProvider.GetValue("local_auth_guide_text");
             ElementVisibilityChangeCallback?.Invoke(2, true);
             var started = _localAuthenticateService.AuthenticateLocally(result =>
                 PlatformService.BeginInvokeOnMainThread(() => LocalAuthenticationCompleted(result)));
@@ -854,7 +853,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             if (!result)
             {
-                ErrorMessage = TextProvider.GetValue("local_auth_failed");
+                ErrorMessage = TextProvider.GetValue("verification_failed");
                 TryAgainVisible = true;
                 ElementVisibilityChangeCallback?.Invoke(3, true);
                 return;
@@ -943,7 +942,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
             OtpPin = _pinReqired ? _verifiedFingerprintPin : null;
             ElementVisibilityChangeCallback?.Invoke(2, true);
-            DisplayMessage(TextProvider.GetValue("place_finger_on_reader"), false);
+            DisplayMessage(TextProvider.GetValue("please_wait"), false);
 
             if (_waitingForFingerprint)
             {
@@ -1109,7 +1108,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 if (!_timerRunning || _challengeTimer != timer)
                     return;
                 _timeLeftForChallenge--;
-                GuideMessage2 = string.Format(TextProvider.GetValue("seconds_left"), _timeLeftForChallenge);
+                GuideMessage2 = _timeLeftForChallenge + " " + TextProvider.GetValue("seconds_sim");
                 if (_timeLeftForChallenge <= 0)
                     StopTimer("TimeOut");
             });
@@ -1300,7 +1299,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             if (!_locallyAuthenticated)
             {
-                ErrorMessage = TextProvider.GetValue("local_auth_failed");
+                ErrorMessage = TextProvider.GetValue("verification_failed");
                 return null;
             }
 
@@ -1316,7 +1315,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             if (string.IsNullOrEmpty(_fingerprintData))
             {
-                ErrorMessage = TextProvider.GetValue("fingerprint_not_scanned");
+                ErrorMessage = TextProvider.GetValue("device_read_error");
                 TryAgainVisible = true;
                 return null;
             }
