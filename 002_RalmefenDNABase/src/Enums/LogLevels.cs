@@ -11,26 +11,4 @@ namespace Ralmefen.DNA.Base
         Warning,
         Error
     }
-
-    public static class LogConstants
-    {
-        public enum Level
-        {
-            VERBOSE,
-            DEBUG,
-            INFO,
-            WARNING,
-            ERROR
-        }
-    }
-}
-
-namespace Ralmefen.DNA.Base.Entities.Log
-{
-    public enum LogSeverity
-    {
-        info,
-        report,
-        error
-    }
 }

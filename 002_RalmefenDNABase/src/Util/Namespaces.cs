@@ -1,9 +1,5 @@
 // Namespaces that view models import with using directives but use no type of: other spellings
 // of the utility namespace and names of parts that hold nothing the code calls.
-namespace Ralmefen.DNA.Base.Utilities
-{
-}
-
 namespace Ralmefen.DNA.Common.Utility
 {
 }
@@ -25,22 +21,6 @@ namespace Ralmefen.DNA.Base.FIO
 }
 
 namespace Ralmefen.DNA.Base.Requests
-{
-}
-
-namespace Ralmefen.DNA.Base.News
-{
-}
-
-namespace Ralmefen.DNA.Base.Configuration
-{
-}
-
-namespace Ralmefen.DNA.Base.Network
-{
-}
-
-namespace Ralmefen.DNA.Base.Providers
 {
 }
 
