@@ -1,6 +1,7 @@
 // Stand-in for the Ralmefen authentication server (plain stand-in): its own small admin surface for a run, in place
 // of the real server's administration - seed a user, make an enrolment QR payload, raise a logon request that is
-// pushed to the user's enrolled devices, read the outbox, and read an OTP token's current code or a challenge's answer (what the user's token or card shows).
+// pushed to the user's enrolled devices, make an OTP link for the OTP screen, read the outbox, and read an OTP token's
+// current code or a challenge's answer (what the user's token or card shows).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -55,6 +56,26 @@ public static class Admin
             }
             var qr = new JsonObject { ["app"] = session.App, ["sid"] = session.Sid, ["sso"] = sso, ["userId"] = found.Id }.ToJsonString();
             return Results.Json(new { sid = session.Sid, sso, passBack = session.PassBack, pushed, qr });
+        });
+
+        // An OTP link for the app's OTP screen: its user types the current code of their token of that method.
+        app.MapPost("/admin/otplink", (HttpContext c, string user, string app, string method) =>
+        {
+            lock (store.Lock)
+            {
+                var found = store.FindUser(user);
+                if (found == null) return Results.NotFound(new { message = $"user {user} not found" });
+                var context = new OtpContext { Id = Store.NewId(), UserId = found.Id, App = app ?? "Portal", Method = method ?? "OTP", Expires = DateTimeOffset.UtcNow + store.SessionLifetime };
+                context.Path = $"dna/otp/{context.Id}.json";
+                store.OtpContexts[context.Id] = context;
+                var query = new Dictionary<string, string>
+                {
+                    ["loginName"] = found.LoginName, ["applicationName"] = context.App, ["authMethod"] = context.Method, ["firebasePath"] = context.Path,
+                    ["dnaContextObjId"] = context.Id, ["ssoApiServerUri"] = Dcs.BaseUrl(c) + "/sso/v1", ["ssoCredentialSubmitUri"] = "dna/otp/verify",
+                };
+                var url = "ralmefendna://otp?" + string.Join("&", query.Select(i => i.Key + "=" + Uri.EscapeDataString(i.Value)));
+                return Results.Json(new { contextId = context.Id, url });
+            }
         });
 
         app.MapGet("/admin/sessions/{sid}", (string sid) =>

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace AuthServer;
 
-public static class Authc
+public static partial class Authc
 {
     public const string CookieName = "DNA_AUTHC";
 
@@ -177,12 +177,21 @@ public static class Authc
             case "preRegisterFidoDevice":
                 return PreRegister(s, session, user, Json.Str(body, "method"));
             case "registerDevice":
-                return RegisterFido2(s, session, user, body);
+                return RegisterDevice(s, session, user, body);
             case "checkToken":
+                return TokenState(UserToken(user, q["tokenId"]));
             case "trainToken":
+                return Train(user, UserToken(user, q["tokenId"]), body);
             case "resetToken":
+                {
+                    var token = UserToken(user, q["tokenId"]);
+                    token.Phrase = null;
+                    token.Rhythms.Clear();
+                    token.Samples.Clear();
+                    return TokenState(token);
+                }
             case "updateDevice":
-                throw new Fail(402, $"{op} (biometric tokens, device print) is not served by this stand-in");
+                return UpdateDevice(user, body);
         }
         throw new Fail(404, "unknown call " + op);
     }
@@ -316,11 +325,12 @@ public static class Authc
             }
         }
         if (!advance) return VerifyResult(session, user, false, token);
-        if (token.AuthMethod == "SPASS" && token.Expired)
+        if (token.Expired)
         {
             session.PendingChange = token.Id;
             var result = VerifyResult(session, user, false, token);
-            result["externalError"] = new JsonObject { ["extError"] = 406, ["extMessage"] = "password expired", ["tokenId"] = token.Id, ["tokenSerial"] = token.Serial };
+            var (code, secret) = token.AuthMethod == "SPASS" ? (406, "password") : token.Path != null ? (463, "path") : (143, "PIN");
+            result["externalError"] = new JsonObject { ["extError"] = code, ["extMessage"] = secret + " expired", ["tokenId"] = token.Id, ["tokenSerial"] = token.Serial };
             return result;
         }
         return Advance(session, user, token, completed);
@@ -361,21 +371,49 @@ public static class Authc
                     var key = user.Tokens.FirstOrDefault(t => t.AuthMethod == method && t.KeyHandle == keyId && t.Status == "ACTIVE");
                     return key != null && (method == "U2F" ? Checks.CheckU2f(key, response, request.Challenge) : Checks.CheckFido2(key, response, request.Challenge));
                 }
+            case "KSBIO":
+                return CheckKeystroke(user, token, credential);
+            case "FGP":
+            case "FPR":
+                return Json.Str(credential, "data") is string data && token.Samples.Values.Any(i => i.Contains(Checks.Sha256(data)));
+            case "PCDNA":
+                return token.DeviceId != null && Json.Str(credential, "deviceId") == token.DeviceId && Json.Str(credential, "session") == session.Sid
+                    && !string.IsNullOrEmpty(Json.Str(credential, "devicePrint"));
+            case "ACCESS_CARD":
+                return token.Uid != null && Json.Str(credential, "uid") == token.Uid;
+            case "LOCAL_AUTH":
+                return bool.TryParse(Json.Str(credential, "result"), out var passed) && passed;
         }
         throw new Fail(402, $"{method} is not checked by this stand-in");
     }
 
     static JsonObject ChangeEvent(AuthSession session, User user, string oldValue, string newValue, string flag, Token token, List<AuthSession> completed)
     {
-        var current = flag == "changePassword" ? token.Password : flag == "changePin" ? token.Pin : throw new Fail(402, $"{flag} is not served by this stand-in");
+        if (flag == "changePath")
+        {
+            // A path is typed as its grid cell numbers (0-24) in order, e.g. "0,6,12,18".
+            (oldValue, newValue) = (PathText(ParsePath(oldValue)), PathText(ParsePath(newValue)));
+        }
+        var current = flag == "changePassword" ? token.Password : flag == "changePin" ? token.Pin : flag == "changePath" && token.Path != null ? PathText(token.Path)
+            : throw new Fail(402, $"{flag} is not served by this stand-in");
         if (current != oldValue) throw new Fail(flag == "changePin" ? 138 : 407, "current code not valid");
         if (string.IsNullOrEmpty(newValue) || newValue == oldValue) throw new Fail(144, "new code must differ from the current one");
         if (flag == "changePin") token.Pin = newValue;
-        else { token.Password = newValue; token.Expired = false; }
+        else if (flag == "changePath") token.Path = ParsePath(newValue);
+        else token.Password = newValue;
+        token.Expired = false;
         if (session.PendingChange != token.Id) return VerifyResult(session, user, false, token);
         session.PendingChange = null;
         return Advance(session, user, token, completed);
     }
+
+    static List<int> ParsePath(string text)
+    {
+        var cells = (text ?? "").Split(new[] { ',', ' ', '-' }, StringSplitOptions.RemoveEmptyEntries).Select(i => int.TryParse(i, out var n) ? n : -1).ToList();
+        return cells.Count > 0 && cells.All(i => i >= 0 && i < 25) ? cells : null;
+    }
+
+    static string PathText(List<int> path) => path == null ? null : string.Join(",", path);
 
     static JsonObject PreAuthenticate(AuthSession session, User user, string method)
     {
@@ -410,9 +448,15 @@ public static class Authc
 
     static JsonObject PreRegister(Store s, AuthSession session, User user, string method)
     {
-        if (method != "FIDO2") throw new Fail(402, $"registering {method} keys is not served by this stand-in");
         var challenge = Store.NewSecret();
         var requestId = Store.NewId();
+        if (method == "U2F")
+        {
+            session.KeyRequests[requestId] = ("U2F registration", challenge);
+            var u2f = new JsonObject { ["challenge"] = challenge, ["appId"] = s.U2fAppId, ["version"] = "U2F_V2" };
+            return new JsonObject { ["registerRequestId"] = requestId, ["registerRequestData"] = u2f.ToJsonString() };
+        }
+        if (method != "FIDO2") throw new Fail(402, $"registering {method} keys is not served by this stand-in");
         session.KeyRequests[requestId] = ("FIDO2 registration", challenge);
         var data = new JsonObject
         {
@@ -431,16 +475,7 @@ public static class Authc
         if (requestId == null || !session.KeyRequests.Remove(requestId, out var request) || request.Method != "FIDO2 registration") throw new Fail(194, "no registration challenge issued");
         var key = Checks.CheckFido2Registration(JsonNode.Parse(Json.Str(body, "publicKeyCredentialJson") ?? "null"), request.Challenge, s.RelyingPartyId)
             ?? throw new Fail(401, "key registration not valid");
-        var activation = s.Policies.GetValueOrDefault("FIDO2")?["options"]?["requestActivationCode"]?.GetValue<bool>() ?? false;
-        var token = new Token
-        {
-            Id = Store.NewId(), AssignmentId = Store.NewId(), AuthMethod = "FIDO2", KeyHandle = key.KeyHandle, PublicKey = key.PublicKey, AppId = s.RelyingPartyId,
-            Pin = Json.Str(body, "pin"), Description = "FIDO2 key", Status = activation ? "INACTIVE" : "ACTIVE",
-            Product = new JsonObject { ["name"] = "FIDO2", ["displayName"] = "FIDO2 key", ["policyCategoryName"] = "FIDO2" },
-        };
-        token.Serial = token.Id;
-        user.Tokens.Add(token);
-        return Assignment(token, null);
+        return AddToken(s, user, body, new Token { AuthMethod = "FIDO2", KeyHandle = key.KeyHandle, PublicKey = key.PublicKey, AppId = s.RelyingPartyId, Description = "FIDO2 key" }, "FIDO2");
     }
 
     /// <summary>Details of a device registration (or token assignment) shown with a logon notification.</summary>

@@ -1,8 +1,9 @@
 // Stand-in for the Ralmefen authentication server (plain stand-in): the checks it makes on what the app sends -
 // OTP by value (HOTP RFC 4226 / TOTP RFC 6238, challenge-response as HOTP over the issued challenge), grid card
 // and grid-on-screen answers, FIDO U2F and FIDO2 assertion signatures against the registered P-256 key, FIDO2 key
-// registration, and the app's HS256 logon JWT.
+// and U2F key registration, and the app's HS256 logon JWT.
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -130,6 +131,35 @@ public static class Checks
         token.Counter = counter;
         return true;
     }
+
+    /// <summary>
+    /// U2F registration response {registrationData, clientData}: a "navigator.id.finishEnrollment" client data with the
+    /// issued challenge, and registration data 05 | public key (65) | key handle length | key handle | attestation
+    /// certificate | signature, signed by the certificate's key over 00 | SHA-256(appId) | SHA-256(clientData) | key
+    /// handle | public key. Gives the key handle and public key (base64url), or null.
+    /// </summary>
+    public static (string KeyHandle, string PublicKey)? CheckU2fRegistration(JsonNode response, string challenge, string appId)
+    {
+        var clientDataBytes = Store.FromBase64Url(Json.Str(response, "clientData") ?? "");
+        var clientData = JsonNode.Parse(clientDataBytes);
+        var data = Store.FromBase64Url(Json.Str(response, "registrationData") ?? "");
+        if (Json.Str(clientData, "typ") != "navigator.id.finishEnrollment" || Json.Str(clientData, "challenge") != challenge || data.Length < 70 || data[0] != 5)
+        {
+            return null;
+        }
+        var publicKey = data[1..66];
+        var keyHandle = data[67..(67 + data[66])];
+        var certStart = 67 + data[66];
+        var lengthBytes = data[certStart + 1] < 0x80 ? 0 : data[certStart + 1] & 0x7f;
+        var certLength = 2 + lengthBytes + (lengthBytes == 0 ? data[certStart + 1] : data[(certStart + 2)..(certStart + 2 + lengthBytes)].Aggregate(0, (n, b) => (n << 8) | b));
+        using var cert = X509CertificateLoader.LoadCertificate(data[certStart..(certStart + certLength)]);
+        using var key = cert.GetECDsaPublicKey();
+        var signed = new byte[] { 0 }.Concat(SHA256.HashData(Encoding.UTF8.GetBytes(appId))).Concat(SHA256.HashData(clientDataBytes)).Concat(keyHandle).Concat(publicKey).ToArray();
+        if (key == null || !key.VerifyData(signed, data[(certStart + certLength)..], HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) return null;
+        return (Store.Base64Url(keyHandle), Store.Base64Url(publicKey));
+    }
+
+    public static string Sha256(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     /// <summary>
     /// FIDO2 assertion {id, response{authenticatorData, clientDataJSON, signature}}: a "webauthn.get" client data with

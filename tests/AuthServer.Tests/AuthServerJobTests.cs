@@ -16,10 +16,10 @@ public class AuthServerJobTests : IClassFixture<ServerFixture>
 
     public AuthServerJobTests(ServerFixture server) => _server = server;
 
-    /// <summary>Enrols a device of carol as the app does from a scanned QR payload (RegisterAccount, then AddOrEditAccount).</summary>
-    static async Task<(AccountRegisterData Qr, DNARestResponse<RegisterAPIQueryInfoResponse> Info, DNARestResponse<DNARegisterResponse> Registration)> Enrol(ServerCalls calls, string host)
+    /// <summary>Enrols a device of the user (carol) as the app does from a scanned QR payload (RegisterAccount, then AddOrEditAccount).</summary>
+    internal static async Task<(AccountRegisterData Qr, DNARestResponse<RegisterAPIQueryInfoResponse> Info, DNARestResponse<DNARegisterResponse> Registration)> Enrol(ServerCalls calls, string host, string user = "carol")
     {
-        var qr = QRCodeHelper.GetAccountItemFromString((string)(await calls.Admin(host, "enrol?user=carol"))["qr"]);
+        var qr = QRCodeHelper.GetAccountItemFromString((string)(await calls.Admin(host, "enrol?user=" + user))["qr"]);
         var info = await calls.Rest.Post<RegisterAPIQueryInfoResponse>(qr.BaseUrl, CommonAppSettings.RegisterAPIQueryInfo,
             new AccountRegisterRequest { SessionId = qr.SessionId }, null, CancellationToken.None);
         var registration = await calls.Rest.Post<DNARegisterResponse>(qr.BaseUrl, CommonAppSettings.RegisterAPIRegister, new DNARegisterAccountRequest

@@ -28,9 +28,9 @@ public sealed class ServerCalls : IClientHandlerFactory, ILoggerService, IDispos
 
     public HttpMessageHandler GetHttpMessageHandler() => new HttpClientHandler { UseCookies = true, CookieContainer = new CookieContainer() };
 
-    public async Task<JsonNode> Admin(string host, string call)
+    public async Task<JsonNode> Admin(string host, string call, bool get = false)
     {
-        using var response = await _admin.PostAsync($"{host}/admin/{call}", null);
+        using var response = get ? await _admin.GetAsync($"{host}/admin/{call}") : await _admin.PostAsync($"{host}/admin/{call}", null);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return JsonNode.Parse(await response.Content.ReadAsStringAsync());
     }
@@ -52,7 +52,10 @@ public sealed class ServerFixture : IAsyncLifetime
 {
     const string Seed = """
         { "users": [ { "id": "u-1", "loginName": "carol", "domainName": "corp", "domainId": "7", "steps": [ [ "SPASS" ] ],
-                       "tokens": [ { "id": "t-1", "authMethod": "SPASS", "password": "S3cret!" } ] } ],
+                       "tokens": [ { "id": "t-1", "authMethod": "SPASS", "password": "S3cret!" } ] },
+                     { "id": "u-2", "loginName": "dave", "domainId": "7", "steps": [ [ "KSBIO" ] ],
+                       "tokens": [ { "id": "t-2", "assignmentId": "a-2", "authMethod": "KSBIO", "training": 3, "tolerance": 40 },
+                                   { "id": "t-3", "authMethod": "OTP", "secret": "JBSWY3DPEHPK3PXP" } ] } ],
           "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } } } }
         """;
 

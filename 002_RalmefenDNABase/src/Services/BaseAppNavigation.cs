@@ -52,6 +52,7 @@ namespace Ralmefen.DNA.Base.Services
             builder.RegisterType<WebSocketService>().As<IWebSocketService>().SingleInstance();
             builder.RegisterType<RestService>().As<IRestService>();
             builder.RegisterType<CookieRestService>().As<ICookieRestService>();
+            builder.RegisterType<Ralmefen.DNA.Common.Services.OTPAuthenticatorService>().As<Ralmefen.DNA.Common.Services.IOTPAuthenticatorService>();
             builder.RegisterType<TextService>().As<ITextService>().SingleInstance();
             builder.RegisterType<EncryptionService>().As<IEncryptionService>().SingleInstance();
             builder.RegisterType<WssNotificationCollection>().As<IWssNotificationCollection>().SingleInstance();
