@@ -63,8 +63,9 @@ int acquireCredential(const char *hostname, const char *sessionId, int mode, int
 		snprintf(os, sizeof os, "%s %s", un.sysname, un.release);
 		snprintf(info, sizeof info, ",\"deviceInfo\":{\"deviceName\":\"%s\",\"os\":\"%s\",\"architecture\":\"%s\"}", name, os, un.machine);
 	}
-	needed = snprintf(json, sizeof json, "{\"deviceId\":\"%s\",\"hostname\":\"%s\",\"sessionId\":\"%s\",\"mode\":%d,\"credential\":\"%s\"%s}",
-		deviceId, host, sid, mode, credential, info) + 1;
+	/* The shape the app reads (DeviePrintResult): method, devicePrint, token {deviceId, domain}. */
+	needed = snprintf(json, sizeof json, "{\"method\":\"devicepass\",\"devicePrint\":\"%s\",\"token\":{\"deviceId\":\"%s\",\"domain\":\"%s\"},\"sessionId\":\"%s\",\"mode\":%d%s}",
+		credential, deviceId, host, sid, mode, info) + 1;
 
 	if (!credentialBuf || !bufSize || *bufSize < needed) {
 		if (bufSize) *bufSize = needed;

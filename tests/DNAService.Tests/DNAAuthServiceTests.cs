@@ -69,8 +69,8 @@ namespace DNAService.Tests
 				var a = JObject.Parse(first.Result);
 				var b = JObject.Parse(second.Result);
 				Assert.Equal("S1", (string)a["sessionId"]);
-				Assert.Equal(a["deviceId"], b["deviceId"]);
-				Assert.NotEqual((string)a["credential"], (string)b["credential"]);
+				Assert.Equal((string)a["token"]["deviceId"], (string)b["token"]["deviceId"]);
+				Assert.NotEqual((string)a["devicePrint"], (string)b["devicePrint"]);
 				Assert.Null(a["deviceInfo"]);
 				Assert.NotNull(b["deviceInfo"]);
 			}

@@ -110,8 +110,14 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             get
             {
-                return new ActionCommand(() =>
+                return new ActionCommand(async () =>
                 {
+                    // The OTP link is read from a code, as the login requests are.
+                    var url = await _codeScanService.ScanQRCodeAsync();
+                    if (url != null)
+                    {
+                        await PlatformService.NavigateToAsync(typeof(OtpViewModel), url);
+                    }
                 });
             }
         }

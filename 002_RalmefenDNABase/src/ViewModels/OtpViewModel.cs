@@ -133,6 +133,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         private void onPostOTPSuccess(){
             Debug("OnPostOTPSuccess() ==> ");
+            onSuccess();
             //close page immediately on IOS
             if(PlatformService.IsIOS()){
                 CloseCommand.Execute(null);
@@ -141,6 +142,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         private void onPostOTPFailure(){
             Debug("OnPostOTPFailure() ==> ");
+            onFailure("Verification failed");
         }
 
         private void onSuccess(){
@@ -160,7 +162,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         //################# On OTP Event
 
         public void OnOTPChanged(){
-            var credential = new OTPCredential(_otp);
+            var credential = new OTPCredential(_parameter?.AuthMethod, _otp);
             if(!credential.CheckFormat()){
                 disableVerifyButton();
             }else{
@@ -182,7 +184,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 Debug("OnSubmitCredential() ==>");
 
-                var credential = new OTPCredential(_otp);
+                var credential = new OTPCredential(_parameter?.AuthMethod, _otp);
 
                 Debug("OnSubmitCredential() VerifyCommand Init Authenticator");
 
