@@ -48,7 +48,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     Index = i,
                     Title = TextProvider.GetValue($"tutorial_title_{i}"),
                     Description = TextProvider.GetValue($"tutorial_description_{i}"),
-                    Image = $"tutorial_{i}.png",
+                    Image = $"tutorial_{i}",
                     IsEndItem = i == 3
                 });
             }
