@@ -249,7 +249,7 @@ public static partial class Authc
     {
         ["id"] = t.AssignmentId, ["tokenAssignmentId"] = t.AssignmentId, ["status"] = t.Status, ["tokenStatus"] = t.Status,
         ["tokenAssignmentStatus"] = t.Status, ["recipient"] = recipient, ["description"] = t.Description, ["needActivation"] = t.Status == "INACTIVE",
-        ["token"] = new JsonObject { ["id"] = t.Id, ["uid"] = t.Serial, ["description"] = t.Description, ["product"] = t.Product?.DeepClone() },
+        ["token"] = new JsonObject { ["id"] = t.Id, ["uid"] = t.Uid ?? t.Serial, ["description"] = t.Description, ["product"] = t.Product?.DeepClone() },
     };
 
     static JsonArray Channels(User user, IEnumerable<Token> tokens) => new(user.Channels.Select(ch => (JsonNode)new JsonObject
@@ -364,7 +364,7 @@ public static partial class Authc
             case "U2F":
             case "FIDO2":
                 {
-                    var requestId = Json.Str(credential, "authRequestId") ?? session.KeyRequests.FirstOrDefault(r => r.Value.Method == method).Key;
+                    var requestId = Json.Str(credential, "authRequestId") ?? session.KeyRequests.LastOrDefault(r => r.Value.Method == method).Key;
                     if (requestId == null || !session.KeyRequests.Remove(requestId, out var request) || request.Method != method) throw new Fail(194, "no key challenge issued");
                     var response = JsonNode.Parse(Json.Str(credential, "authenticateResponse") ?? "null");
                     var keyId = Json.Str(response, method == "U2F" ? "keyHandle" : "id");

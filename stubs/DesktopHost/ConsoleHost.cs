@@ -3,6 +3,9 @@
 using System;
 using System.IO;
 using System.Threading;
+using Ralmefen.DNA.Client.Services;
+using Ralmefen.DNA.Common.Interfaces;
+using Ralmefen.DNA.DesktopHost.Services;
 using Xamarin.Forms;
 
 namespace Ralmefen.DNA.DesktopHost
@@ -49,10 +52,14 @@ namespace Ralmefen.DNA.DesktopHost
             Loop.Invoke(() =>
             {
                 App?.SendSleep();
+                // The app's work ends with its window, as when the process exits: its channels close and its log ends.
+                AppNavigation.Resolve<IWssNotificationCollection>().DisconnectAll();
+                (AppNavigation.Resolve<ILoggerService>() as LoggerService)?.Close();
                 Renderer.Detach();
                 return 0;
             });
             Loop.Stop();
+            Loop.Thread.Join(15000);
         }
 
         /// <summary>The page once the app has settled.</summary>

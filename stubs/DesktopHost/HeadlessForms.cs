@@ -20,8 +20,16 @@ namespace Ralmefen.DNA.DesktopHost
         private readonly BlockingCollection<(SendOrPostCallback, object, bool)> _queue = new BlockingCollection<(SendOrPostCallback, object, bool)>();
         private long _lastWorkTicks = DateTime.UtcNow.Ticks;
 
+        private static readonly AsyncLocal<UiLoop> Owner = new AsyncLocal<UiLoop>();
+
         public Thread Thread { get; }
         public Action<Exception> UnhandledException { get; set; }
+
+        /// <summary>
+        /// The UI thread of the window whose work is running: it flows into the timers and tasks the app starts there,
+        /// so an app whose window has closed can't reach the UI of the next one started in this process.
+        /// </summary>
+        public static UiLoop Of(UiLoop fallback) => Owner.Value ?? fallback;
 
         public UiLoop()
         {
@@ -72,6 +80,7 @@ namespace Ralmefen.DNA.DesktopHost
 
         private void Run()
         {
+            Owner.Value = this;
             SetSynchronizationContext(this);
             foreach (var (callback, state, counts) in _queue.GetConsumingEnumerable())
             {
@@ -96,7 +105,7 @@ namespace Ralmefen.DNA.DesktopHost
         public string RuntimePlatform { get; }
         public bool IsInvokeRequired => Thread.CurrentThread != _loop.Thread;
         public OSAppTheme RequestedTheme => OSAppTheme.Light;
-        public void BeginInvokeOnMainThread(Action action) => _loop.Post(_ => action(), null);
+        public void BeginInvokeOnMainThread(Action action) => UiLoop.Of(_loop).Post(_ => action(), null);
         public Ticker CreateTicker() => new HeadlessTicker(_loop);
         public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
         public string GetHash(string input) => GetMD5Hash(input);
@@ -117,7 +126,8 @@ namespace Ralmefen.DNA.DesktopHost
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
-            timer = new Timer(_ => _loop.Post(__ =>
+            var loop = UiLoop.Of(_loop);
+            timer = new Timer(_ => loop.Post(__ =>
             {
                 if (!callback())
                     timer.Dispose();
@@ -158,6 +168,8 @@ namespace Ralmefen.DNA.DesktopHost
         public static void Init(UiLoop loop, string runtimePlatform = "WPF")
         {
             Device.PlatformServices = new HeadlessPlatformServices(loop, runtimePlatform);
+            // Ticker.Default is process-wide: a new UI loop (the next start in the same process) needs its own ticker.
+            Ticker.SetDefault(null);
             Device.Info = new HeadlessDeviceInfo();
             Device.SetIdiom(TargetIdiom.Desktop);
             DependencyService.Register<ISystemResourcesProvider, HeadlessSystemResourcesProvider>();

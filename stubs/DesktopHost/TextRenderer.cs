@@ -241,7 +241,7 @@ namespace Ralmefen.DNA.DesktopHost
                     Add(sb, depth, $"button \"{button.Text}\"", button, tap: () => ((IButtonController)button).SendClicked());
                     return;
                 case Picker picker:
-                    Add(sb, depth, $"picker \"{picker.Title}\": \"{picker.SelectedItem ?? (picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "")}\" " +
+                    Add(sb, depth, $"picker \"{picker.Title}\": \"{(picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : picker.SelectedItem ?? "")}\" " +
                         $"({string.Join(" | ", picker.Items.Select((s, i) => $"{i + 1}: {s}"))})", picker,
                         pick: v => picker.SelectedIndex = Index(v, picker.Items.ToList()));
                     return;
@@ -304,7 +304,7 @@ namespace Ralmefen.DNA.DesktopHost
             if (cell is ViewCell viewCell)
                 foreach (var inner in Descendants(viewCell.View))
                 {
-                    if (inner is Button || inner is Entry || inner is Switch)
+                    if (inner is Button || inner is Entry || inner is Switch || (inner as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().Any() == true)
                         Walk(inner, sb, depth + 1);
                     else if (inner is SwipeView swipe)
                         AddSwipeItems(swipe, sb, depth + 1);

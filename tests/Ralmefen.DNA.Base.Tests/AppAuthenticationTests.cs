@@ -289,7 +289,7 @@ namespace Ralmefen.DNA.Base.Tests.ViewModels
             Assert.Equal(2, vm.TotalSteps);
 
             vm.SelectedAuthMethod = vm.AuthenticationTypes.Single(i => i.Name == AuthMethodEnum.OTP);
-            await Until(() => vm.IsOTPVisible && vm.SelectedTokenAssignment?.Id == "ta-1");
+            await Until(() => vm.IsOTPVisible && vm.SelectedTokenAssignment?.Id == "ta-1" && !vm.IsBusy);
             Assert.False(vm.IsQandAVisible || vm.IsPasswordVisible);
 
             vm.Credential = "123456";

@@ -64,6 +64,7 @@ namespace Ralmefen.DNA.Base.Tests.ViewModels
                 if (name == "GetHttpMessageHandler") return new HttpClientHandler();
                 if (name == "ScanQRCodeAsync") return Task.FromResult(_qrCode);
                 if (name == "GetAppVersion") return "1.0";
+                if (name is "GetEncryptDataForPlatform" or "GetDecryptDataForPlatform") return args[0];
                 if (name.StartsWith("set_")) { _props[name.Substring(4)] = args[0]; return null; }
                 if (name.StartsWith("get_")) return _props.GetValueOrDefault(name.Substring(4));
                 return null;

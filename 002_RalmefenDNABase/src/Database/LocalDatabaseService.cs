@@ -818,8 +818,8 @@ namespace Ralmefen.DNA.Base.Database
         }
 
         /// <summary>
-        /// The websocket connection details of every stored account. Tokens are returned as
-        /// stored (device-encrypted); an error gives null.
+        /// The websocket connection details of every stored account. Registration ids and tokens are
+        /// returned as stored (device-encrypted); an error gives null.
         /// </summary>
         public async Task<List<WssUrlItem>> GetConnectionModels()
         {

@@ -32,9 +32,12 @@ namespace Ralmefen.DNA.Base.Services
             _key = null;
         }
 
+        /// <summary>
+        /// A null value (a FIDO2 step without a PIN) stays null.
+        /// </summary>
         public string EncryptString(string value)
         {
-            return StringCipher.Encrypt(value, _key, _platformService.EncryptionKeySize, _platformService.EncryptionByteLength);
+            return value == null ? null : StringCipher.Encrypt(value, _key, _platformService.EncryptionKeySize, _platformService.EncryptionByteLength);
         }
 
         public string DecryptString(string value)

@@ -324,11 +324,18 @@ namespace Ralmefen.DNA.Base.ViewModels
             AccountItem.DeviceName = request.Dna.DeviceName;
 
             var sameServer = await _localDatabaseService.GetAccountsWithSameUrl(AccountItem.DcsUrl, AccountItem.BaseUrl).ConfigureAwait(true);
-            var existing = sameServer?.FirstOrDefault(i => i.ServerUserId == AccountItem.ServerUserId);
+            var existing = sameServer?.FirstOrDefault(i => PlatformService.GetDecryptDataForPlatform(i.ServerUserId) == AccountItem.ServerUserId);
             var activePolicy = PlatformService.CandidateMergePolicy ?? PlatformService.ActivePolicy;
+            // Identifiers and tokens are stored device-encrypted, as the token refresh stores them;
+            // the account keeps the plain values it uses for server calls.
+            var plain = (AccountItem.ServerUserId, AccountItem.DomainId, AccountItem.DNARegistrationId, AccountItem.AccessToken, AccountItem.RefreshToken);
+            Func<string, string> encrypt = PlatformService.GetEncryptDataForPlatform;
+            (AccountItem.ServerUserId, AccountItem.DomainId, AccountItem.DNARegistrationId, AccountItem.AccessToken, AccountItem.RefreshToken) =
+                (encrypt(plain.ServerUserId), encrypt(plain.DomainId), encrypt(plain.DNARegistrationId), encrypt(plain.AccessToken), encrypt(plain.RefreshToken));
             var added = await _localDatabaseService.AddAccount(AccountItem,
                 _policy == null ? null : JsonConvert.SerializeObject(_policy),
                 ActivePolicyValue(activePolicy), existing?.AccountId).ConfigureAwait(true);
+            (AccountItem.ServerUserId, AccountItem.DomainId, AccountItem.DNARegistrationId, AccountItem.AccessToken, AccountItem.RefreshToken) = plain;
             if (!added)
             {
                 ErrorMessage = TextProvider.GetValue("action_failed");
@@ -351,13 +358,16 @@ namespace Ralmefen.DNA.Base.ViewModels
                 IsBusy = true;
                 var policyItems = await _localDatabaseService.GetPolicyItems().ConfigureAwait(true);
                 var activePolicy = policyItems == null ? PlatformService.ActivePolicy : PolicyHelper.GetMergePolicyWithSkipingForAccountId(policyItems, AccountItem.AccountId);
+                // The row holds the registration id and token device-encrypted; this page's item may be
+                // the sign-in page's copy, whose ids it decrypted.
+                var stored = await _localDatabaseService.GetAccountById(AccountItem.AccountId).ConfigureAwait(true) ?? AccountItem;
 
                 await _localDatabaseService.AddToDeleteAccount(new DbToDeleteAccountItem
                 {
                     AccountId = AccountItem.AccountId,
                     AccountName = AccountItem.AccountName,
                     SmartServerUrls = AccountItem.BaseUrl,
-                    DNARegistrationId = AccountItem.DNARegistrationId,
+                    DNARegistrationId = stored.DNARegistrationId,
                     CreatedTime = DateTimeOffset.Now.Ticks
                 }).ConfigureAwait(true);
 
@@ -373,8 +383,9 @@ namespace Ralmefen.DNA.Base.ViewModels
                     await _localDatabaseService.RemoveKeyValuePair(AccountHomeViewModel.DefaultAccountKey).ConfigureAwait(true);
                 }
 
-                var response = await _restService.Delete<DeleteApiResponse>(AccountItem.BaseUrl, $"{CommonAppSettings.DeleteAPI}={AccountItem.DNARegistrationId}",
-                    new DeleteDNARequest { Id = AccountItem.DNARegistrationId }, AccountItem.AccessToken, CancellationToken.None).ConfigureAwait(true);
+                var registrationId = PlatformService.GetDecryptDataForPlatform(stored.DNARegistrationId);
+                var response = await _restService.Delete<DeleteApiResponse>(AccountItem.BaseUrl, $"{CommonAppSettings.DeleteAPI}={registrationId}",
+                    new DeleteDNARequest { Id = registrationId }, PlatformService.GetDecryptDataForPlatform(stored.AccessToken), CancellationToken.None).ConfigureAwait(true);
                 if (response.Code == 200 && response.Data?.Error == 0)
                 {
                     await _localDatabaseService.DeleteToDeleteAccount(AccountItem.AccountId).ConfigureAwait(true);

@@ -486,12 +486,16 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         #region token based methods
         /// <summary>
-        /// Preselects the token used last time with this method, else the first one.
+        /// Preselects the token used last time with this method, else the first one. Back from the
+        /// token view (a key was registered) the selection runs again even for the same token.
         /// </summary>
         private void SelectDefaultTokenAssignment(List<TokenAssignment> tokenAssignments)
         {
             if (tokenAssignments == null || tokenAssignments.Count == 0)
                 return;
+
+            if (_waitingForTokenRegister)
+                _selectedTokenAssignment = null;
 
             var tokenPref = _accountPreference?.TokenPreferences?.FirstOrDefault(i => i.AuthMethodName == _selectedAuthMethod.Name.ToString());
             SelectedTokenAssignment = tokenAssignments.FirstOrDefault(i => tokenPref != null && i.TokenAssignmentId == tokenPref.TokenId)
@@ -752,6 +756,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 _typeText = IsPasswordKeystroke ? _authcParameter.LoginName : TypeSenseFreeText;
                 ElementVisibilityChangeCallback?.Invoke(2, true);
                 ElementVisibilityChangeCallback?.Invoke(3, true);
+                IsEnabledVerifyButton = true;
             }
             catch (Exception e)
             {
@@ -840,7 +845,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             _locallyAuthenticated = false;
             ElementVisibilityChangeCallback?.Invoke(2, true);
-            var started = _localAuthenticateService.AuthenticateLocally(result =>
+            var started = _localAuthenticateService.CanSupportAuthentication() != Interfaces.LocalAuthentications.None && _localAuthenticateService.AuthenticateLocally(result =>
                 PlatformService.BeginInvokeOnMainThread(() => LocalAuthenticationCompleted(result)));
             if (!started)
             {
@@ -851,6 +856,8 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         private void LocalAuthenticationCompleted(bool result)
         {
+            if (_selectedAuthMethod?.Name != AuthMethodEnum.LOCAL_AUTH)
+                return;
             if (!result)
             {
                 ErrorMessage = TextProvider.GetValue("verification_failed");
@@ -928,7 +935,8 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         /// <summary>
         /// Scans a finger for the selected token; a scan that is not needed any more (method or
-        /// token changed meanwhile) is dropped.
+        /// token changed meanwhile) is dropped. A token with fewer fully trained fingers than the
+        /// policy asks for leads to the token view for training.
         /// </summary>
         private async void FingerprintTokenChanged(TokenAssignment tokenAssignment)
         {
@@ -936,6 +944,20 @@ namespace Ralmefen.DNA.Base.ViewModels
             TryAgainVisible = false;
             HardwareResultSuccess = false;
             _fingerprintData = null;
+            var checkedToken = await _authenticationService.CheckTokenAsync<FingerprintToken>(tokenAssignment.Token?.Id).ConfigureAwait(true);
+            if (checkedToken.Data?.Error == 0 && (checkedToken.Data.Result?.Fingers?.Count(i => i.TrainingCount >= _fingerprintPolicyOptions.Training) ?? 0) < _fingerprintPolicyOptions.MinFingersAllowed)
+            {
+                PlatformService.DisplayYesNo(TextProvider.GetValue("token_not_trained"), TextProvider.GetValue("train_token_message"), dialogResult =>
+                {
+                    if (!dialogResult)
+                        return;
+                    _standByTokenRegisterRequest.IsRegister = false;
+                    _standByTokenRegisterRequest.AuthMethod = AuthMethodEnum.FGP;
+                    _standByTokenRegisterRequest.TokenAssignmentId = tokenAssignment.TokenAssignmentId;
+                    OpenRegisterTokenView();
+                }, "Yes", "No");
+                return;
+            }
             if (_pinReqired && string.IsNullOrEmpty(_verifiedFingerprintPin))
             {
                 _verifiedFingerprintPin = await GetKeyModelAsync(tokenAssignment.Token?.Id ?? "FGP", false, _selectedAuthMethod.Name.ToString()).ConfigureAwait(true);
@@ -980,10 +1002,13 @@ namespace Ralmefen.DNA.Base.ViewModels
         #region hardware tokens
         /// <summary>
         /// Starts the selected hardware method again. A key wait still running is cancelled first and
-        /// the attempt restarts once it has unwound (its finally block calls this again).
+        /// the attempt restarts once it has unwound (its finally block calls this again). It starts
+        /// after the current UI event: a token picked in the picker is taken in full before the
+        /// attempt refills that picker.
         /// </summary>
         private async void TryHardwareAuthenticationAgain()
         {
+            await Task.Yield();
             ErrorMessage = "";
             TryAgainVisible = false;
             var method = _selectedAuthMethod?.Name;
@@ -1216,6 +1241,9 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
 
             var typePrint = JsonConvert.SerializeObject(_openTextKeyItemsList.Concat(_passwordKeyItemsList));
+            // One sample per attempt: a retry is typed again.
+            _openTextKeyItemsList = new List<KeyStorkeItem>();
+            _passwordKeyItemsList = new List<KeyStorkeItem>();
             if (IsPasswordKeystroke)
             {
                 return new KeystrokePasswordCredential

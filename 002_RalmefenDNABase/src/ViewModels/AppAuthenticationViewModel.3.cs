@@ -770,6 +770,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             ButtonBelowCredentialVisible = false;
             ChallengeResponseAuthMethodSetuped = false;
             TryAgainVisible = false;
+            VerifyPinCardVisible = false;
             IsODOTPPin = false;
             IsKeyStorke = false;
             IsWinAuth = false;

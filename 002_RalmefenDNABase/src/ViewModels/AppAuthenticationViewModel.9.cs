@@ -79,6 +79,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                         PlatformService.DisplayYesNoOnUI(TextProvider.GetValue("token_not_found"), TextProvider.GetValue("new_token_message"),
                         delegate (bool dialogResult)
                         {
+                            AuthenticationUIState = dialogResult ? AuthenticationUIStateEnum.REGISTER_HARDWARE_UI : AuthenticationUIStateEnum.DEFAULT_VIEW_UI;
                         }, "Yes", "No");
 
                         return;

@@ -147,6 +147,8 @@ namespace Ralmefen.DNA.Base.ViewModels
 
         private void onSuccess(){
             Debug("OnSuccess() Verify OTP Successful");
+            // Replaces "Initiating" or the message of an earlier failed attempt.
+            DisplayMessage("Verification successful", true);
             TextVerifyButton  = "Verify";
             hideVerifyButton();
             enableCloseButton();

@@ -514,6 +514,13 @@ namespace Ralmefen.DNA.Base.ViewModels
                     }
                 }
             }
+            // Until the settings are first saved the local policy is the built-in one; its row is
+            // stored here, as UpdateLocalAndActivePolicies only updates it.
+            if (_localPolicy == null)
+            {
+                _localPolicy = Utils.AppSettings.LocalPolicy;
+                await _localDatabaseService.AddOrEditPolicyItem(new DbPolicyItem { Id = new Guid(LocalPolicyId), AccountName = LocalPolicyName, IsLocal = true, PolicyString = JsonConvert.SerializeObject(_localPolicy) }).ConfigureAwait(true);
+            }
             //Get Login Credetials
             var encryptedCheckValue = await _localDatabaseService
                 .GetKeyValueAsync("app_login_encryptcheck_key")
@@ -595,6 +602,8 @@ namespace Ralmefen.DNA.Base.ViewModels
             OnPropertyChanged("CurrentPinVisible");
             OnPropertyChanged("EditPinMode");
             OnPropertyChanged("CanChangeLocalAuthV2");
+            OnPropertyChanged("PinCardTitle");
+            OnPropertyChanged("PinCardButtonText");
             if (PlatformService.AppLockEnabled != _appLockedEnabled)
             {
                 PlatformService.AppLockEnabled = _appLockedEnabled;

@@ -99,7 +99,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 ErrorMessage = TextProvider.GetValue("account_not_selected");
                 return;
             }
-            LoginRequest.UserId = SelectedAccount.ServerUserId;
+            LoginRequest.UserId = PlatformService.GetDecryptDataForPlatform(SelectedAccount.ServerUserId);
             await PlatformService.NavigateToAsync(typeof(AppAuthenticationViewModel), LoginRequest, true);
         }
     }

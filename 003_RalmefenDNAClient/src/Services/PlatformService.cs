@@ -206,14 +206,15 @@ namespace Ralmefen.DNA.Client.Services
                 account.TryConnectingToSocketCommand = new Command(async () => await AppNavigation.Resolve<IWssNotificationCollection>().RefreshAll());
             }
 
+            var notifications = MenuItem("LOGINNOTIFICATIONS", "logon_notifications", "ic_notifications_black");
+            notifications.NotificationCount = PreviousNotificationCount;
             var list = new List<AccountItem>(accounts)
             {
                 MenuItem("VIEWADDNEWACCOUNT", "add_account", "ic_add_black"),
-                MenuItem("LOGINNOTIFICATIONS", "logon_notifications", "ic_notifications_black"),
+                notifications,
                 MenuItem("VIEWSETTINGS", "settings", "ic_settings_black"),
                 MenuItem("DevelopHomePage", "developer_page", "ic_developer_black")
             };
-            list[accounts.Count + 1].NotificationCount = PreviousNotificationCount;
             if (AppLockEnabled)
             {
                 list.Add(MenuItem("LOCKAPP", "lock_app", "ic_lock_black"));
@@ -226,7 +227,11 @@ namespace Ralmefen.DNA.Client.Services
 
             if (_localDatabaseService is ISimpleLocalDatabaseService simpleDatabase)
             {
-                WssConnectionUpdateCallback?.Invoke(await simpleDatabase.GetConnectionModels().ConfigureAwait(false), SocketStatusChanged);
+                // Registration ids and tokens are stored device-encrypted; the channels use them plain.
+                var models = await simpleDatabase.GetConnectionModels().ConfigureAwait(false);
+                models?.ForEach(m => (m.DNARegistrationId, m.AccessToken, m.RefreshToken) =
+                    (GetDecryptDataForPlatform(m.DNARegistrationId), GetDecryptDataForPlatform(m.AccessToken), GetDecryptDataForPlatform(m.RefreshToken)));
+                WssConnectionUpdateCallback?.Invoke(models, SocketStatusChanged);
             }
         }
 
@@ -262,8 +267,9 @@ namespace Ralmefen.DNA.Client.Services
             {
                 foreach (var item in await _localDatabaseService.GetToDeleteAccounts().ConfigureAwait(false))
                 {
-                    var response = await _restService.Value.Delete<DeleteApiResponse>(item.SmartServerUrls, $"{CommonAppSettings.DeleteAPI}={item.DNARegistrationId}",
-                        new DeleteDNARequest { Id = item.DNARegistrationId }, null, CancellationToken.None).ConfigureAwait(false);
+                    var registrationId = GetDecryptDataForPlatform(item.DNARegistrationId);
+                    var response = await _restService.Value.Delete<DeleteApiResponse>(item.SmartServerUrls, $"{CommonAppSettings.DeleteAPI}={registrationId}",
+                        new DeleteDNARequest { Id = registrationId }, null, CancellationToken.None).ConfigureAwait(false);
                     if (response.Code == 200 && response.Data?.Error == 0)
                     {
                         await _localDatabaseService.DeleteToDeleteAccount(item.AccountId).ConfigureAwait(false);

@@ -102,6 +102,8 @@ namespace Ralmefen.DNA.Client.Views
             // Bound by path, so the command resolves from whatever BindingContext is set.
             btn.SetBinding(MenuItem.CommandProperty, "EditAccountCommand");
             ToolbarItems.Add(btn);
+            // The account is re-read when the page shows again, e.g. after it was renamed.
+            _viewModel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(AccountHomeViewModel.AccountItem)) Title = _viewModel.AccountItem?.AccountName; };
         }
         #endregion
     }

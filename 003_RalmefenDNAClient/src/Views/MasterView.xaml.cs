@@ -197,6 +197,9 @@ namespace Ralmefen.DNA.Client.Views
             Grid.SetColumnSpan(MasterListView, 2);
             // A tapped account goes to the view model, which navigates to it.
             MasterListView.SetBinding(ListView.SelectedItemProperty, "SelectedItem");
+            // The list's own selection is cleared after each tap (the view model ignores null), so
+            // the same entry can be tapped again.
+            MasterListView.ItemTapped += (sender, e) => MasterListView.SelectedItem = null;
             MasterListView.SetBinding(ListView.ItemsSourceProperty, "AccountList");
             var templateLoader = new AccountTemplateLoader { root = this };
             var accountTemplate = new DataTemplate(templateLoader.LoadDataTemplate);

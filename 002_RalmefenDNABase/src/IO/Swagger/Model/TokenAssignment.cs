@@ -41,6 +41,11 @@ namespace IO.Swagger.Model
 
         [DataMember(Name = "token", EmitDefaultValue = false)]
         public Token Token { get; set; }
+
+        /// <summary>
+        /// The token as the sign-in page's token picker shows it: its description, else its uid.
+        /// </summary>
+        public string UITokenAssingmentDescription => Token?.Description ?? Description ?? Token?.Uid;
     }
 
     /// <summary>

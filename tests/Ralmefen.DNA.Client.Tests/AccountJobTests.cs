@@ -1,0 +1,173 @@
+extern alias authserver;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using authserver::AuthServer;
+using BigGustave;
+using Microsoft.AspNetCore.Builder;
+using Ralmefen.DNA.Base.Database;
+using Ralmefen.DNA.DesktopHost;
+using Ralmefen.DNA.DesktopHost.Services;
+using Xunit;
+using ZXing;
+
+namespace Ralmefen.DNA.Client.Tests
+{
+    /// <summary>
+    /// Jobs 5, 11 and 12 run as a user runs them: the app started by the host, signed in to the stand-in server
+    /// (in-process on a free loopback port), QR codes "on screen" as PNG files.
+    /// </summary>
+    public sealed class AccountJobTests : IAsyncLifetime
+    {
+        const string Seed = """
+            { "users": [ { "id": "u-1", "loginName": "erin", "domainName": "corp", "domainId": "7", "steps": [ [ "SPASS" ] ],
+                           "tokens": [ { "id": "t-1", "authMethod": "SPASS", "password": "S3cret!" },
+                                       { "id": "erin-otp", "authMethod": "OTP", "secret": "JBSWY3DPEHPK3PXP" } ] },
+                         { "id": "u-2", "loginName": "frank", "domainName": "corp", "domainId": "7", "steps": [ [ "SPASS" ] ] } ],
+              "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } } } }
+            """;
+
+        private readonly HttpClient _admin = new HttpClient();
+        private WebApplication _server;
+        private string _baseUrl;
+        private ConsoleHost _host;
+
+        public async Task InitializeAsync()
+        {
+            var store = new Store();
+            store.LoadSeed(Seed);
+            _server = AuthServerApp.Build(new[] { "--port", "0" }, store);
+            await _server.StartAsync();
+            _baseUrl = _server.Urls.First();
+
+            DropDatabaseConnection();
+            HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-account-tests-" + Guid.NewGuid().ToString("N"));
+            _host = Program.Start(TextWriter.Null);
+            Assert.Contains("(TutorialsView)", _host.Screen());
+            _host.Run("tap Skip");
+            _host.Run("type 1 1357");
+            _host.Run("type 2 1357");
+            _host.Run("tap Create a PIN");
+            Assert.Contains("(RegisterAccountView) [menu]", _host.Run("wait (RegisterAccountView)"));
+        }
+
+        public async Task DisposeAsync()
+        {
+            _host.Stop();
+            DropDatabaseConnection();
+            Directory.Delete(HostSettings.DataPath, true);
+            await _server.DisposeAsync();
+            _admin.Dispose();
+        }
+
+        private static void DropDatabaseConnection() =>
+            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+        private async Task<JsonNode> Admin(string call, bool get = false)
+        {
+            var response = get ? await _admin.GetAsync($"{_baseUrl}/admin/{call}") : await _admin.PostAsync($"{_baseUrl}/admin/{call}", null);
+            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>The screen to scan: a PNG image holding the QR code of the text.</summary>
+        private static string QrImage(string text)
+        {
+            var matrix = new MultiFormatWriter().encode(text, BarcodeFormat.QR_CODE, 300, 300);
+            var png = PngBuilder.Create(matrix.Width, matrix.Height, false);
+            for (var y = 0; y < matrix.Height; y++)
+                for (var x = 0; x < matrix.Width; x++)
+                {
+                    var value = matrix[x, y] ? (byte)0 : (byte)255;
+                    png.SetPixel(value, value, value, x, y);
+                }
+            var file = Path.Combine(HostSettings.DataPath, Guid.NewGuid().ToString("N") + ".png");
+            using (var stream = File.Create(file))
+                png.Save(stream);
+            return file;
+        }
+
+        private void OpenHomeTestPage()
+        {
+            _host.Run("menu");
+            _host.Run("tap developer");
+            Assert.StartsWith("==  (HomeView)", _host.Run("wait (HomeView)"));
+        }
+
+        private async Task EnrolAsync(string user = "erin", string name = "Erin at work")
+        {
+            var qr = (string)(await Admin("enrol?user=" + user))["qr"];
+            _host.Run("wait (RegisterAccountView)");
+            Assert.Contains("QR code scan", _host.Run("tap Scan QR code"));
+            _host.Run("answer " + QrImage(qr));
+            Assert.StartsWith("== Add account (AddOrEditAccountView)", _host.Run("wait (AddOrEditAccountView)"));
+            _host.Run("type Name " + name);
+            _host.Run("tap save");
+            Assert.Contains(" (AccountHomeView) [menu]", _host.Run("wait (AccountHomeView)"));
+        }
+
+        [Fact]
+        public async Task EnrolmentQrCode_RegistersStoresAndConnectsTheChannel()
+        {
+            await EnrolAsync();
+
+            Assert.Contains("item \"E Erin at work corp\"", _host.Run("menu"));
+            var logon = await Admin("logon?user=erin&app=Portal");
+            Assert.Equal(1, (int)logon["pushed"]);
+            Assert.Contains("Portal (AppAuthenticationView)", _host.Run("wait (AppAuthenticationView)"));
+        }
+
+        [Fact]
+        public async Task RenamedAccount_ShowsItsNewNameOnItsHomePage()
+        {
+            await EnrolAsync();
+            _host.Run("tap Edit account");
+            _host.Run("type Name Erin");
+            _host.Run("tap save");
+            Assert.StartsWith("== Erin (AccountHomeView)", _host.Run("wait == Erin (AccountHomeView)"));
+        }
+
+        [Fact]
+        public async Task VerificationPage_OffersTheAccountsWithTheDefaultChosen_DenyCloses()
+        {
+            await EnrolAsync();
+            _host.Run("menu");
+            _host.Run("tap Add account");
+            await EnrolAsync("frank", "Frank");
+            _host.Run("menu");
+            _host.Run("tap Frank");
+            _host.Run("wait == Frank (AccountHomeView)");
+            Assert.DoesNotContain("Set as default", _host.Run("tap Set as default"));
+            OpenHomeTestPage();
+
+            _host.Run("tap Verification Page");
+            Assert.Contains("picker \"Select account\": \"Frank\" (1: Erin at work | 2: Frank)", _host.Run("wait (1: Erin"));
+            _host.Run("tap Deny");
+            Assert.StartsWith("==  (HomeView)", _host.Run("wait (HomeView)"));
+        }
+
+        [Fact]
+        public async Task OtpLink_WrongCodeFailsThenTheTokensCodeVerifies()
+        {
+            var link = (string)(await Admin("otplink?user=erin&app=Portal&method=OTP"))["url"];
+            OpenHomeTestPage();
+            _host.Run("tap OTP Page");
+            _host.Run("answer " + QrImage(link));
+            Assert.StartsWith("==  (OtpView)", _host.Run("wait (OtpView)"));
+
+            _host.Run("type 1 000000");
+            _host.Run("tap Verify");
+            Assert.DoesNotContain("timed out", _host.Run("wait Verification failed"));
+
+            var code = (string)(await Admin("otp?token=erin-otp", true))["code"];
+            _host.Run("type 1 " + code);
+            _host.Run("tap Verify");
+            var screen = _host.Run("wait Close");
+            Assert.Contains("Verification successful", screen);
+            Assert.Contains("button \"Close\"", screen);
+        }
+    }
+}

@@ -1,0 +1,137 @@
+extern alias authserver;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using authserver::AuthServer;
+using BigGustave;
+using Microsoft.AspNetCore.Builder;
+using Ralmefen.DNA.Base.Database;
+using Ralmefen.DNA.DesktopHost;
+using Ralmefen.DNA.DesktopHost.Services;
+using Xunit;
+using ZXing;
+
+namespace Ralmefen.DNA.Client.Tests
+{
+    /// <summary>
+    /// Job 13 as a user reaches it: a logon request on the sign-in page, whose token is not registered or not trained yet,
+    /// leads to RegisterLogonTokenView; the host's software FIDO2 key and fingerprint reader, the stand-in server in-process.
+    /// </summary>
+    public sealed class LogonTokenJobTests : IAsyncLifetime
+    {
+        const string Seed = """
+            { "users": [
+                { "id": "u-hal", "loginName": "hal", "domainName": "corp", "domainId": "7", "steps": [ [ "FIDO2" ] ],
+                  "tokens": [ { "id": "hal-fido2", "authMethod": "FIDO2" } ] },
+                { "id": "u-ida", "loginName": "ida", "domainName": "corp", "domainId": "7", "steps": [ [ "FGP" ] ],
+                  "tokens": [ { "id": "ida-fgp", "authMethod": "FGP", "product": { "name": "FGP", "policyCategoryName": "Fingerprint" } } ] } ],
+              "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } },
+                            "FIDO2": { "options": { "registerDataTimeout": 30, "requestActivationCode": false } },
+                            "Fingerprint": { "options": { "training": 2, "minFingersAllowed": 1, "requestActivationCode": false } } } }
+            """;
+
+        private readonly HttpClient _admin = new HttpClient();
+        private WebApplication _server;
+        private string _baseUrl;
+        private ConsoleHost _host;
+
+        public async Task InitializeAsync()
+        {
+            var store = new Store();
+            store.LoadSeed(Seed);
+            _server = AuthServerApp.Build(new[] { "--port", "0" }, store);
+            await _server.StartAsync();
+            _baseUrl = _server.Urls.First();
+
+            DropDatabaseConnection();
+            HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-token-tests-" + Guid.NewGuid().ToString("N"));
+            _host = Program.Start(TextWriter.Null);
+            Assert.Contains("(TutorialsView)", _host.Screen());
+            _host.Run("tap Skip");
+            _host.Run("type 1 1357");
+            _host.Run("type 2 1357");
+            _host.Run("tap Create a PIN");
+            Assert.Contains("(RegisterAccountView) [menu]", _host.Run("wait (RegisterAccountView)"));
+        }
+
+        public async Task DisposeAsync()
+        {
+            _host.Stop();
+            Environment.SetEnvironmentVariable("DNA_FINGERPRINT_IMAGE", null);
+            DropDatabaseConnection();
+            Directory.Delete(HostSettings.DataPath, true);
+            await _server.DisposeAsync();
+            _admin.Dispose();
+        }
+
+        private static void DropDatabaseConnection() =>
+            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+        private async Task<JsonNode> Admin(string call, bool get = false)
+        {
+            var response = get ? await _admin.GetAsync($"{_baseUrl}/admin/{call}") : await _admin.PostAsync($"{_baseUrl}/admin/{call}", null);
+            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>Enrols the user from the QR code "on screen" (a PNG file), then raises a logon request for them.</summary>
+        private async Task<string> EnrolAndRaiseLogonAsync(string user)
+        {
+            var matrix = new MultiFormatWriter().encode((string)(await Admin("enrol?user=" + user))["qr"], BarcodeFormat.QR_CODE, 300, 300);
+            var png = PngBuilder.Create(matrix.Width, matrix.Height, false);
+            for (var y = 0; y < matrix.Height; y++)
+                for (var x = 0; x < matrix.Width; x++)
+                    png.SetPixel(matrix[x, y] ? (byte)0 : (byte)255, matrix[x, y] ? (byte)0 : (byte)255, matrix[x, y] ? (byte)0 : (byte)255, x, y);
+            var file = Path.Combine(HostSettings.DataPath, "enrol.png");
+            using (var stream = File.Create(file))
+                png.Save(stream);
+            _host.Run("tap Scan QR code");
+            _host.Run("answer " + file);
+            Assert.Contains("(AddOrEditAccountView)", _host.Run("wait (AddOrEditAccountView)"));
+            _host.Run("tap save");
+            Assert.Contains("(AccountHomeView)", _host.Run("wait (AccountHomeView)"));
+            return (string)(await Admin($"logon?user={user}&app=Portal"))["sid"];
+        }
+
+        private async Task SignedInAsync(string sid)
+        {
+            Assert.Contains("Authentication successful", _host.Run("wait (SuccessView)"));
+            Assert.True((bool)(await Admin("sessions/" + sid, true))["done"]);
+        }
+
+        [Fact]
+        public async Task NewFido2Key_GetsAPinAndIsRegistered_ThenSignsTheLogonIn()
+        {
+            var sid = await EnrolAndRaiseLogonAsync("hal");
+            Assert.Contains("register a new one?", _host.Run("wait Token not found"));
+            Assert.Contains("PIN not set", _host.Run("yes"));
+            Assert.Contains("(Fido2ResetDeviceView)", _host.Run("tap Select"));
+            _host.Run("type New PIN 4826");
+            _host.Run("type Confirm PIN 4826");
+            Assert.Contains("PIN has been set", _host.Run("tap Set PIN"));
+            Assert.Contains("Ready to use", _host.Run("ok"));
+
+            Assert.Contains("The token is registered", _host.Run("tap Select"));
+            _host.Run("ok");
+            await SignedInAsync(sid);
+        }
+
+        [Fact]
+        public async Task UntrainedFingerprint_IsTrainedFirst_ThenSignsTheLogonIn()
+        {
+            var finger = Path.Combine(HostSettings.DataPath, "finger.png");
+            File.WriteAllBytes(finger, new byte[] { 1, 2, 3, 4 });
+            Environment.SetEnvironmentVariable("DNA_FINGERPRINT_IMAGE", finger);
+            var sid = await EnrolAndRaiseLogonAsync("ida");
+            Assert.Contains("Train your token", _host.Run("wait not trained yet"));
+            _host.Run("yes");
+            Assert.Contains("(TrainFingerprintView)", _host.Run("wait (TrainFingerprintView)"));
+            _host.Run("tap 2");
+            _host.Run("tap Next");
+            await SignedInAsync(sid);
+        }
+    }
+}
