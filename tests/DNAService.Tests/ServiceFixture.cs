@@ -103,10 +103,17 @@ namespace DNAService.Tests
 
 		public Client(string address)
 		{
-			var callback = new DNAServiceDuplexCallback(m => { lock (Messages) Messages.Add(m); });
+			var callback = new Callback(m => { lock (Messages) Messages.Add(m); });
 			var binding = new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromMinutes(2) };
 			_factory = new DuplexChannelFactory<IDNAAuthServiceContract>(new InstanceContext(callback), binding, new EndpointAddress(address));
 			Service = _factory.CreateChannel();
+		}
+
+		/// <summary>Callbacks are dispatched on WCF's own threads, not posted to the test runner's synchronization context.</summary>
+		[CallbackBehavior(UseSynchronizationContext = false)]
+		private sealed class Callback : DNAServiceDuplexCallback
+		{
+			public Callback(Action<string> messageCallback) : base(messageCallback) { }
 		}
 
 		/// <summary>Abort, not Close: on Mono closing a duplex channel waits out its CloseTimeout.</summary>
