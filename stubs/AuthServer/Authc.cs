@@ -352,8 +352,8 @@ public static partial class Authc
             case "CNR":
             case "GRID":
             case "GRIDoS":
-                if (!session.Challenges.Remove(token.Id, out var challenge)) throw new Fail(194, "no challenge issued");
-                return otp == Checks.Answer(token, challenge);
+                if (!session.Challenges.TryGetValue(token.Id, out var challenge)) throw new Fail(194, "no challenge issued");
+                return otp == Checks.Answer(token, challenge) && session.Challenges.Remove(token.Id);
             case "QNA":
                 var answers = (Json.Get(credential, "qnas") as JsonArray)?.ToDictionary(i => Json.Str(i, "question") ?? "", i => Json.Str(i, "answer")?.Trim());
                 return answers != null && token.Answers.All(a => answers.TryGetValue(a.Key, out var given) && string.Equals(given, a.Value, StringComparison.OrdinalIgnoreCase));

@@ -66,8 +66,8 @@ namespace Ralmefen.DNA.Client.Tests
                     { "id": "u-kim", "loginName": "kim", "domainName": "corp", "domainId": "7",
                       "steps": [ [ "KSBIO" ], [ "FGP" ], [ "FPR" ], [ "ACCESS_CARD" ], [ "LOCAL_AUTH" ], [ "U2F" ], [ "FIDO2" ] ],
                       "tokens": [
-                        { "id": "kim-ksbio", "authMethod": "KSBIO", "training": 1, "tolerance": 100000, "phrase": "Type freely",
-                          "rhythms": [ [ {{string.Join(",", Enumerable.Repeat("0", 21))}} ] ] },
+                        { "id": "kim-ksbio", "authMethod": "KSBIO", "training": 1, "tolerance": 100000, "phrase": "ralmefen keeps me safe",
+                          "rhythms": [ [ {{string.Join(",", Enumerable.Repeat("0", 43))}} ] ] },
                         { "id": "kim-fgp", "authMethod": "FGP", "samples": { "Left index": [ "{{Sample(_finger)}}" ] },
                           "product": { "name": "FGP", "policyCategoryName": "Fingerprint" } },
                         { "id": "kim-fpr", "authMethod": "FPR", "training": 1, "samples": { "": [ "{{Sample(_face)}}" ] },
@@ -155,7 +155,7 @@ namespace Ralmefen.DNA.Client.Tests
             var screen = _host.Run("wait Type this text");
             _host.Run($"type {Entry(screen, "Type this text")} Type frelly");
             Assert.Contains("Invalid credentials.", _host.Run("tap Continue"));
-            _host.Run($"type {Entry(screen, "Type this text")} Type freely");
+            _host.Run($"type {Entry(screen, "Type this text")} ralmefen keeps me safe");
             Assert.Contains("fingerprint reader", _host.Run("tap Continue"));
             // Fingerprint, then face: the trained finger and face pass.
             Assert.Contains("\"FPR\"", _host.Run("answer " + _finger));

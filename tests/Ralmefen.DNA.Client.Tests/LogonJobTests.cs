@@ -148,6 +148,8 @@ namespace Ralmefen.DNA.Client.Tests
             var sid = await EnrolAndRaiseLogonAsync("gus");
             var screen = _host.Run("pick authentication method GRID");
             var challenge = screen.Split('\n').SkipWhile(l => l.Trim() != "Challenge").Skip(1).First().Trim();
+            _host.Run("type grid card ZZZZ");
+            Assert.Contains("Invalid credentials", _host.Run("tap Continue"));
             _host.Run("type grid card " + (string)(await Admin("otp?token=gus-grid&challenge=" + Uri.EscapeDataString(challenge), true))["code"]);
             await SignedInAsync(sid, _host.Run("tap Continue"));
 

@@ -12,7 +12,10 @@ namespace Ralmefen.DNA.Client.Wpf.Services
     {
         public bool AuthenticateLocally(Action<bool> resultCallback)
         {
-            throw new InvalidOperationException("not available in this platform");
+            if (CanSupportAuthentication() == LocalAuthentications.None)
+                return false;
+            _ = VerifyLocallyAsync(null, null, resultCallback);
+            return true;
         }
 
         /// <summary>

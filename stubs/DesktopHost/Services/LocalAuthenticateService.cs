@@ -12,7 +12,7 @@ namespace Ralmefen.DNA.DesktopHost.Services
         public bool AuthenticateLocally(Action<bool> resultCallback)
         {
             if (!HostSettings.WindowsHello)
-                throw new InvalidOperationException("not available in this platform");
+                return false;
             VerifyLocallyAsync(null, null, resultCallback);
             return true;
         }
