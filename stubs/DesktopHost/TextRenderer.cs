@@ -411,8 +411,9 @@ namespace Ralmefen.DNA.DesktopHost
                     {
                         if (_dialogs.Count == 0)
                             return "no alert is open";
-                        dialog = _dialogs[0];
-                        _dialogs.RemoveAt(0);
+                        // 'ok' clicks the OK of an alert that has only that button, as a user would when a question is open beside it.
+                        dialog = verb == "ok" ? _dialogs.FirstOrDefault(d => d.Text.Contains("[ok: ")) ?? _dialogs[0] : _dialogs[0];
+                        _dialogs.Remove(dialog);
                     }
                     dialog.Answer(verb == "answer" ? rest : verb == "cancel" ? "no" : verb);
                     return null;

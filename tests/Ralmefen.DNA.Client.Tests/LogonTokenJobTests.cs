@@ -19,7 +19,7 @@ namespace Ralmefen.DNA.Client.Tests
 {
     /// <summary>
     /// Job 13 as a user reaches it: a logon request on the sign-in page, whose token is not registered or not trained yet,
-    /// leads to RegisterLogonTokenView; the host's software FIDO2 key and fingerprint reader, the stand-in server in-process.
+    /// leads to RegisterLogonTokenView; the host's software FIDO2 and U2F keys and fingerprint reader, the stand-in server in-process.
     /// </summary>
     public sealed class LogonTokenJobTests : IAsyncLifetime
     {
@@ -28,9 +28,11 @@ namespace Ralmefen.DNA.Client.Tests
                 { "id": "u-hal", "loginName": "hal", "domainName": "corp", "domainId": "7", "steps": [ [ "FIDO2" ] ],
                   "tokens": [ { "id": "hal-fido2", "authMethod": "FIDO2" } ] },
                 { "id": "u-ida", "loginName": "ida", "domainName": "corp", "domainId": "7", "steps": [ [ "FGP" ] ],
-                  "tokens": [ { "id": "ida-fgp", "authMethod": "FGP", "product": { "name": "FGP", "policyCategoryName": "Fingerprint" } } ] } ],
+                  "tokens": [ { "id": "ida-fgp", "authMethod": "FGP", "product": { "name": "FGP", "policyCategoryName": "Fingerprint" } } ] },
+                { "id": "u-jo", "loginName": "jo", "domainName": "corp", "domainId": "7", "steps": [ [ "U2F" ] ], "tokens": [] } ],
               "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } },
                             "FIDO2": { "options": { "registerDataTimeout": 30, "requestActivationCode": false } },
+                            "FIDO U2F": { "options": { "registerDataTimeout": 30, "requestActivationCode": false } },
                             "Fingerprint": { "options": { "training": 2, "minFingersAllowed": 1, "requestActivationCode": false } } } }
             """;
 
@@ -115,6 +117,17 @@ namespace Ralmefen.DNA.Client.Tests
             Assert.Contains("Ready to use", _host.Run("ok"));
 
             Assert.Contains("The token is registered", _host.Run("tap Select"));
+            _host.Run("ok");
+            await SignedInAsync(sid);
+        }
+
+        [Fact]
+        public async Task NewU2fKey_IsRegistered_ThenSignsTheLogonIn()
+        {
+            var sid = await EnrolAndRaiseLogonAsync("jo");
+            Assert.Contains("register a new one?", _host.Run("wait Token not found"));
+            _host.Run("yes");
+            Assert.Contains("(RegisterLogonTokenView)", _host.Run("wait The token is registered"));
             _host.Run("ok");
             await SignedInAsync(sid);
         }

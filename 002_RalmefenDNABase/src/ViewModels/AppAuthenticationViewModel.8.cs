@@ -168,6 +168,12 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                                         this.IsEnabledVerifyButton = false;
 
+                                        this._standByTokenRegisterRequest.IsRegister = true;
+
+                                        this._standByTokenRegisterRequest.AuthMethod = this._selectedAuthMethod.Name.Value;
+
+                                        this._standByTokenRegisterRequest.TokenAssignmentId = null;
+
                                         this.OpenRegisterTokenView();
                                     }
                                     return;

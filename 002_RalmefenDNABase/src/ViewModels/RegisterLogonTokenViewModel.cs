@@ -12,6 +12,7 @@ using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Base.Services;
 using Ralmefen.DNA.Base.Util;
 using Ralmefen.DNA.Base.ViewModels.Common;
+using Ralmefen.DNA.Common;
 using Ralmefen.DNA.Common.Fido2;
 using Ralmefen.DNA.Common.Interfaces;
 
@@ -20,9 +21,11 @@ namespace Ralmefen.DNA.Base.ViewModels
     /// <summary>
     /// Registers or activates the logon token a sign-in asked for. Keystroke and fingerprint
     /// tokens go on to their training pages; a new FIDO2 key is picked from the attached keys and
-    /// registered with the server (a key without a PIN gets one first); registering other kinds
-    /// here is not supported. An inactive token is activated with a code sent through a message
-    /// channel, and gets its PIN when the policy asks for one.
+    /// registered with the server (a key without a PIN gets one first); a U2F key, this device's
+    /// print or an access card is read and registered (with its PIN when the policy asks for one),
+    /// and a refused device print has its token updated to this device. An inactive token is
+    /// activated with a code sent through a message channel, and gets its PIN when the policy asks
+    /// for one.
     /// </summary>
     public class RegisterLogonTokenViewModel : BaseViewModel
     {
@@ -30,12 +33,16 @@ namespace Ralmefen.DNA.Base.ViewModels
         private readonly TokenRegisterRequest _request;
         private readonly IAuthenticationService _authenticationService;
         private readonly IFidoU2fService _fidoU2fService;
+        private readonly IDeviceService _deviceService;
+        private readonly IAccessCardService _accessCardService;
         private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private Fido2DeviceItemViewModel _selectedDevice;
         private bool _activationVisible;
         private bool _pinSetupVisible;
         private string _fido2Pin;
         private bool _trainingOpened;
+        private bool _registerStarted;
+        private bool _registered;
 
         public ObservableCollection<Fido2DeviceItemViewModel> Fido2Devices { get; private set; }
         public bool IsFido2 { get; }
@@ -69,16 +76,18 @@ namespace Ralmefen.DNA.Base.ViewModels
         public ICommand CancelCommand { get; private set; }
 
         public RegisterLogonTokenViewModel(ILoggerService loggerService, IAppStyles appStyles, IPlatformService platformService, IAuthenticationService authenticationService,
-            IFidoU2fService fidoU2fService, IDeviceService deviceService, ILocalDatabaseService localDatabaseService, TokenRegisterRequest request)
+            IFidoU2fService fidoU2fService, IDeviceService deviceService, ILocalDatabaseService localDatabaseService, IAccessCardService accessCardService, TokenRegisterRequest request)
             : base(loggerService, appStyles, platformService, "RegisterLogonTokenVM")
         {
             _request = request;
             _authenticationService = authenticationService;
             _fidoU2fService = fidoU2fService;
+            _deviceService = deviceService;
+            _accessCardService = accessCardService;
             Fido2Devices = new ObservableCollection<Fido2DeviceItemViewModel>();
             IsFido2 = request.IsRegister && request.AuthMethod == AuthMethodEnum.FIDO2;
             Title = TextProvider.GetValue(request.IsRegister ? "register_token_dialog_title" : "activate_token");
-            GuideMessage = IsFido2 ? TextProvider.GetValue("select_fido2_key") : TextProvider.GetValue("token_activate_message");
+            GuideMessage = TextProvider.GetValue(IsFido2 ? "select_fido2_key" : request.IsRegister ? "register_token_title" : "token_activate_message");
 
             MessageChannelsViewModel = new MessageChannelsViewModel(loggerService, appStyles, platformService, deviceService, authenticationService, localDatabaseService, new MessageSendVMRequest
             {
@@ -139,9 +148,17 @@ namespace Ralmefen.DNA.Base.ViewModels
                 }
                 await LoadFido2DevicesAsync().ConfigureAwait(true);
             }
-            else if (_request.IsRegister)
+            else if (_request.IsRegister && !_registerStarted)
             {
-                ErrorMessage = TextProvider.GetValue("not_supported");
+                _registerStarted = true;
+                // A new U2F key or access card gets its PIN before it is registered.
+                if (_request.RequirePin && _request.AuthMethod != AuthMethodEnum.PCDNA)
+                {
+                    PinSetupVisible = true;
+                    DisplayMessage(TextProvider.GetValue("set_pin"), false);
+                    return;
+                }
+                await RegisterTokenAsync().ConfigureAwait(true);
             }
             else
             {
@@ -158,6 +175,7 @@ namespace Ralmefen.DNA.Base.ViewModels
         /// </summary>
         public void ClearTasks()
         {
+            _accessCardService.StopNFCListening();
             _cancellationTokenSource.Cancel();
             _cancellationTokenSource = new CancellationTokenSource();
         }
@@ -294,6 +312,11 @@ namespace Ralmefen.DNA.Base.ViewModels
                 await RegisterFido2DeviceAsync().ConfigureAwait(true);
                 return;
             }
+            if (_request.IsRegister && !_registered)
+            {
+                await RegisterTokenAsync().ConfigureAwait(true);
+                return;
+            }
             if (ActivationVisible)
             {
                 await ActivateTokenAsync().ConfigureAwait(true);
@@ -353,6 +376,110 @@ namespace Ralmefen.DNA.Base.ViewModels
                 }
                 PlatformService.Fido2NewPIN = null;
                 _request.TokenAssignmentId = registerResult.Data.Result?.TokenAssignmentId ?? registerResult.Data.Result?.Id;
+                await FinishStepAsync(_request.RequestActivationCode).ConfigureAwait(true);
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        /// <summary>
+        /// Registers the new token of the request's method from what this device reads: a U2F key's
+        /// answer to the server's challenge, this device's print, or an access card's uid. A device
+        /// print the server refused updates its token to this device.
+        /// </summary>
+        private async Task RegisterTokenAsync()
+        {
+            var pin = PinSetupVisible ? PinValidationViewModel.Pin.Value : null;
+            if (PinSetupVisible && !PinValidationViewModel.IsValidPin)
+            {
+                return;
+            }
+            try
+            {
+                IsBusy = true;
+                ErrorMessage = string.Empty;
+                object token;
+                if (_request.AuthMethod == AuthMethodEnum.U2F)
+                {
+                    var preRegister = await _authenticationService.PreRegisterDevice(Manufacturer, "U2F", "U2F").ConfigureAwait(true);
+                    if (preRegister.Code != 200 || preRegister.Data?.Error != 0 || preRegister.Data.Result?.RegisterRequestData == null)
+                    {
+                        ShowApiError(preRegister.Code, preRegister.ErrorMessage, preRegister.Data?.Error);
+                        return;
+                    }
+                    var registerRequest = JsonConvert.DeserializeObject<RegisterRequest>(preRegister.Data.Result.RegisterRequestData);
+                    DisplayMessage(TextProvider.GetValue("please_touch_key_when_light_blink"), false);
+                    var deviceResult = await _fidoU2fService.RegisterWithChallenge(preRegister.Data.Result.RegisterRequestData, registerRequest.Challenge, registerRequest.AppId,
+                        _request.Username, message => { }, _cancellationTokenSource.Token).ConfigureAwait(true);
+                    if (deviceResult.Status != FidoResultStatus.Success)
+                    {
+                        ErrorMessage = deviceResult.ErrorMessage;
+                        return;
+                    }
+                    token = new FidoRegistrationToken { RegisterResponse = deviceResult.DeviceResult, Pin = pin };
+                }
+                else if (_request.AuthMethod == AuthMethodEnum.PCDNA)
+                {
+                    var devicePrintResult = await _deviceService.GetDevicePrint(_request.SsoUrl ?? "", _request.SessionId, 0, 0, _cancellationTokenSource.Token,
+                        PlatformService.GetDecryptDataForPlatform, PlatformService.GetEncryptDataForPlatform).ConfigureAwait(true);
+                    if (!devicePrintResult.Success)
+                    {
+                        ErrorMessage = string.IsNullOrEmpty(devicePrintResult.ErrorMessage) ? TextProvider.GetValue("getting_deviceid_failed") : devicePrintResult.ErrorMessage;
+                        return;
+                    }
+                    var devicePrint = JsonConvert.DeserializeObject<DeviePrintResult>(devicePrintResult.Content);
+                    if (_request.ErrorCode == 401 && !string.IsNullOrEmpty(_request.TokenAssignmentId))
+                    {
+                        var updateResult = await _authenticationService.UpdateDevice(new RegistrationDevice
+                        {
+                            TokenAssignmentId = _request.TokenAssignmentId,
+                            DeviceId = devicePrint.Token?.DeviceId
+                        }).ConfigureAwait(true);
+                        if (updateResult.Code != 200 || updateResult.Data?.Error != 0)
+                        {
+                            ShowApiError(updateResult.Code, updateResult.ErrorMessage, updateResult.Data?.Error);
+                            return;
+                        }
+                        _registered = true;
+                        await FinishStepAsync(false).ConfigureAwait(true);
+                        return;
+                    }
+                    token = new DeviceRegistrationToken { DevicePrint = devicePrint.DevicePrint, DeviceId = devicePrint.Token?.DeviceId };
+                }
+                else if (_request.AuthMethod == AuthMethodEnum.ACCESS_CARD)
+                {
+                    DisplayMessage(TextProvider.GetValue(PlatformService.IsMobile ? "touch_accesscard_message_mobile" : "touch_accesscard_message_desktop"), false);
+                    var cardRead = new TaskCompletionSource<string>();
+                    _accessCardService.GetNFCCardId((tagId, uuid) => cardRead.TrySetResult(tagId == "notsupported" ? null : uuid));
+                    var uid = (await cardRead.Task.ConfigureAwait(true))?.Replace(" ", "");
+                    if (string.IsNullOrEmpty(uid) || uid == "cardreadfailed" || uid == "devicenotfound")
+                    {
+                        ErrorMessage = TextProvider.GetValue("failed_accesscard_data");
+                        return;
+                    }
+                    token = new AccessCardRegistrationToken { Uid = uid, Pin = pin };
+                }
+                else
+                {
+                    ErrorMessage = TextProvider.GetValue("not_supported");
+                    return;
+                }
+                var registerResult = await _authenticationService.RegisterDevice(token, Manufacturer, _request.AuthMethod.ToString()).ConfigureAwait(true);
+                if (registerResult.Code != 200 || registerResult.Data?.Error != 0)
+                {
+                    ShowApiError(registerResult.Code, registerResult.ErrorMessage, registerResult.Data?.Error);
+                    return;
+                }
+                _registered = true;
+                PinSetupVisible = false;
+                _request.TokenAssignmentId = registerResult.Data.Result?.TokenAssignmentId ?? registerResult.Data.Result?.Id;
+                // The PIN was set with the registration, so activation does not ask for it again.
+                if (pin != null)
+                {
+                    _request.RequirePin = false;
+                }
                 await FinishStepAsync(_request.RequestActivationCode).ConfigureAwait(true);
             }
             finally

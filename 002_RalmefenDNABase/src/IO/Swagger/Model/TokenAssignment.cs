@@ -120,6 +120,11 @@ namespace IO.Swagger.Model
     [DataContract]
     public class RegistrationDevice
     {
+        [DataMember(Name = "tokenAssignmentId", EmitDefaultValue = false)]
+        public string TokenAssignmentId { get; set; }
+
+        [DataMember(Name = "deviceId", EmitDefaultValue = false)]
+        public string DeviceId { get; set; }
     }
 
     /// <summary>
