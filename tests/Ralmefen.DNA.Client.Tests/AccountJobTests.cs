@@ -7,13 +7,11 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using authserver::AuthServer;
-using BigGustave;
 using Microsoft.AspNetCore.Builder;
 using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
-using ZXing;
 
 namespace Ralmefen.DNA.Client.Tests
 {
@@ -74,21 +72,8 @@ namespace Ralmefen.DNA.Client.Tests
         }
 
         /// <summary>The screen to scan: a PNG image holding the QR code of the text.</summary>
-        private static string QrImage(string text)
-        {
-            var matrix = new MultiFormatWriter().encode(text, BarcodeFormat.QR_CODE, 300, 300);
-            var png = PngBuilder.Create(matrix.Width, matrix.Height, false);
-            for (var y = 0; y < matrix.Height; y++)
-                for (var x = 0; x < matrix.Width; x++)
-                {
-                    var value = matrix[x, y] ? (byte)0 : (byte)255;
-                    png.SetPixel(value, value, value, x, y);
-                }
-            var file = Path.Combine(HostSettings.DataPath, Guid.NewGuid().ToString("N") + ".png");
-            using (var stream = File.Create(file))
-                png.Save(stream);
-            return file;
-        }
+        private static string QrImage(string text) =>
+            QrScreen.Write(text, Path.Combine(HostSettings.DataPath, Guid.NewGuid().ToString("N") + ".png"));
 
         private void OpenHomeTestPage()
         {
@@ -103,7 +88,8 @@ namespace Ralmefen.DNA.Client.Tests
             _host.Run("wait (RegisterAccountView)");
             Assert.Contains("QR code scan", _host.Run("tap Scan QR code"));
             _host.Run("answer " + QrImage(qr));
-            Assert.StartsWith("== Add account (AddOrEditAccountView)", _host.Run("wait (AddOrEditAccountView)"));
+            var screen = _host.Run("wait (AddOrEditAccountView)");
+            Assert.True(screen.StartsWith("== Add account (AddOrEditAccountView)"), screen);
             _host.Run("type Name " + name);
             _host.Run("tap save");
             Assert.Contains(" (AccountHomeView) [menu]", _host.Run("wait (AccountHomeView)"));

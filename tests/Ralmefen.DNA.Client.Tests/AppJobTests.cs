@@ -8,12 +8,10 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using authserver::AuthServer;
-using BigGustave;
 using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
-using ZXing;
 
 namespace Ralmefen.DNA.Client.Tests
 {
@@ -215,20 +213,7 @@ namespace Ralmefen.DNA.Client.Tests
         }
 
         /// <summary>The screen to scan: a PNG image holding the QR code of the text.</summary>
-        private static string QrImage(string text)
-        {
-            var matrix = new MultiFormatWriter().encode(text, BarcodeFormat.QR_CODE, 300, 300);
-            var png = PngBuilder.Create(matrix.Width, matrix.Height, false);
-            for (var y = 0; y < matrix.Height; y++)
-                for (var x = 0; x < matrix.Width; x++)
-                {
-                    var value = matrix[x, y] ? (byte)0 : (byte)255;
-                    png.SetPixel(value, value, value, x, y);
-                }
-            var file = Path.Combine(HostSettings.DataPath, Guid.NewGuid().ToString("N") + ".png");
-            using (var stream = File.Create(file))
-                png.Save(stream);
-            return file;
-        }
+        private static string QrImage(string text) =>
+            QrScreen.Write(text, Path.Combine(HostSettings.DataPath, Guid.NewGuid().ToString("N") + ".png"));
     }
 }

@@ -10,13 +10,11 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using authserver::AuthServer;
-using BigGustave;
 using Microsoft.AspNetCore.Builder;
 using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
-using ZXing;
 
 namespace Ralmefen.DNA.Client.Tests
 {
@@ -118,14 +116,7 @@ namespace Ralmefen.DNA.Client.Tests
         /// <summary>Enrols the user from the enrolment QR code (a PNG "screen"), then raises a logon request for them.</summary>
         private async Task<string> EnrolAndRaiseLogonAsync(string user)
         {
-            var matrix = new MultiFormatWriter().encode((string)(await Admin("enrol?user=" + user))["qr"], BarcodeFormat.QR_CODE, 300, 300);
-            var png = PngBuilder.Create(matrix.Width, matrix.Height, false);
-            for (var y = 0; y < matrix.Height; y++)
-                for (var x = 0; x < matrix.Width; x++)
-                    png.SetPixel(matrix[x, y] ? (byte)0 : (byte)255, matrix[x, y] ? (byte)0 : (byte)255, matrix[x, y] ? (byte)0 : (byte)255, x, y);
-            var file = Path.Combine(HostSettings.DataPath, "enrol.png");
-            using (var stream = File.Create(file))
-                png.Save(stream);
+            var file = QrScreen.Write((string)(await Admin("enrol?user=" + user))["qr"], Path.Combine(HostSettings.DataPath, "enrol.png"));
             _host.Run("tap Scan QR code");
             Assert.Contains("(AddOrEditAccountView)", _host.Run("answer " + file));
             Assert.Contains("(AccountHomeView)", _host.Run("tap save"));

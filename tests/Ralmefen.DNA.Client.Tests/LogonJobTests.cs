@@ -7,13 +7,11 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using authserver::AuthServer;
-using BigGustave;
 using Microsoft.AspNetCore.Builder;
 using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
-using ZXing;
 
 namespace Ralmefen.DNA.Client.Tests
 {
@@ -84,16 +82,10 @@ namespace Ralmefen.DNA.Client.Tests
         /// <summary>Enrols the user from the QR code "on screen" (a PNG file), then raises a logon request for them.</summary>
         private async Task<string> EnrolAndRaiseLogonAsync(string user)
         {
-            var matrix = new MultiFormatWriter().encode((string)(await Admin("enrol?user=" + user))["qr"], BarcodeFormat.QR_CODE, 300, 300);
-            var png = PngBuilder.Create(matrix.Width, matrix.Height, false);
-            for (var y = 0; y < matrix.Height; y++)
-                for (var x = 0; x < matrix.Width; x++)
-                    png.SetPixel(matrix[x, y] ? (byte)0 : (byte)255, matrix[x, y] ? (byte)0 : (byte)255, matrix[x, y] ? (byte)0 : (byte)255, x, y);
-            var file = Path.Combine(HostSettings.DataPath, "enrol.png");
-            using (var stream = File.Create(file))
-                png.Save(stream);
+            var file = QrScreen.Write((string)(await Admin("enrol?user=" + user))["qr"], Path.Combine(HostSettings.DataPath, "enrol.png"));
             _host.Run("tap Scan QR code");
-            Assert.Contains("(AddOrEditAccountView)", _host.Run("answer " + file));
+            var screen = _host.Run("answer " + file);
+            Assert.True(screen.Contains("(AddOrEditAccountView)"), screen);
             Assert.Contains("(AccountHomeView)", _host.Run("tap save"));
             return await RaiseLogonAsync(user);
         }
