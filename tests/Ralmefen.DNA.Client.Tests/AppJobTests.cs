@@ -206,8 +206,9 @@ namespace Ralmefen.DNA.Client.Tests
             _host.Run("type Current PIN 1357");
             _host.Run("type Password 135792");
             _host.Run("type Confirm PIN 135792");
-            var back = TapLast("Change PIN");
-            Assert.Contains("(AddOrEditAccountView)", back);
+            TapLast("Change PIN");
+            var back = _host.Run("wait (AddOrEditAccountView)");
+            Assert.True(back.Contains("(AddOrEditAccountView)"), back);
             Assert.DoesNotContain("Action required", back);
             Assert.Contains("fay (AccountHomeView)", _host.Run("tap save"));
         }
