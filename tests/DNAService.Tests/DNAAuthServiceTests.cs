@@ -118,7 +118,9 @@ namespace DNAService.Tests
 			{
 				var challenge = JsonConvert.SerializeObject(new { challenge = "cmVnaXN0ZXI", version = "U2F_V2", appId = AppId });
 				var register = Task.Run(() => waiting.Service.RegisterWithChallenge(Code(), challenge, AppId, 60));
-				Thread.Sleep(1500);
+				// The cancel must come once the service waits for a key: it clears an earlier cancel just after this message.
+				Assert.True(SpinWait.SpinUntil(() => { lock (waiting.Messages) return waiting.Messages.Contains("waiting_for_device"); }, 30000));
+				Thread.Sleep(500);
 				Assert.Equal("Canceled", other.Service.CancelOperation(Code()).Result);
 				Assert.True(register.Wait(10000));
 				Assert.Equal("Cancelled by user", JsonConvert.DeserializeObject<FidoDeviceResult>(register.Result.Result).ErrorMessage);
