@@ -1,14 +1,7 @@
-extern alias authserver;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using authserver::AuthServer;
-using Microsoft.AspNetCore.Builder;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
@@ -19,7 +12,7 @@ namespace Ralmefen.DNA.Client.Tests
     /// Jobs 5, 11 and 12 run as a user runs them: the app started by the host, signed in to the stand-in server
     /// (in-process on a free loopback port), QR codes "on screen" as PNG files.
     /// </summary>
-    public sealed class AccountJobTests : IAsyncLifetime
+    public sealed class AccountJobTests : HostJobTests
     {
         const string Seed = """
             { "users": [ { "id": "u-1", "loginName": "erin", "domainName": "corp", "domainId": "7", "steps": [ [ "SPASS" ] ],
@@ -29,46 +22,10 @@ namespace Ralmefen.DNA.Client.Tests
               "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } } } }
             """;
 
-        private readonly HttpClient _admin = new HttpClient();
-        private WebApplication _server;
-        private string _baseUrl;
-        private ConsoleHost _host;
-
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            var store = new Store();
-            store.LoadSeed(Seed);
-            _server = AuthServerApp.Build(new[] { "--port", "0" }, store);
-            await _server.StartAsync();
-            _baseUrl = _server.Urls.First();
-
-            DropDatabaseConnection();
-            HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-account-tests-" + Guid.NewGuid().ToString("N"));
-            _host = Program.Start(TextWriter.Null);
-            Assert.Contains("(TutorialsView)", _host.Screen());
-            _host.Run("tap Skip");
-            _host.Run("type 1 1357");
-            _host.Run("type 2 1357");
-            _host.Run("tap Create a PIN");
-            Assert.Contains("(RegisterAccountView) [menu]", _host.Run("wait (RegisterAccountView)"));
-        }
-
-        public async Task DisposeAsync()
-        {
-            _host.Stop();
-            DropDatabaseConnection();
-            Directory.Delete(HostSettings.DataPath, true);
-            await _server.DisposeAsync();
-            _admin.Dispose();
-        }
-
-        private static void DropDatabaseConnection() =>
-            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
-        private async Task<JsonNode> Admin(string call, bool get = false)
-        {
-            var response = get ? await _admin.GetAsync($"{_baseUrl}/admin/{call}") : await _admin.PostAsync($"{_baseUrl}/admin/{call}", null);
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
+            NewDataFolder();
+            await StartAsync(Seed);
         }
 
         /// <summary>The screen to scan: a PNG image holding the QR code of the text.</summary>
@@ -82,7 +39,7 @@ namespace Ralmefen.DNA.Client.Tests
             Assert.StartsWith("==  (HomeView)", _host.Run("wait (HomeView)"));
         }
 
-        private async Task EnrolAsync(string user = "erin", string name = "Erin at work")
+        private async Task EnrolWithNameAsync(string user = "erin", string name = "Erin at work")
         {
             var qr = (string)(await Admin("enrol?user=" + user))["qr"];
             _host.Run("wait (RegisterAccountView)");
@@ -98,7 +55,7 @@ namespace Ralmefen.DNA.Client.Tests
         [Fact]
         public async Task EnrolmentQrCode_RegistersStoresAndConnectsTheChannel()
         {
-            await EnrolAsync();
+            await EnrolWithNameAsync();
 
             Assert.Contains("item \"E Erin at work corp\"", _host.Run("menu"));
             var logon = await Admin("logon?user=erin&app=Portal");
@@ -109,7 +66,7 @@ namespace Ralmefen.DNA.Client.Tests
         [Fact]
         public async Task RenamedAccount_ShowsItsNewNameOnItsHomePage()
         {
-            await EnrolAsync();
+            await EnrolWithNameAsync();
             _host.Run("tap Edit account");
             _host.Run("type Name Erin");
             _host.Run("tap save");
@@ -119,10 +76,10 @@ namespace Ralmefen.DNA.Client.Tests
         [Fact]
         public async Task VerificationPage_OffersTheAccountsWithTheDefaultChosen_DenyCloses()
         {
-            await EnrolAsync();
+            await EnrolWithNameAsync();
             _host.Run("menu");
             _host.Run("tap Add account");
-            await EnrolAsync("frank", "Frank");
+            await EnrolWithNameAsync("frank", "Frank");
             _host.Run("menu");
             _host.Run("tap Frank");
             _host.Run("wait == Frank (AccountHomeView)");

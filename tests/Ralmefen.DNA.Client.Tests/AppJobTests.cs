@@ -3,12 +3,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using authserver::AuthServer;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
@@ -25,7 +23,7 @@ namespace Ralmefen.DNA.Client.Tests
 
         public AppJobTests()
         {
-            DropDatabaseConnection();
+            HostJobTests.DropDatabaseConnection();
             HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-app-tests-" + Guid.NewGuid().ToString("N"));
             _host = Program.Start(TextWriter.Null);
             Assert.Contains("(TutorialsView)", _host.Run("wait (TutorialsView)"));
@@ -34,12 +32,9 @@ namespace Ralmefen.DNA.Client.Tests
         public void Dispose()
         {
             _host.Stop();
-            DropDatabaseConnection();
+            HostJobTests.DropDatabaseConnection();
             Directory.Delete(HostSettings.DataPath, true);
         }
-
-        private static void DropDatabaseConnection() =>
-            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         private void CreatePin(string pin)
         {

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using IO.Swagger.Model;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Base.ViewModels;
 using Ralmefen.DNA.Client.Services;
@@ -28,7 +26,7 @@ namespace Ralmefen.DNA.Client.Tests
         /// </summary>
         private static ConsoleHost OpenShell()
         {
-            DropDatabaseConnection();
+            HostJobTests.DropDatabaseConnection();
             HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-client-tests-" + Guid.NewGuid().ToString("N"));
             var host = Program.Start(TextWriter.Null);
             Assert.Contains("(TutorialsView)", host.Screen());
@@ -43,12 +41,9 @@ namespace Ralmefen.DNA.Client.Tests
         private static void Close(ConsoleHost host)
         {
             host.Stop();
-            DropDatabaseConnection();
+            HostJobTests.DropDatabaseConnection();
             Directory.Delete(HostSettings.DataPath, true);
         }
-
-        private static void DropDatabaseConnection() =>
-            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         private static Page CurrentPage(ConsoleHost host) => host.Loop.Invoke(() =>
             ((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage ?? Application.Current.MainPage);

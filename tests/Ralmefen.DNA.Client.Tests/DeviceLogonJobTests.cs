@@ -1,17 +1,10 @@
-extern alias authserver;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using authserver::AuthServer;
-using Microsoft.AspNetCore.Builder;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
@@ -22,12 +15,8 @@ namespace Ralmefen.DNA.Client.Tests
     /// Job 9 with the device-bound and biometric methods, and job 10, run as a user runs them: the app started by the
     /// host (software reader, camera, card reader and security key), enrolled with the stand-in server in-process.
     /// </summary>
-    public sealed class DeviceLogonJobTests : IAsyncLifetime
+    public sealed class DeviceLogonJobTests : HostJobTests
     {
-        private readonly HttpClient _admin = new HttpClient();
-        private WebApplication _server;
-        private string _baseUrl;
-        private ConsoleHost _host;
         private string _finger, _face, _keys;
 
         private static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -43,11 +32,9 @@ namespace Ralmefen.DNA.Client.Tests
                 $$"""{ "Id": "{{handle}}", "RpId": "{{appId}}", "Key": "{{Convert.ToBase64String(key.ExportPkcs8PrivateKey())}}", "Count": 0 }""");
         }
 
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            DropDatabaseConnection();
-            HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-device-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(HostSettings.DataPath);
+            NewDataFolder();
             _finger = Path.Combine(HostSettings.DataPath, "finger.png");
             _face = Path.Combine(HostSettings.DataPath, "face.png");
             File.WriteAllBytes(_finger, Encoding.UTF8.GetBytes("left index finger"));
@@ -58,8 +45,7 @@ namespace Ralmefen.DNA.Client.Tests
             File.WriteAllText(HostSettings.File("securitykey.json"), $$"""{ "PinRetries": 8, "Credentials": [ {{fido2.Credential}} ] }""");
             File.WriteAllText(HostSettings.File("accesscard.txt"), "04a1b2c3");
 
-            var store = new Store();
-            store.LoadSeed($$"""
+            await StartAsync($$"""
                 { "users": [
                     { "id": "u-kim", "loginName": "kim", "domainName": "corp", "domainId": "7",
                       "steps": [ [ "KSBIO" ], [ "FGP" ], [ "FPR" ], [ "ACCESS_CARD" ], [ "LOCAL_AUTH" ], [ "U2F" ], [ "FIDO2" ] ],
@@ -81,45 +67,12 @@ namespace Ralmefen.DNA.Client.Tests
                                 "FIDO U2F": { "options": { "registerDataTimeout": 30 } }, "FIDO2": { "options": { "registerDataTimeout": 30 } },
                                 "Static Password": { "options": { "pinLength": 8, "pinCharacters": "N,U,L" } } } }
                 """);
-            _server = AuthServerApp.Build(new[] { "--port", "0" }, store);
-            await _server.StartAsync();
-            _baseUrl = _server.Urls.First();
-
-            _host = Program.Start(TextWriter.Null);
-            Assert.Contains("(TutorialsView)", _host.Screen());
-            _host.Run("tap Skip");
-            _host.Run("type 1 1357");
-            _host.Run("type 2 1357");
-            _host.Run("tap Create a PIN");
-            var start = _host.Run("wait (RegisterAccountView)");
-            Assert.True(start.Contains("(RegisterAccountView) [menu]"), start);
-        }
-
-        public async Task DisposeAsync()
-        {
-            _host.Stop();
-            DropDatabaseConnection();
-            Directory.Delete(HostSettings.DataPath, true);
-            await _server.DisposeAsync();
-            _admin.Dispose();
-        }
-
-        private static void DropDatabaseConnection() =>
-            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
-        private async Task<JsonNode> Admin(string call, bool get = false)
-        {
-            var response = get ? await _admin.GetAsync($"{_baseUrl}/admin/{call}") : await _admin.PostAsync($"{_baseUrl}/admin/{call}", null);
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
         }
 
         /// <summary>Enrols the user from the enrolment QR code (a PNG "screen"), then raises a logon request for them.</summary>
         private async Task<string> EnrolAndRaiseLogonAsync(string user)
         {
-            var file = QrScreen.Write((string)(await Admin("enrol?user=" + user))["qr"], Path.Combine(HostSettings.DataPath, "enrol.png"));
-            _host.Run("tap Scan QR code");
-            Assert.Contains("(AddOrEditAccountView)", _host.Run("answer " + file));
-            Assert.Contains("(AccountHomeView)", _host.Run("tap save"));
+            await EnrolAsync(user);
             var sid = (string)(await Admin($"logon?user={user}&app=Portal"))["sid"];
             Assert.Contains("Portal (AppAuthenticationView)", _host.Run("wait (AppAuthenticationView)"));
             return sid;

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
@@ -15,8 +13,7 @@ namespace Ralmefen.DNA.Client.Tests
         public void FirstRunTakesPinTwiceAndNextStartOpensUnlockScreen()
         {
             // The app keeps one database connection per process: a new data folder needs a new one.
-            var connection = typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static);
-            connection.SetValue(null, null);
+            HostJobTests.DropDatabaseConnection();
             HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-host-test-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -38,7 +35,7 @@ namespace Ralmefen.DNA.Client.Tests
             }
             finally
             {
-                connection.SetValue(null, null);
+                HostJobTests.DropDatabaseConnection();
                 Directory.Delete(HostSettings.DataPath, true);
             }
         }

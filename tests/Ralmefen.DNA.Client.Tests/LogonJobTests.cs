@@ -1,14 +1,8 @@
-extern alias authserver;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using authserver::AuthServer;
-using Microsoft.AspNetCore.Builder;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
@@ -19,7 +13,7 @@ namespace Ralmefen.DNA.Client.Tests
     /// Jobs 8 and 9 run as a user runs them: the app started by the host and enrolled with the stand-in server
     /// (in-process on a free loopback port), which pushes logon requests over the account's websocket channel.
     /// </summary>
-    public sealed class LogonJobTests : IAsyncLifetime
+    public sealed class LogonJobTests : HostJobTests
     {
         const string Seed = """
             { "users": [
@@ -37,56 +31,16 @@ namespace Ralmefen.DNA.Client.Tests
               "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } }, "GRID": { "options": { "pinUsage": "I" } } } }
             """;
 
-        private readonly HttpClient _admin = new HttpClient();
-        private WebApplication _server;
-        private string _baseUrl;
-        private ConsoleHost _host;
-
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            var store = new Store();
-            store.LoadSeed(Seed);
-            _server = AuthServerApp.Build(new[] { "--port", "0" }, store);
-            await _server.StartAsync();
-            _baseUrl = _server.Urls.First();
-
-            DropDatabaseConnection();
-            HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-logon-tests-" + Guid.NewGuid().ToString("N"));
-            _host = Program.Start(TextWriter.Null);
-            Assert.Contains("(TutorialsView)", _host.Screen());
-            _host.Run("tap Skip");
-            _host.Run("type 1 1357");
-            _host.Run("type 2 1357");
-            _host.Run("tap Create a PIN");
-            Assert.Contains("(RegisterAccountView) [menu]", _host.Run("wait (RegisterAccountView)"));
-        }
-
-        public async Task DisposeAsync()
-        {
-            _host.Stop();
-            DropDatabaseConnection();
-            Directory.Delete(HostSettings.DataPath, true);
-            await _server.DisposeAsync();
-            _admin.Dispose();
-        }
-
-        private static void DropDatabaseConnection() =>
-            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
-        private async Task<JsonNode> Admin(string call, bool get = false)
-        {
-            var response = get ? await _admin.GetAsync($"{_baseUrl}/admin/{call}") : await _admin.PostAsync($"{_baseUrl}/admin/{call}", null);
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
+            NewDataFolder();
+            await StartAsync(Seed);
         }
 
         /// <summary>Enrols the user from the QR code "on screen" (a PNG file), then raises a logon request for them.</summary>
         private async Task<string> EnrolAndRaiseLogonAsync(string user)
         {
-            var file = QrScreen.Write((string)(await Admin("enrol?user=" + user))["qr"], Path.Combine(HostSettings.DataPath, "enrol.png"));
-            _host.Run("tap Scan QR code");
-            var screen = _host.Run("answer " + file);
-            Assert.True(screen.Contains("(AddOrEditAccountView)"), screen);
-            Assert.Contains("(AccountHomeView)", _host.Run("tap save"));
+            await EnrolAsync(user);
             return await RaiseLogonAsync(user);
         }
 

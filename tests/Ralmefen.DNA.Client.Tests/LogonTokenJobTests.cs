@@ -1,14 +1,7 @@
-extern alias authserver;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using authserver::AuthServer;
-using Microsoft.AspNetCore.Builder;
-using Ralmefen.DNA.Base.Database;
 using Ralmefen.DNA.DesktopHost;
 using Ralmefen.DNA.DesktopHost.Services;
 using Xunit;
@@ -19,7 +12,7 @@ namespace Ralmefen.DNA.Client.Tests
     /// Job 13 as a user reaches it: a logon request on the sign-in page, whose token is not registered or not trained yet,
     /// leads to RegisterLogonTokenView; the host's software FIDO2 and U2F keys and fingerprint reader, the stand-in server in-process.
     /// </summary>
-    public sealed class LogonTokenJobTests : IAsyncLifetime
+    public sealed class LogonTokenJobTests : HostJobTests
     {
         const string Seed = """
             { "users": [
@@ -34,58 +27,22 @@ namespace Ralmefen.DNA.Client.Tests
                             "Fingerprint": { "options": { "training": 2, "minFingersAllowed": 1, "requestActivationCode": false } } } }
             """;
 
-        private readonly HttpClient _admin = new HttpClient();
-        private WebApplication _server;
-        private string _baseUrl;
-        private ConsoleHost _host;
-
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            var store = new Store();
-            store.LoadSeed(Seed);
-            _server = AuthServerApp.Build(new[] { "--port", "0" }, store);
-            await _server.StartAsync();
-            _baseUrl = _server.Urls.First();
-
-            DropDatabaseConnection();
-            HostSettings.DataPath = Path.Combine(Path.GetTempPath(), "dna-token-tests-" + Guid.NewGuid().ToString("N"));
-            _host = Program.Start(TextWriter.Null);
-            Assert.Contains("(TutorialsView)", _host.Screen());
-            _host.Run("tap Skip");
-            _host.Run("type 1 1357");
-            _host.Run("type 2 1357");
-            _host.Run("tap Create a PIN");
-            Assert.Contains("(RegisterAccountView) [menu]", _host.Run("wait (RegisterAccountView)"));
+            NewDataFolder();
+            await StartAsync(Seed);
         }
 
-        public async Task DisposeAsync()
+        public override async Task DisposeAsync()
         {
-            _host.Stop();
+            await base.DisposeAsync();
             Environment.SetEnvironmentVariable("DNA_FINGERPRINT_IMAGE", null);
-            DropDatabaseConnection();
-            Directory.Delete(HostSettings.DataPath, true);
-            await _server.DisposeAsync();
-            _admin.Dispose();
-        }
-
-        private static void DropDatabaseConnection() =>
-            typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-
-        private async Task<JsonNode> Admin(string call, bool get = false)
-        {
-            var response = get ? await _admin.GetAsync($"{_baseUrl}/admin/{call}") : await _admin.PostAsync($"{_baseUrl}/admin/{call}", null);
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
         }
 
         /// <summary>Enrols the user from the QR code "on screen" (a PNG file), then raises a logon request for them.</summary>
         private async Task<string> EnrolAndRaiseLogonAsync(string user)
         {
-            var file = QrScreen.Write((string)(await Admin("enrol?user=" + user))["qr"], Path.Combine(HostSettings.DataPath, "enrol.png"));
-            _host.Run("tap Scan QR code");
-            _host.Run("answer " + file);
-            Assert.Contains("(AddOrEditAccountView)", _host.Run("wait (AddOrEditAccountView)"));
-            _host.Run("tap save");
-            Assert.Contains("(AccountHomeView)", _host.Run("wait (AccountHomeView)"));
+            await EnrolAsync(user);
             return (string)(await Admin($"logon?user={user}&app=Portal"))["sid"];
         }
 
