@@ -23,7 +23,7 @@ namespace Ralmefen.DNA.Client.Tests
                 { "id": "u-jo", "loginName": "jo", "domainName": "corp", "domainId": "7", "steps": [ [ "U2F" ] ], "tokens": [] } ],
               "policies": { "Ralmefen Authenticator": { "options": { "sessionTime": 15 } },
                             "FIDO2": { "options": { "registerDataTimeout": 30, "requestActivationCode": false } },
-                            "FIDO U2F": { "options": { "registerDataTimeout": 30, "requestActivationCode": false } },
+                            "FIDO U2F": { "options": { "registerDataTimeout": 30, "enablePin": true, "pinLength": 4, "requestActivationCode": false } },
                             "Fingerprint": { "options": { "training": 2, "minFingersAllowed": 1, "requestActivationCode": false } } } }
             """;
 
@@ -74,9 +74,18 @@ namespace Ralmefen.DNA.Client.Tests
         {
             var sid = await EnrolAndRaiseLogonAsync("jo");
             Assert.Contains("register a new one?", _host.Run("wait Token not found"));
-            _host.Run("yes");
+            Assert.Contains("(RegisterLogonTokenView)", _host.Run("yes"));
+            _host.Run("type PIN 12");
+            _host.Run("type Confirm PIN 12");
+            Assert.Contains("Must be at least 4 characters long.", _host.Run("tap Submit"));
+            _host.Run("type PIN 1357");
+            _host.Run("type Confirm PIN 1357");
+            _host.Run("tap Submit");
             Assert.Contains("(RegisterLogonTokenView)", _host.Run("wait The token is registered"));
             _host.Run("ok");
+            _host.Run("wait Enter PIN");
+            _host.Run("type Enter PIN 1357");
+            _host.Run("tap Continue");
             await SignedInAsync(sid);
         }
 

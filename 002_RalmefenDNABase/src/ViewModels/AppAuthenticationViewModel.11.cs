@@ -1067,6 +1067,11 @@ namespace Ralmefen.DNA.Base.ViewModels
             if (policy != null)
             {
                 _standByTokenRegisterRequest.RequirePin = policy.EnablePin;
+                _standByTokenRegisterRequest.MinPinLength = policy.PinLength;
+                _standByTokenRegisterRequest.PinCharacters = policy.PinCharacters;
+                _standByTokenRegisterRequest.PinSequence = policy.PinSequence;
+                _standByTokenRegisterRequest.Similarity = policy.Similarity;
+                _standByTokenRegisterRequest.PinHistory = policy.PinHistory;
                 _standByTokenRegisterRequest.RequestActivationCode = policy.RequestActivationCode;
                 _standByTokenRegisterRequest.ActivationCodeContactInfo = policy.ContactInfo;
             }
