@@ -343,13 +343,12 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 IsBusy = true;
                 ErrorMessage = string.Empty;
-                var preRegister = await _authenticationService.PreRegisterDevice(Manufacturer, "FIDO2", "FIDO2").ConfigureAwait(true);
-                if (preRegister.Code != 200 || preRegister.Data?.Error != 0 || preRegister.Data.Result?.RegisterRequestData == null)
+                var preRegister = await PreRegisterAsync("FIDO2").ConfigureAwait(true);
+                if (preRegister == null)
                 {
-                    ShowApiError(preRegister.Code, preRegister.ErrorMessage, preRegister.Data?.Error);
                     return;
                 }
-                var registrationData = JsonConvert.DeserializeObject<RegistrationData>(preRegister.Data.Result.RegisterRequestData);
+                var registrationData = JsonConvert.DeserializeObject<RegistrationData>(preRegister.RegisterRequestData);
                 DisplayMessage(TextProvider.GetValue("please_touch_key_when_light_blink"), false);
                 var deviceResult = await _fidoU2fService.Fido2Register(registrationData, Fido2Pin, _selectedDevice.Path, 60, message => { }, _cancellationTokenSource.Token).ConfigureAwait(true);
                 if (deviceResult.ErrorCode != 0)
@@ -366,7 +365,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 var registerResult = await _authenticationService.RegisterDevice(new Fido2RegistrationToken
                 {
                     PublicKeyCredentialJson = JsonConvert.SerializeObject(credential),
-                    RegisterRequestId = preRegister.Data.Result.RegisterRequestId,
+                    RegisterRequestId = preRegister.RegisterRequestId,
                     Pin = Fido2Pin
                 }, Manufacturer, "FIDO2").ConfigureAwait(true);
                 if (registerResult.Code != 200 || registerResult.Data?.Error != 0)
@@ -403,15 +402,14 @@ namespace Ralmefen.DNA.Base.ViewModels
                 object token;
                 if (_request.AuthMethod == AuthMethodEnum.U2F)
                 {
-                    var preRegister = await _authenticationService.PreRegisterDevice(Manufacturer, "U2F", "U2F").ConfigureAwait(true);
-                    if (preRegister.Code != 200 || preRegister.Data?.Error != 0 || preRegister.Data.Result?.RegisterRequestData == null)
+                    var preRegister = await PreRegisterAsync("U2F").ConfigureAwait(true);
+                    if (preRegister == null)
                     {
-                        ShowApiError(preRegister.Code, preRegister.ErrorMessage, preRegister.Data?.Error);
                         return;
                     }
-                    var registerRequest = JsonConvert.DeserializeObject<RegisterRequest>(preRegister.Data.Result.RegisterRequestData);
+                    var registerRequest = JsonConvert.DeserializeObject<RegisterRequest>(preRegister.RegisterRequestData);
                     DisplayMessage(TextProvider.GetValue("please_touch_key_when_light_blink"), false);
-                    var deviceResult = await _fidoU2fService.RegisterWithChallenge(preRegister.Data.Result.RegisterRequestData, registerRequest.Challenge, registerRequest.AppId,
+                    var deviceResult = await _fidoU2fService.RegisterWithChallenge(preRegister.RegisterRequestData, registerRequest.Challenge, registerRequest.AppId,
                         _request.Username, message => { }, _cancellationTokenSource.Token).ConfigureAwait(true);
                     if (deviceResult.Status != FidoResultStatus.Success)
                     {
@@ -557,6 +555,21 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
             await PlatformService.DisplayAlert(TextProvider.GetValue("success"), TextProvider.GetValue("token_registered")).ConfigureAwait(true);
             await PlatformService.NavigateFromAsync().ConfigureAwait(true);
+        }
+
+        /// <summary>
+        /// Asks the server for a security key's register request; null, with the error shown, when
+        /// it gives none.
+        /// </summary>
+        private async Task<U2F> PreRegisterAsync(string method)
+        {
+            var preRegister = await _authenticationService.PreRegisterDevice(Manufacturer, method, method).ConfigureAwait(true);
+            if (preRegister.Code != 200 || preRegister.Data?.Error != 0 || preRegister.Data.Result?.RegisterRequestData == null)
+            {
+                ShowApiError(preRegister.Code, preRegister.ErrorMessage, preRegister.Data?.Error);
+                return null;
+            }
+            return preRegister.Data.Result;
         }
 
         private void ShowApiError(int code, string networkMessage, int? error)
