@@ -354,6 +354,7 @@ namespace Ralmefen.DNA.Client.Wpf.Renderers
                 try
                 {
                     var imr = _frame.ToBitmap();
+                    imr?.Dispose();
 
                     if (imr == null)
                     {
@@ -382,7 +383,9 @@ namespace Ralmefen.DNA.Client.Wpf.Renderers
         {
             // An empty or unreadable frame yields no faces. "Waiting for camera..." appears after
             // more than 20 such frames, then every 21st one after that.
-            if ((image as Mat)?.ToBitmap() == null)
+            var frameBitmap = (image as Mat)?.ToBitmap();
+            frameBitmap?.Dispose();
+            if (frameBitmap == null)
             {
                 if (_nullCount > 20)
                 {
