@@ -66,7 +66,7 @@ namespace Ralmefen.DNA.Client.Wpf.Renderers
         /// </summary>
         private static int GetClearKeyNumber(KeyEventArgs e)
         {
-            int keyNumber = KeyInterop.VirtualKeyFromKey(e.Key);
+            int keyNumber = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             if (keyNumber == 0xA0 || keyNumber == 0xA1) keyNumber = 0x10;
             if (keyNumber == 0xA2 || keyNumber == 0xA3) keyNumber = 0x11;
             if (keyNumber == 0xA4 || keyNumber == 0xA5) keyNumber = 0x12;
