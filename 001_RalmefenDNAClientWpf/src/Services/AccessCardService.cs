@@ -101,10 +101,11 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                             _reader.Disconnect();
                             _reader.Connect();
                             _reader.ActivateCard();
-                            var sw12 = _reader.Exchange("FF CA 00 00 00").SW1SW2;
+                            var resp = _reader.Exchange("FF CA 00 00 00");
+                            var sw12 = resp.SW1SW2;
                             if (sw12 == 0x9000)
                             {
-                                readNfcIdCallback(null,null);
+                                readNfcIdCallback(HexFormatting.ToHexString(resp.Data, true), HexFormatting.ToHexString(resp.Data, true));
                             }
                         }
                         catch (WinSCardException exInner)
@@ -127,10 +128,11 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                             _reader.Disconnect();
                             _reader.Connect();
                             _reader.ActivateCard();
-                            var sw12 = _reader.Exchange("FF CA 00 00 00").SW1SW2;
+                            var resp = _reader.Exchange("FF CA 00 00 00");
+                            var sw12 = resp.SW1SW2;
                             if (sw12 == 0x9000)
                             {
-                                readNfcIdCallback(null, null);
+                                readNfcIdCallback(HexFormatting.ToHexString(resp.Data, true), HexFormatting.ToHexString(resp.Data, true));
                             }
                         }
                         catch (WinSCardException exInner)
