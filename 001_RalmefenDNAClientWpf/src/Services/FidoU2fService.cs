@@ -127,9 +127,9 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // The blocking pipe call runs on a separate task so the awaiting caller is not
-                // blocked. The token only stops a task that has not started yet. A call already in
-                // progress is not interrupted, so the service is told separately in the
-                // TaskCanceledException handler.
+                // blocked. The token only stops a task that has not started yet. For a call already
+                // in progress, the registration below tells the service to stop it.
+                using (cancellationToken.Register(() => { try { pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue)); } catch (Exception) { } }))
                 return await Task.Factory.StartNew(
                                () =>
                                    {
@@ -155,6 +155,10 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                                            _loggerService.Error(LogTag, ex);
                                            return fidoFailedResult;
                                        }
+
+                                       // A call that ended because the caller canceled is
+                                       // reported as canceled.
+                                       cancellationToken.ThrowIfCancellationRequested();
 
                                        // Service-reported errors are checked first, so a failed
                                        // response is never checked for an auth code or parsed.
@@ -204,7 +208,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                                    },
                                cancellationToken);
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 try
                 {
@@ -261,6 +265,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                 fidoStr = JsonConvert.SerializeObject(requests);
                 cancellationToken.ThrowIfCancellationRequested();
 
+                using (cancellationToken.Register(() => { try { pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue)); } catch (Exception) { } }))
                 return await Task.Factory.StartNew(
                                () =>
                                    {
@@ -281,6 +286,8 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                                            _loggerService.Error(LogTag, ex);
                                            return fidoFailedResult;
                                        }
+
+                                       cancellationToken.ThrowIfCancellationRequested();
 
                                        if (res.ErrorCode != 0)
                                        {
@@ -322,7 +329,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                                    },
                                cancellationToken);
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 try
                 {
