@@ -29,8 +29,11 @@ namespace Ralmefen.DNA.Client.Tests
         public abstract Task InitializeAsync();
 
         /// <summary>The SQLite connection of LocalDatabaseService is process-wide; dropping it lets the next app open its own folder.</summary>
-        internal static void DropDatabaseConnection() =>
+        internal static void DropDatabaseConnection()
+        {
+            typeof(LocalDatabaseService).GetField("_isConnectionReady", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             typeof(LocalDatabaseService).GetField("_sqLiteConnection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
 
         /// <summary>A new, empty data folder for the app.</summary>
         protected static void NewDataFolder()

@@ -29,6 +29,11 @@ namespace Ralmefen.DNA.Base.Database
         /// </summary>
         private static SQLiteAsyncConnection _sqLiteConnection;
         /// <summary>
+        /// Set only after the schema has been prepared, so the unlocked check never hands out a
+        /// connection whose tables are still being created.
+        /// </summary>
+        private static volatile bool _isConnectionReady;
+        /// <summary>
         /// Static like the connection, so AddLoginNotification calls from any instance run one at a
         /// time. The other notification methods never take it.
         /// </summary>
@@ -53,12 +58,12 @@ namespace Ralmefen.DNA.Base.Database
 
         /// <summary>
         /// Opens the database on first use and prepares its schema, then returns the cached
-        /// connection without locking. The second null check inside the lock covers two callers who
-        /// both saw null before either finished creating it.
+        /// connection without locking. The second ready check inside the lock covers two callers who
+        /// both saw it unset before either finished creating it.
         /// </summary>
         private SQLiteAsyncConnection GetSQLiteConnection()
         {
-            if (_sqLiteConnection != null)
+            if (_isConnectionReady)
             {
                 return _sqLiteConnection;
             }
@@ -67,7 +72,7 @@ namespace Ralmefen.DNA.Base.Database
             // instances could each enter this block at the same time.
             lock (this)
             {
-                if (_sqLiteConnection != null)
+                if (_isConnectionReady)
                 {
                     return _sqLiteConnection;
                 }
@@ -125,6 +130,7 @@ namespace Ralmefen.DNA.Base.Database
                 _sqLiteConnection.CreateTableAsync<DbKeyVaultBase>().Wait();
                 _sqLiteConnection.CreateTableAsync<DbLoginNotificationItem>().Wait();
                 _sqLiteConnection.CreateTableAsync<DbToDeleteAccountItem>().Wait();
+                _isConnectionReady = true;
             }
 
             return _sqLiteConnection;
