@@ -115,6 +115,15 @@ namespace Ralmefen.DNA.Base.Tests.Rules
 
             Assert.Equal((4, 4, 10), (withoutA.PinLength, withoutA.MaxSequentialLength, withoutA.AppIdleLockTimeMinutes));
             Assert.False(withoutA.PINRequiredUppercaseCharacter);
+
+            // Zero on the local policy means no limit, so the account's limits apply.
+            var noLocalLimits = PolicyHelper.GetMergePolicyWithSkipingForAccountId(new List<DbPolicyItem>
+            {
+                Item(Guid.Parse(LocalId), "local", true, new DNAPolicy { LockAppRequired = true, PinLength = 4 }), Items()[1]
+            }, Guid.Empty);
+
+            Assert.Equal((3, 2, 5, 3), (noLocalLimits.MaxSequentialLength, noLocalLimits.MaxSimilarPairs,
+                noLocalLimits.AppIdleLockTimeMinutes, noLocalLimits.MaxPINTriesForLock));
         }
 
         private static (ILocalDatabaseService, IPlatformService, ActivePolicy) Fakes(string loginType)

@@ -126,7 +126,7 @@ namespace Ralmefen.DNA.Base.Helpers
             // example, limits of 3 and 2 merge to 2.
             if(policy.MaxSequentialLength > 0)
             {
-                if(policy.MaxSequentialLength < activePolicy.MaxSequentialLength)
+                if(activePolicy.MaxSequentialLength == 0 || policy.MaxSequentialLength < activePolicy.MaxSequentialLength)
                 {
                     activePolicy.MaxSequentialLength = policy.MaxSequentialLength;
                 }
@@ -141,7 +141,7 @@ namespace Ralmefen.DNA.Base.Helpers
 
             if (policy.MaxSimilarPairs > 0)
             {
-                if (policy.MaxSimilarPairs < activePolicy.MaxSimilarPairs)
+                if (activePolicy.MaxSimilarPairs == 0 || policy.MaxSimilarPairs < activePolicy.MaxSimilarPairs)
                 {
                     activePolicy.MaxSimilarPairs = policy.MaxSimilarPairs;
                 }
@@ -173,7 +173,7 @@ namespace Ralmefen.DNA.Base.Helpers
             // The shortest idle time before lock wins.
             if (policy.AppIdleLockTimeMinutes > 0)
             {
-                if (policy.AppIdleLockTimeMinutes < activePolicy.AppIdleLockTimeMinutes)
+                if (activePolicy.AppIdleLockTimeMinutes == 0 || policy.AppIdleLockTimeMinutes < activePolicy.AppIdleLockTimeMinutes)
                 {
                     activePolicy.AppIdleLockTimeMinutes = policy.AppIdleLockTimeMinutes;
                 }
@@ -189,7 +189,7 @@ namespace Ralmefen.DNA.Base.Helpers
             // The fewest allowed PIN tries wins.
             if(policy.MaxPINTriesForLock > 0)
             {
-                if(policy.MaxPINTriesForLock < activePolicy.MaxPINTriesForLock)
+                if(activePolicy.MaxPINTriesForLock == 0 || policy.MaxPINTriesForLock < activePolicy.MaxPINTriesForLock)
                 {
                     activePolicy.MaxPINTriesForLock = policy.MaxPINTriesForLock;
                 }
@@ -299,7 +299,7 @@ namespace Ralmefen.DNA.Base.Helpers
                 // A value of zero means the account sets no limit, so the comparison is skipped.
                 if (accountPolicy.MaxSequentialLength != 0)
                 {
-                    if (platformService.ActivePolicy.MaxSequentialLength > accountPolicy.MaxSequentialLength)
+                    if (platformService.ActivePolicy.MaxSequentialLength == 0 || platformService.ActivePolicy.MaxSequentialLength > accountPolicy.MaxSequentialLength)
                     {
                         changePinNeed = true;
                     }
@@ -307,7 +307,7 @@ namespace Ralmefen.DNA.Base.Helpers
 
                 if (accountPolicy.MaxSimilarPairs != 0)
                 {
-                    if (platformService.ActivePolicy.MaxSimilarPairs > accountPolicy.MaxSimilarPairs)
+                    if (platformService.ActivePolicy.MaxSimilarPairs == 0 || platformService.ActivePolicy.MaxSimilarPairs > accountPolicy.MaxSimilarPairs)
                     {
                         changePinNeed = true;
                     }
