@@ -160,7 +160,7 @@ namespace Ralmefen.DNA.Base.Services
 
                 messgeReceiveCallback.Invoke(message);
             }
-            while (!result.EndOfMessage);
+            while (_webSocketClient.State == WebSocketState.Open);
         }
         #endregion
     }
