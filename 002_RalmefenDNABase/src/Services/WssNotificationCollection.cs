@@ -113,7 +113,7 @@ namespace Ralmefen.DNA.Base.Services
                     {
                         await ConnectWebSocket(wssService, item.RegistrationIds, item.AccessToken, item.RefreshToken, item.BaseUrl);
                     }
-                    else if (wssService.AccessToken != item.AccessToken)
+                    else if (wssService.AccessToken != item.AccessToken || item.RegistrationIds.Any(i => wssService.Ids.All(j => i.RegistrationId != j.RegistrationId)) || wssService.Ids.Any(i => item.RegistrationIds.All(j => i.RegistrationId != j.RegistrationId)))
                     {
                         var adds = item.RegistrationIds.Where(i => wssService.Ids.All(j => i.RegistrationId != j.RegistrationId)).Select(i => i.RegistrationId).ToList();
                         var remove = wssService.Ids.Where(i => item.RegistrationIds.All(j => i.RegistrationId != j.RegistrationId)).Select(i => i.RegistrationId).ToList();
@@ -130,6 +130,7 @@ namespace Ralmefen.DNA.Base.Services
                         // server view even if the send fails.
                         wssService.Ids = item.RegistrationIds;
                         await wssService.SendMessage(wssUpdateMessage);
+                        wssService.UpdateTokens(item.RefreshToken, item.AccessToken);
                     }
                 }
                 else
@@ -191,7 +192,7 @@ namespace Ralmefen.DNA.Base.Services
       /// </summary>
       public async Task RefreshAll()
       {
-        foreach (var item in _websocketNotificationServices)
+        foreach (var item in _websocketNotificationServices.ToList())
         {
           if (!item.IsConnected)
             await ConnectWebSocket(item, item.Ids, item.AccessToken, item.RefreshToken, item.BaseUrl);
@@ -215,17 +216,18 @@ namespace Ralmefen.DNA.Base.Services
         }
 
         /// <summary>
-        /// Each disconnect is awaited in turn and the list is then emptied, so a later update
-        /// creates fresh services.
+        /// Each disconnect is awaited in turn and those services are then removed from the list,
+        /// so a later update creates fresh services.
         /// </summary>
         public async void DisconnectAll()
         {
-            foreach (var item in _websocketNotificationServices)
+            var services = _websocketNotificationServices.ToList();
+            foreach (var item in services)
             {
                 await item.DisconnectAsync();
             }
 
-            _websocketNotificationServices.Clear();
+            _websocketNotificationServices.RemoveAll(services.Contains);
         }
 
         private async void HandleWssMessage(IWebsocketNotificationService wssService, WssResponseMessage wssResponse)
@@ -367,15 +369,8 @@ namespace Ralmefen.DNA.Base.Services
 
         private async Task<bool> GetNewToken(IWebsocketNotificationService wssService)
         {
-            // Only one refresh call runs at a time. Starting a new one cancels the previous
-            // request, which may belong to a different service.
-            if (_cancellationTokenSource != null)
-            {
-                _cancellationTokenSource.Cancel();
-                _cancellationTokenSource.Dispose();
-                _cancellationTokenSource = null;
-            }
-
+            // Each refresh call gets its own cancellation source, so starting a new one does not
+            // cancel a request that may belong to a different service.
             _cancellationTokenSource = new CancellationTokenSource();
 
             var result = await _restService.Post<DCSRefreshTokenResponse>(wssService.BaseUrl, "dsc/api/register/refreshDcsToken", new DCSRefreshToken
@@ -411,7 +406,7 @@ namespace Ralmefen.DNA.Base.Services
 
             // If the server returns a different URL, the service is moved to it and reconnected
             // with the new tokens. Otherwise only the tokens held in memory change.
-            if (!string.IsNullOrEmpty(result.Data.Result.DcsUrl) && wssService.Url != result.Data.Result.DcsUrl)
+            if (!string.IsNullOrEmpty(result.Data.Result.DcsUrl) && wssService.Url != GetWsUrlFromHttpUrl(result.Data.Result.DcsUrl))
             {
                 var newSocketUrl = GetWsUrlFromHttpUrl(result.Data.Result.DcsUrl);
 
