@@ -157,7 +157,8 @@ namespace Ralmefen.DNA.Base.ViewModels
                     _fidoTaskCancellationTokenSource.Cancel();
                 }
 
-                _fidoTaskCancellationTokenSource = new CancellationTokenSource();
+                var fidoTokenSource = new CancellationTokenSource();
+                _fidoTaskCancellationTokenSource = fidoTokenSource;
                 LoggerService.Info(LogLevel.Info, Tag, "time out update starting for u2f");
                 // The on-screen countdown and the key read below both use RegisterDataTimeout, so
                 // they end together.
@@ -180,7 +181,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // If this read was cancelled while it was awaited, for example by a newer attempt
                 // or a method switch, its result is dropped so it cannot overwrite the newer
                 // state.
-                if (_fidoTaskCancellationTokenSource.IsCancellationRequested)
+                if (fidoTokenSource.IsCancellationRequested)
                 {
                     LoggerService.Info(LogLevel.Info, Tag, "u2f result received but cancellation is requested");
                     return;
@@ -189,7 +190,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 LoggerService.Info(LogLevel.Info, Tag, "cancelling u2f from update UI method");
                 // The source is cancelled after use so that a later call does not cancel a newer
                 // read by mistake.
-                _fidoTaskCancellationTokenSource?.Cancel();
+                fidoTokenSource.Cancel();
 
                 // The user may have switched away from U2F during the read, so a result for a
                 // method that is no longer selected is ignored.
