@@ -248,7 +248,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // The vault is written before the logon result is checked, so saved secrets are
                 // kept whether logon finished or another step follows.
                 await _localDatabaseService.AddAccountToVault(_selectedAccount.AccountId, tempKeyModelList).ConfigureAwait(false);
-            }).ConfigureAwait(true);
+            }).Unwrap().ConfigureAwait(true);
 
 
             if (result.LogonSuccess.Value)
@@ -284,7 +284,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 return;
             }
 
-            if (_authenticationService.LogonProcedure.LogonStepList == null)
+            if (result.LogonProcedure?.LogonStepList == null)
             {
                 LoggerService.Info(LogLevel.Debug, Tag,
                     "logon steps are empty");
@@ -458,6 +458,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             catch (Exception e)
             {
                 LoggerService.Error(Tag, e);
+                IsBusy = false;
             }
             
 
