@@ -291,6 +291,14 @@ namespace Ralmefen.DNA.Base.ViewModels
                         IsTokenPinVisible = false;
                         ElementVisibilityChangeCallback?.Invoke(2, true);
                     }
+                    else if (_fido2PinIsMandatory)
+                    {
+                        LoggerService.Info(LogLevel.Info, Tag, "pin is mandatory and making the UI for pin");
+                        IsEnabledVerifyButton = true;
+
+                        DisplayMessage(TextProvider.GetValue("please_enter_pin_to_start_authentication"), false);
+                        return;
+                    }
                     else
                     {
                         OtpPin = _verifiedFidoPin;
