@@ -1114,13 +1114,14 @@ namespace Ralmefen.DNA.Base.ViewModels
         }
 
         /// <summary>
-        /// Opens the token view to activate the first inactive token of the selected method.
+        /// Opens the token view to activate the first inactive token of the selected method that needs
+        /// activation.
         /// </summary>
         private void OpenFeedbackView()
         {
             _standByTokenRegisterRequest.IsRegister = false;
             _standByTokenRegisterRequest.AuthMethod = _selectedAuthMethod.Name.Value;
-            _standByTokenRegisterRequest.TokenAssignmentId = TokenAssignments.FirstOrDefault(i => i.Status == "INACTIVE")?.TokenAssignmentId;
+            _standByTokenRegisterRequest.TokenAssignmentId = TokenAssignments.FirstOrDefault(i => i.Status == "INACTIVE" && i.SafeNeedActivation)?.TokenAssignmentId;
             OpenRegisterTokenView();
         }
 

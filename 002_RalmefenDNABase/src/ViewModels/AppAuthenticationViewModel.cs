@@ -332,10 +332,10 @@ namespace Ralmefen.DNA.Base.ViewModels
                             IsEnabledVerifyButton = true;
 
                             _standByTokenRegisterRequest.IsRegister = false;
-                            // Takes the first INACTIVE token, even one that does not need
-                            // activation, so this may not be the token that caused the prompt.
+                            // Takes the first INACTIVE token that needs activation, the kind that
+                            // caused the prompt.
                             _standByTokenRegisterRequest.TokenAssignmentId
-                            = tokenList.Where(i => i.Status == "INACTIVE")
+                            = tokenList.Where(i => i.Status == "INACTIVE" && (bool)i.SafeNeedActivation)
                                .First()
                               .TokenAssignmentId;
 
