@@ -179,7 +179,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             // Each call builds fresh objects, so policy rules added by UpdatePinRules for a
             // previous token are dropped when the view is set up again.
-            _currentCode = new ValidatableObject
+            CurrentCode = new ValidatableObject
             {
                 Value = "",
             };
@@ -187,7 +187,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 ValidationMessage = currentCodeError
             });
-            _newCode = new ValidatableObject()
+            NewCode = new ValidatableObject()
             {
                 Value = ""
             };
@@ -195,7 +195,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 ValidationMessage = newCodeError
             });
-            _confirmCode = new ValidatableObject()
+            ConfirmCode = new ValidatableObject()
             {
                 Value = ""
             };
@@ -503,8 +503,8 @@ namespace Ralmefen.DNA.Base.ViewModels
                 return;
             // Only the new code is stored; the current code is not kept.
             obj.Value = await Task.Factory.StartNew(() => _encryptionService.EncryptString(_newCode.Value)).ConfigureAwait(true);
-            // StartNew with an async lambda returns Task<Task>, so awaiting it waits only until
-            // the first await inside, not for the database write to finish.
+            // StartNew with an async lambda returns Task<Task>; Unwrap makes the await wait for
+            // the database write to finish.
             await Task.Factory.StartNew(async () =>
             {
                 foreach (var item in keyItems)
@@ -515,7 +515,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     }
                 }
                 await _localDatabaseService.AddAccountToVault(_changeSecurityCodesRequest.AccountId, keyItems).ConfigureAwait(false);
-            }).ConfigureAwait(true);
+            }).Unwrap().ConfigureAwait(true);
 
         }
     }
