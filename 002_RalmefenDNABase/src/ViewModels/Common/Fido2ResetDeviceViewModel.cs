@@ -74,14 +74,14 @@ namespace Ralmefen.DNA.Base.ViewModels.Common
 
 		private async Task ResetFidoToken()
 		{
+			// A non-null source means an operation is already running, so repeated submits are
+			// ignored until the finally block clears it.
+			if (_fidoTaskCancellationTokenSource != null)
+			{
+				return;
+			}
 			try
 			{
-				// A non-null source means an operation is already running, so repeated submits are
-				// ignored until the finally block clears it.
-				if (_fidoTaskCancellationTokenSource != null)
-				{
-					return;
-				}
 				_fidoTaskCancellationTokenSource = new CancellationTokenSource();
 				IsBusy = true;
 
@@ -130,6 +130,10 @@ namespace Ralmefen.DNA.Base.ViewModels.Common
 							GuideMessage = TextProvider.GetValue("reset_fido2_key_guide");
 							await SubmitAction().ConfigureAwait(true);
 						}, "Yes", "No");
+					}
+					else
+					{
+						ErrorMessage = TextProvider.GetValue("please_try_again_after_unplug_the_fidokey_and_replug");
 					}
 					return;
 				}
