@@ -469,7 +469,7 @@ namespace Ralmefen.DNA.Base.ViewModels.Common
                 var prefChanged = false;
                 // Runs only after a successful send, so a failed attempt never changes the saved
                 // choice; the same single-entry rule applies as in SelectDefaultChannel.
-                var channelPref = _messageRequest.AccountPreference.TokenPreferences.SingleOrDefault(i => i.AuthMethodName == ActivationPreferenceKey);
+                var channelPref = _messageRequest.AccountPreference?.TokenPreferences?.SingleOrDefault(i => i.AuthMethodName == ActivationPreferenceKey);
                 if (channelPref != null)
                 {
                     // The in-memory preference is updated only when token or channel differs, so
@@ -481,7 +481,7 @@ namespace Ralmefen.DNA.Base.ViewModels.Common
                         prefChanged = true;
                     }
                 }
-                else
+                else if (_messageRequest.AccountPreference?.TokenPreferences != null)
                 {
                     _messageRequest.AccountPreference.TokenPreferences.Add(new TokenPreference()
                     {
