@@ -27,10 +27,15 @@ namespace Ralmefen.DNA.Base.ViewModels
             }
             set
             {
-                // The setter resets itself to null in the finally block below, so null must be
-                // ignored here or that reset would run the handler again.
+                // The setter resets itself to null in the finally block below, so null only clears
+                // the selection here or that reset would run the handler again.
                 if (value == null)
                 {
+                    _selectedItem = null;
+                    _platformService.BeginInvokeOnMainThread(() =>
+                    {
+                        OnPropertyChanged(nameof(SelectedItem));
+                    });
                     return;
                 }
                 _selectedItem = value;
