@@ -212,6 +212,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             catch (Exception e)
             {
                 PlatformService.BeginInvokeOnMainThread(async () => await OnExceptionAsyncUI(e));
+                PlatformService.BeginInvokeOnMainThread(() => { onInitOTPEntry(); TextVerifyButton = "Verify"; });
             }
             finally {
                 PlatformService.BeginInvokeOnMainThread(() => IsBusy = false);
