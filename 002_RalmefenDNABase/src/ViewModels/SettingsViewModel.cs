@@ -560,6 +560,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             OnPropertyChanged("LocalDNAPolicy");
             _currentPinVerifyForCancel = false;
             UpdateUIMode();
+            IsBusy = false;
         }
 
         private void UpdateUIMode()
@@ -818,11 +819,13 @@ namespace Ralmefen.DNA.Base.ViewModels
         private void BiometricModeChanged()
         {
             // Biometrics need an existing PIN lock. With LOGIN_None the alert is shown and the
-            // field is left as the user set it.
+            // toggle is reset to off.
             if (_appLoginType == "LOGIN_None")
             {
                 DisplayAlert(TextProvider.GetValue("action_not_supported"),
                     TextProvider.GetValue("cannot_enable_biometric_without_enable_pin"));
+                _appBiometricEnabled = false;
+                OnPropertyChanged("AppBiometricEnabled");
                 return;
             }
             // Turning biometrics off needs confirmation and then a successful biometric check. A
@@ -1422,8 +1425,8 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 _heighestPinTriesPossible = int.MaxValue;
             }
-            // Lockout time is a lower bound but is computed with Min over the non-local entries,
-            // so the smallest demanded lockout becomes the floor. With no enforcing account the
+            // Lockout time is a lower bound and is computed with Max over the non-local entries,
+            // so the largest demanded lockout becomes the floor. With no enforcing account the
             // floor is 0.
             if (PlatformService.ActivePolicy.PinLockoutTimeList != null
                 && PlatformService.ActivePolicy.PinLockoutTimeList.Count > 0
@@ -1431,7 +1434,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             {
                 _lowestPinLockoutPossible = PlatformService.ActivePolicy.PinLockoutTimeList
                     .Where(i => i.Id != LocalPolicyId)
-                    .Min(i => i.Number);
+                    .Max(i => i.Number);
             }
             else
             {
