@@ -85,10 +85,10 @@ namespace Ralmefen.DNA.Client.Services
                 if (type == typeof(TutorialsViewModel))
                 {
                     // Leaving the token registration screen stops its running tasks first. This
-                    // only acts when Detail itself is that view.
+                    // only acts when that view is on top of Detail's stack.
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     _currentViewType = type;
@@ -101,7 +101,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     // The in-app tutorial uses the same view as the first-run tutorial, but it
@@ -120,7 +120,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     _currentViewType = type;
@@ -139,7 +139,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     _currentViewType = type;
@@ -154,7 +154,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -171,7 +171,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -189,7 +189,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -221,7 +221,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -248,7 +248,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -276,7 +276,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -306,7 +306,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -323,7 +323,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -340,7 +340,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -384,7 +384,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -409,7 +409,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -438,7 +438,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -461,7 +461,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -482,7 +482,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -503,7 +503,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -546,8 +546,8 @@ namespace Ralmefen.DNA.Client.Services
                         return;
                     }
 
-                    // The current type must be set before the push. NavPage_Popped relies on it to
-                    // call ClearTasks when this view is popped.
+                    // The current type must be set before the push. Leaving this view through
+                    // another navigation relies on it to call ClearTasks.
                     _currentViewType = type;
 
                     await navigationPage.Navigation.PushAsync(
@@ -558,7 +558,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -588,7 +588,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -616,7 +616,7 @@ namespace Ralmefen.DNA.Client.Services
                 {
                     if (_currentViewType == typeof(RegisterLogonTokenViewModel))
                     {
-                        ((Application.Current.MainPage as FlyoutPage)?.Detail as RegisterLogonTokenView)?.ClearTasks();
+                        (((Application.Current.MainPage as FlyoutPage)?.Detail as NavigationPage)?.CurrentPage as RegisterLogonTokenView)?.ClearTasks();
                     }
 
                     if (!CheckFlyoutPage())
@@ -924,17 +924,17 @@ namespace Ralmefen.DNA.Client.Services
         }
 
         /// <summary>
-        /// Uses the current type at the moment of the pop to decide on cleanup. ClearTasks or
-        /// CancelLogon runs only if the popped page is that view.
+        /// Uses the type of the popped page to decide on cleanup. ClearTasks or CancelLogon runs
+        /// only if the popped page is that view.
         /// </summary>
         private static void NavPage_Popped(object sender, NavigationEventArgs e)
         {
-            if (_currentViewType == typeof(RegisterLogonTokenViewModel))
+            if (e.Page is RegisterLogonTokenView)
             {
                 (e.Page as RegisterLogonTokenView)?.ClearTasks();
             }
 
-            if (_currentViewType == typeof(AppAuthenticationViewModel))
+            if (e.Page is AppAuthenticationView)
             {
                 (e.Page as AppAuthenticationView)?.CancelLogon();
             }
