@@ -33,9 +33,8 @@ namespace Ralmefen.DNA.Common
                 using (var symmetricKey = new AesCryptoServiceProvider())
                 {
                     symmetricKey.KeySize = keysize;
-                    // The block size is set equal to keysize. AES accepts only a 128-bit block, so
-                    // in practice keysize must be 128 for this line to succeed.
-                    symmetricKey.BlockSize = keysize;
+                    // AES accepts only a 128-bit block, whatever the key size.
+                    symmetricKey.BlockSize = 128;
                     symmetricKey.Mode = CipherMode.CBC;
                     symmetricKey.Padding = PaddingMode.PKCS7;
                     using (var encryptor = symmetricKey.CreateEncryptor(keyBytes, ivStringBytes))
@@ -82,7 +81,7 @@ namespace Ralmefen.DNA.Common
                 using (var symmetricKey = new AesCryptoServiceProvider())
                 {
                     symmetricKey.KeySize = keysize;
-                    symmetricKey.BlockSize = keysize;
+                    symmetricKey.BlockSize = 128;
                     symmetricKey.Mode = CipherMode.CBC;
                     symmetricKey.Padding = PaddingMode.PKCS7;
                     using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, ivStringBytes))
