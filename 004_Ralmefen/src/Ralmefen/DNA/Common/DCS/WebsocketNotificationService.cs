@@ -209,9 +209,10 @@ namespace Ralmefen.DNA.Common.DCS
             {
                 // StartNew with an async lambda yields a Task<Task>. This await ends at the
                 // lambda's first await, so the read loop keeps running on its own afterwards.
+                var socket = _webSocketClient;
                 await Task.Factory.StartNew(async () =>
                 {
-                    while (true)
+                    while (socket == _webSocketClient)
                     {
                         try
                         {
@@ -221,7 +222,7 @@ namespace Ralmefen.DNA.Common.DCS
                         {
                             // An unexpected read failure reconnects with the current tokens and
                             // the same ids. The new call starts its own loop, so this one stops.
-                            if (!_disconnected)
+                            if (!_disconnected && socket == _webSocketClient)
                             {
                                 await ConnectToServerAsync(dcsSocketId, ids, AccessToken, RefreshToken, BaseUrl,
                                     messageReadCallback, updateTokensCallback,
