@@ -352,11 +352,21 @@ namespace DNAService
 
         /// <summary>
         /// Creates the scanner if needed so Cleanup always has a target. Cleanup errors are
-        /// ignored, so this always reports "Cancelled".
+        /// ignored, so a call with a valid code always reports "Cancelled".
         /// </summary>
         public ServiceResult CancelScanFingerprint(string authCode)
         {
             var result = new ServiceResult();
+
+            if (!AuthCodeHelper.ValidateAuthCode(MachineEncryptHelper.GetDeviceDecryptedValue, authCode))
+            {
+                result.ErrorCode = 401;
+                result.ErrorMessage = "Connection with service is not valid";
+                return result;
+            }
+
+            result.AuthCode = AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue);
+
             if (_fingerprintService == null)
             {
                 lock (this)

@@ -47,7 +47,7 @@ namespace DNAService.Tests
 			{
 				s => s.ReverseString(bad, "abc"), s => s.GetDevicePrint(bad, "h", "s", 0, 0),
 				s => s.AuthenticateListWithChallenge(bad, "[]", 1), s => s.RegisterWithChallenge(bad, "{}", AppId, 1),
-				s => s.CancelOperation(bad), s => s.ScanFingerprint(bad),
+				s => s.CancelOperation(bad), s => s.ScanFingerprint(bad), s => s.CancelScanFingerprint(bad),
 				s => s.Fido2Register(bad, new RegistrationData { Origin = "o" }, "p", null, 1),
 				s => s.Fido2Authenticate(bad, new AuthenticationData(), null, 1, false),
 				s => s.Fido2SetPIN(bad, "p", "1234"), s => s.Fido2ResetDevice(bad, "p", "1234"), s => s.Fido2GetDeviceList(bad)
@@ -156,7 +156,7 @@ namespace DNAService.Tests
 
 				var scan = Task.Run(() => c.Service.ScanFingerprint(Code()));
 				Thread.Sleep(1500);
-				Assert.Equal("Cancelled", other.Service.CancelScanFingerprint(null).Result);
+				Assert.Equal("Cancelled", other.Service.CancelScanFingerprint(Code()).Result);
 				Assert.True(scan.Wait(10000));
 				Assert.Null(scan.Result.Result);
 				Assert.Equal("WINBIO_E_CANCELED", scan.Result.ErrorMessage);
