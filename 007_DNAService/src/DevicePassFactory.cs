@@ -74,9 +74,11 @@ namespace DNAService
                 // Retries once, using the capacity the first call reported.
                 sb.Capacity = outInt;
 
-                GetDeviceId(hostname, sessionId, mode, inclueDeviceInfo, sb, out outInt);
-
-                return sb.ToString();
+                res = GetDeviceId(hostname, sessionId, mode, inclueDeviceInfo, sb, out outInt);
+                if (res == 0)
+                {
+                    return sb.ToString();
+                }
             }
             catch (Exception)
             {
