@@ -165,7 +165,15 @@ namespace DNAService
 				{
 					using (FidoDevice device = new FidoDevice())
 					{
-						device.Open(d.Path);
+						try
+						{
+							device.Open(d.Path);
+						}
+						catch (Exception ex)
+						{
+							Debug.WriteLine($"Get Device error {ex.Message}");
+							continue;
+						}
 						// A device that throws while being queried is logged and skipped, so one
 						// bad key does not empty the whole list.
 						try
@@ -403,7 +411,15 @@ namespace DNAService
 				{
 					using (FidoDevice device = new FidoDevice())
 					{
-						device.Open(item.Path);
+						try
+						{
+							device.Open(item.Path);
+						}
+						catch (Exception ex)
+						{
+							Debug.WriteLine($"Open Device error {ex.Message}");
+							continue;
+						}
 
 						try
 						{
