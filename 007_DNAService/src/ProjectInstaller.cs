@@ -59,7 +59,12 @@ namespace DNAService
                 // Use the Linq API to read the information we need about the service.
                 System.ServiceProcess.ServiceController sc = services.Single(s => s.ServiceName == serviceName);
                 //Stop the service
-                sc.Stop();
+                sc.Refresh();
+                if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+                {
+                    sc.Stop();
+                }
+                sc.WaitForStatus(ServiceControllerStatus.Stopped);
                 WriteToEventLog("Current Ralmefen Authenticator WPF Service stopped");
                 // Unistall existing service
                 ServiceInstaller ServiceInstallerObj = new ServiceInstaller();
