@@ -93,7 +93,7 @@ namespace ObjCRuntime {
 				var descriptor = (BlockLiteral *) block;
 				var del = (Microsoft.AppCenter.MacOS.Bindings.MSACLogHandler) (descriptor->Target);
 				if (del != null)
-					del ((Microsoft.AppCenter.MacOS.Bindings.MSACLogMessageProvider)Marshal.GetDelegateForFunctionPointer (arg0, typeof (Microsoft.AppCenter.MacOS.Bindings.MSACLogMessageProvider)), (Microsoft.AppCenter.MacOS.Bindings.MSACLogLevel) (ulong) arg1, arg2, arg3, arg4);
+					del (NIDMSACLogMessageProvider.Create (arg0), (Microsoft.AppCenter.MacOS.Bindings.MSACLogLevel) (ulong) arg1, arg2, arg3, arg4);
 			}
 
 			internal static readonly DMSACLogHandler Handler = Invoke;
@@ -178,6 +178,14 @@ namespace ObjCRuntime {
 			{
 				blockPtr = _Block_copy ((IntPtr) block);
 				invoker = block->GetDelegateForBlock<DMSACLogMessageProvider> ();
+			}
+
+			/// <summary>
+			/// Wraps a native message provider block, which the wrapper copies, as the managed provider.
+			/// </summary>
+			internal static unsafe Microsoft.AppCenter.MacOS.Bindings.MSACLogMessageProvider Create (IntPtr block)
+			{
+				return new NIDMSACLogMessageProvider ((BlockLiteral *) block).Invoke;
 			}
 
 			[Preserve (Conditional = true)]
