@@ -1,4 +1,4 @@
-// Left out of the build (see README): second copies of jobs that AppAuthenticationViewModel.8.cs builds
+// Left out of the build (see README): second copies of jobs that AppAuthenticationViewModel.DevicePass.cs builds
 // (device print: SetUpDevicePassAsync; face capture finished: DoVerifyTrain).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Left out of the build (see README): a second copy of the token check that AppAuthenticationViewModel.4.cs
+// Left out of the build (see README): a second copy of the token check that AppAuthenticationViewModel.MethodChange.cs
 // builds as CheckTokenAsyncUI<T>.
 using System;
 using System.Threading.Tasks;
