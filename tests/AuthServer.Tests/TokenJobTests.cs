@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AuthServer.Tests;
 
-/// <summary>Keystroke training and logon (jobs 13 and 9), and the OTP screen's submit (job 12), against the stand-in.</summary>
+/// <summary>Keystroke training and logon, and the OTP screen's submit, against the stand-in.</summary>
 public class TokenJobTests : IClassFixture<ServerFixture>
 {
     const string Phrase = "hello";

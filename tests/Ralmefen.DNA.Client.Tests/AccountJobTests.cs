@@ -9,7 +9,7 @@ using Xunit;
 namespace Ralmefen.DNA.Client.Tests
 {
     /// <summary>
-    /// Jobs 5, 11 and 12 run as a user runs them: the app started by the host, signed in to the stand-in server
+    /// Adding an account, verifying a request and the OTP screen, run as a user runs them: the app started by the host, signed in to the stand-in server
     /// (in-process on a free loopback port), QR codes "on screen" as PNG files.
     /// </summary>
     public sealed class AccountJobTests : HostJobTests

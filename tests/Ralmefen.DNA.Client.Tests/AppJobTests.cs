@@ -14,8 +14,8 @@ using Xunit;
 namespace Ralmefen.DNA.Client.Tests
 {
     /// <summary>
-    /// Jobs 2, 3, 4, 14-17 run as a user runs them: the app started by the host (stubs/DesktopHost) on a fresh data
-    /// folder and driven with the host's commands.
+    /// Unlock, tutorials, the menu, settings, device log, About and the home test page, run as a user runs them: the
+    /// app started by the host (stubs/DesktopHost) on a fresh data folder and driven with the host's commands.
     /// </summary>
     public sealed class AppJobTests : IDisposable
     {

@@ -12,8 +12,9 @@ using Xunit;
 namespace Ralmefen.DNA.Client.Tests
 {
     /// <summary>
-    /// Job 9 with the device-bound and biometric methods, and job 10, run as a user runs them: the app started by the
-    /// host (software reader, camera, card reader and security key), enrolled with the stand-in server in-process.
+    /// The sign-in with the device-bound and biometric methods, and the expired password change, run as a user runs
+    /// them: the app started by the host (software reader, camera, card reader and security key), enrolled with the
+    /// stand-in server in-process.
     /// </summary>
     public sealed class DeviceLogonJobTests : HostJobTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace Ralmefen.DNA.Client.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9 run as a user runs them: the app started by the host and enrolled with the stand-in server
+    /// Pushed logon requests and the step-by-step sign-in, run as a user runs them: the app started by the host and enrolled with the stand-in server
     /// (in-process on a free loopback port), which pushes logon requests over the account's websocket channel.
     /// </summary>
     public sealed class LogonJobTests : HostJobTests

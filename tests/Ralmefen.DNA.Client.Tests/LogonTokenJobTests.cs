@@ -9,7 +9,7 @@ using Xunit;
 namespace Ralmefen.DNA.Client.Tests
 {
     /// <summary>
-    /// Job 13 as a user reaches it: a logon request on the sign-in page, whose token is not registered or not trained yet,
+    /// Registering a logon token as a user reaches it: a logon request on the sign-in page, whose token is not registered or not trained yet,
     /// leads to RegisterLogonTokenView; the host's software FIDO2 and U2F keys and fingerprint reader, the stand-in server in-process.
     /// </summary>
     public sealed class LogonTokenJobTests : HostJobTests
