@@ -73,7 +73,7 @@ namespace DNAService
 				// get one "denied" case; other CTAP statuses pass through as their numeric value.
 				if (cx.Code == CtapStatus.NotAllowed || cx.Code == CtapStatus.OperationDenied)
 				{
-					result.ErrorCode = 1005;
+					result.ErrorCode = Fido2Constants.NotAllowed;
 					result.ErrorMessage = $"{GetCtapError(cx.Code)}";
 					return result;
 				}
@@ -93,7 +93,7 @@ namespace DNAService
 			{
 				Debug.WriteLine($"SetPin System Error: {ex.Message}");
 				// 1006 marks any non-FIDO failure, with the exception text as the message.
-				result.ErrorCode = 1006;
+				result.ErrorCode = Fido2Constants.UnknownError;
 				result.ErrorMessage = $"{ex.Message}";
 				return result;
 			}
@@ -125,7 +125,7 @@ namespace DNAService
 				Debug.WriteLine($"SetPin CTAP Error: {cx.Message}");
 				if (cx.Code == CtapStatus.NotAllowed || cx.Code == CtapStatus.OperationDenied)
 				{
-					result.ErrorCode = 1005;
+					result.ErrorCode = Fido2Constants.NotAllowed;
 					result.ErrorMessage = $"{GetCtapError(cx.Code)}";
 					return result;
 				}
@@ -144,7 +144,7 @@ namespace DNAService
 			catch (Exception ex)
 			{
 				Debug.WriteLine($"SetPin System Error: {ex.Message}");
-				result.ErrorCode = 1006;
+				result.ErrorCode = Fido2Constants.UnknownError;
 				result.ErrorMessage = $"{ex.Message}";
 				return result;
 			}
@@ -230,7 +230,7 @@ namespace DNAService
 			{
 				return new DeviceRegisterServiceResult
 				{
-					ErrorCode = 1008 // Not selected a device to register
+					ErrorCode = Fido2Constants.PathCannotBeEmpty // Not selected a device to register
 				};
 			}
 			
@@ -322,7 +322,7 @@ namespace DNAService
 				{
 					return new DeviceRegisterServiceResult
 					{
-						ErrorCode = 401,
+						ErrorCode = Fido2Constants.InvalidPin,
 						SelectedDevicePath = selectedPath
 					};
 				}
@@ -330,7 +330,7 @@ namespace DNAService
 				{
 					return new DeviceRegisterServiceResult
 					{
-						ErrorCode = 40101,
+						ErrorCode = Fido2Constants.PINBlocked,
 						SelectedDevicePath = selectedPath
 					};
 				}
@@ -338,7 +338,7 @@ namespace DNAService
 				{
 					return new DeviceRegisterServiceResult
 					{
-						ErrorCode = 40102,
+						ErrorCode = Fido2Constants.PINRequired,
 						SelectedDevicePath = selectedPath
 					};
 				}
@@ -346,7 +346,7 @@ namespace DNAService
 				{
 					return new DeviceRegisterServiceResult
 					{
-						ErrorCode = 1007,
+						ErrorCode = Fido2Constants.CtapError,
 						SelectedDevicePath = selectedPath,
 						ErrorMessage = $"{GetCtapError(cx.Code)}"
 					};
@@ -357,7 +357,7 @@ namespace DNAService
 				Debug.WriteLine($"FIDO Error: {fex.Message}");
 				return new DeviceRegisterServiceResult
 				{
-					ErrorCode = 1009,
+					ErrorCode = Fido2Constants.Fido2Error,
 					SelectedDevicePath = selectedPath,
 					ErrorMessage = $"{GetFido2Error(fex.Code)}"
 				};
@@ -367,7 +367,7 @@ namespace DNAService
 				Debug.WriteLine($"System Error: {ex.Message}");
 				return new DeviceRegisterServiceResult
 				{
-					ErrorCode = 1006,
+					ErrorCode = Fido2Constants.UnknownError,
 					SelectedDevicePath = selectedPath,
 					ErrorMessage = $"{ex.Message}"
 				};
@@ -396,7 +396,7 @@ namespace DNAService
 			{
 				return new DeviceAssertionServiceResult
 				{
-					ErrorCode = 1102 //NoDeviceconnected
+					ErrorCode = Fido2Constants.NoDevices
 				};
 			}
 			Int32 deviceInfoCount = 0;
@@ -516,7 +516,7 @@ namespace DNAService
 
 			return new DeviceAssertionServiceResult
 			{
-				ErrorCode = 1010, //NoMatchDevice
+				ErrorCode = Fido2Constants.AllDevicesFailedToAssert,
 				TotalDeviceCount = deviceInfoCount,
 				NewKeyCount = keyUnmatchedCount,
 				UVInvalidCount = uvInvalidCount,

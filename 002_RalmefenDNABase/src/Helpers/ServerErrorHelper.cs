@@ -59,7 +59,7 @@ namespace Ralmefen.DNA.Base.Helpers
 					case 144:
 						defaultMessage = textService.GetText("das_pin_already_used");
 						break;
-					case 166:
+					case TokenAssignmentNotFound:
 						defaultMessage = textService.GetText("das_token_asgin_not_found");
 						break;
 					case 180:
@@ -154,10 +154,10 @@ namespace Ralmefen.DNA.Base.Helpers
 					case 574:
 						defaultMessage = textService.GetText("das_dna_reg_not_found_on_server");
 						break;
-					case 613:
+					case TokenAlreadyActivated:
 						defaultMessage = textService.GetText("das_token_already_activated");
 						break;
-					case 614:
+					case TokenAlreadyRenewed:
 						defaultMessage = textService.GetText("das_token_already_renewed");
 						break;
 					default:

@@ -396,11 +396,11 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                     // Each error code has its own message. 1010 is split further using the counts
                     // the key service returns, and only when exactly one device took part.
-                    if (result.ErrorCode == 1102)
+                    if (result.ErrorCode == Fido2Constants.NoDevices)
                     {
                         ErrorMessage = TextProvider.GetValue("no_fido2_token_connected");
                     }
-                    else if (result.ErrorCode == 1010)
+                    else if (result.ErrorCode == Fido2Constants.AllDevicesFailedToAssert)
                     {
                         if (result.TotalDeviceCount == 1)
                         {

@@ -1,4 +1,5 @@
 using Ralmefen.DNA.Base.Database;
+using Ralmefen.DNA.Base.Helpers;
 using Ralmefen.DNA.Base.Interfaces;
 using Ralmefen.DNA.Base.Models;
 using Ralmefen.DNA.Base.Services;
@@ -126,7 +127,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     // 166, 613 and 614 are the codes where the request was already handled
                     // elsewhere. The pending notification tied to PassBack is removed for all
                     // three.
-                    if (dnaResponse.Data != null && (dnaResponse.Data.Error == 166 || dnaResponse.Data.Error == 613 || dnaResponse.Data.Error == 614))
+                    if (dnaResponse.Data != null && (dnaResponse.Data.Error == ServerErrorHelper.TokenAssignmentNotFound || dnaResponse.Data.Error == ServerErrorHelper.TokenAlreadyActivated || dnaResponse.Data.Error == ServerErrorHelper.TokenAlreadyRenewed))
                     {
                         if (!string.IsNullOrEmpty(_authcParameter?.PassBack))
                         {
@@ -140,10 +141,10 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                         // 613 and 614 show the already-taken alert and leave the screen. 166 drops
                         // through and is shown as an ordinary server error below.
-                        if (dnaResponse.Data.Error != 166)
+                        if (dnaResponse.Data.Error != ServerErrorHelper.TokenAssignmentNotFound)
                         {
                             await PlatformService.DisplayAlert(TextProvider.GetValue("action_already_taken"),
-                                TextProvider.GetValue(dnaResponse.Data.Error == 613 ? "token_already_activated" : "token_already_renewed")).ConfigureAwait(true);
+                                TextProvider.GetValue(dnaResponse.Data.Error == ServerErrorHelper.TokenAlreadyActivated ? "token_already_activated" : "token_already_renewed")).ConfigureAwait(true);
 
                             await PlatformService.NavigateFromAsync().ConfigureAwait(true);
                             return;

@@ -108,12 +108,12 @@ namespace Ralmefen.DNA.Base.ViewModels.Common
 				_fidoTaskCancellationTokenSource?.Cancel();
 				if (result.ErrorCode != 0)
 				{
-					if (result.ErrorCode == 1005)
+					if (result.ErrorCode == Fido2Constants.NotAllowed)
 					{
 						ErrorMessage = TextProvider.GetValue("please_try_again_after_unplug_the_fidokey_and_replug");
 						return;
 					}
-					else if (!_request.ResetRequired && result.ErrorCode == 1011)
+					else if (!_request.ResetRequired && result.ErrorCode == Fido2Constants.ResetRequired)
 					{
 						PlatformService.DisplayYesNo(TextProvider.GetValue("reset_required"), TextProvider.GetValue("require_reset_to_set_new_pin_warn_of_data_loss"), async confirmed =>
 						{
