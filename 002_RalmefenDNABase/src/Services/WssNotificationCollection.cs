@@ -120,7 +120,7 @@ namespace Ralmefen.DNA.Base.Services
 
                         var wssUpdateMessage = new WssUpdateMessage
                         {
-                            MessageType = "UPDATE_CONN_INFO",
+                            MessageType = WssConstants.UpdateMessageType,
                             Adds = adds,
                             Removals = remove,
                             AccessToken = item.AccessToken,
@@ -175,11 +175,11 @@ namespace Ralmefen.DNA.Base.Services
             {
                 if (url.EndsWith("/"))
                 {
-                    url += "api/channel/connect";
+                    url += CommonAppSettings.WebSocketUrl;
                 }
                 else
                 {
-                    url += "/api/channel/connect";
+                    url += "/" + CommonAppSettings.WebSocketUrl;
                 }
             }
 
@@ -260,7 +260,7 @@ namespace Ralmefen.DNA.Base.Services
 
                     var updateMessage = new WssUpdateTokenMessage
                     {
-                        MessageType = "UPDATE_ACCESS_TOKEN",
+                        MessageType = WssConstants.UpdateAccessTokenType,
                         AccessToken = wssService.AccessToken
                     };
 
@@ -373,7 +373,7 @@ namespace Ralmefen.DNA.Base.Services
             // cancel a request that may belong to a different service.
             _cancellationTokenSource = new CancellationTokenSource();
 
-            var result = await _restService.Post<DCSRefreshTokenResponse>(wssService.BaseUrl, "dsc/api/register/refreshDcsToken", new DCSRefreshToken
+            var result = await _restService.Post<DCSRefreshTokenResponse>(wssService.BaseUrl, CommonAppSettings.UpdateTokenAPI, new DCSRefreshToken
             {
                 AccessToken = wssService.AccessToken,
                 RefreshToken = wssService.RefreshToken,

@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Ralmefen.DNA.Base.Interfaces;
+using Ralmefen.DNA.Common;
 using Ralmefen.DNA.Common.Models;
 using Newtonsoft.Json;
 using Ralmefen.DNA.Base.Services;
@@ -125,7 +126,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             _cancellationTokenSource = new CancellationTokenSource();
             var registerResponse = await _restService.Post<RegisterAPIQueryInfoResponse>(accountRegisterData.BaseUrl,
-                "dsc/api/register/queryDnaRegistrationInfo", requestObject,
+                CommonAppSettings.RegisterAPIQueryInfo, requestObject,
                  null, _cancellationTokenSource.Token);
             // Both an OK status and a zero server error with a valid result are needed; everything
             // else falls through to the error alert below.
@@ -159,7 +160,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     // The response is not checked: navigation goes on even when the channel
                     // message fails to send.
                     var notificationResponse = await _restService.Post<DCSEventResponse>(accountItem.DcsUrl,
-                        "api/channel/send", new DCSEventNotification()
+                        CommonAppSettings.DCSEventAPI, new DCSEventNotification()
                         {
                             DCSEventType = DCSEventType.Message.ToString(),
                             Id = Guid.NewGuid().ToString(),

@@ -4,6 +4,7 @@ namespace Ralmefen.DNA.Client.Views
     using Helpers;
     using ItemTemplates;
     using Ralmefen.DNA.Base.Services;
+    using Ralmefen.DNA.Common;
     using System;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
@@ -103,7 +104,7 @@ namespace Ralmefen.DNA.Client.Views
 
             // Subscribed on each appearance and removed in OnDisappearing, so only one handler
             // reloads data while the page is visible.
-            MessagingCenter.Subscribe<string>(string.Empty, "NotificationCleared", (parm) =>
+            MessagingCenter.Subscribe<string>(string.Empty, Constants.NotificationCleared, (parm) =>
             {
                 _viewModel.LoadData();
             });
@@ -116,7 +117,7 @@ namespace Ralmefen.DNA.Client.Views
 
         protected override void OnDisappearing()
         {
-            MessagingCenter.Unsubscribe<string>(string.Empty, "NotificationCleared");
+            MessagingCenter.Unsubscribe<string>(string.Empty, Constants.NotificationCleared);
             base.OnDisappearing();
         }
 
