@@ -139,8 +139,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
         public string DevicePlatform()
         {
             var eas = new EasClientDeviceInformation();
-            var platform = eas.OperatingSystem + " " + DeviceOsVersion();
-            return platform;
+            return eas.OperatingSystem + " " + DeviceOsVersion();
         }
 
         public string FriendlyModelName()
@@ -211,8 +210,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
         {
             try
             {
-                var deviceModel = Environment.MachineName;
-                return (DevicePlatform() + ", " + deviceModel);
+                return DevicePlatform() + ", " + Environment.MachineName;
             }
             catch (Exception e)
             {

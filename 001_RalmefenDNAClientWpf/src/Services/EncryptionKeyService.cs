@@ -93,8 +93,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             try
             {
                 var buffer=DecryptData(Base64Utils.Base64StringToByteArray(mainKeyToBeDecrypted), DataProtectionScope.CurrentUser,pin);
-                var str= System.Text.Encoding.UTF8.GetString(buffer);
-                return str;
+                return System.Text.Encoding.UTF8.GetString(buffer);
             }
             catch (Exception e)
             {

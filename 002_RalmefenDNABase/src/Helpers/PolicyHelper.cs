@@ -397,7 +397,7 @@ namespace Ralmefen.DNA.Base.Helpers
 			InitializePolicyObject(localPolicy);
 			// Merges the local policy into itself so that its own values appear in the per-setting
 			// lists under a fixed id.
-			GetMergePolicy(localPolicy, localPolicy as DNAPolicy, "Local DNA Policy", "d62d6d9f-ecc6-49c7-8699-a74510e8a422");
+			GetMergePolicy(localPolicy, localPolicy, "Local DNA Policy", "d62d6d9f-ecc6-49c7-8699-a74510e8a422");
 
 			foreach (var mit in accountPolicyList)
 			{

@@ -79,7 +79,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                 this.LoggerService.Info(LogLevel.Info, this.Tag, "getting devicepass token assignments");
 
-                var tokenList = await this.GetTokenAssignmentListAsyncUI(this.GetSelectedAuthmethodNameString().ToString());
+                var tokenList = await this.GetTokenAssignmentListAsyncUI(this.GetSelectedAuthmethodNameString());
 
                 if (tokenList != null)
                 {

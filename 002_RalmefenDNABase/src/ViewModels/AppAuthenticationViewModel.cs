@@ -305,11 +305,11 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                 // Counts tokens that can be used now: ACTIVE, or any status that does not need
                 // activation.
-                var countOfTokens = tokenList.Where(i => i.Status == "ACTIVE" || !(bool)i.SafeNeedActivation).Count();
+                var countOfTokens = tokenList.Where(i => i.Status == "ACTIVE" || !i.SafeNeedActivation).Count();
                 // Only INACTIVE tokens that need activation count here, so a token can fall in
                 // both counts or in neither. For example, three tokens (ACTIVE, INACTIVE needing
                 // activation, INACTIVE not needing it) give 2 usable and 1 inactive.
-                var countOfInActiveTokens = tokenList.Where(i => i.Status == "INACTIVE" && (bool)i.SafeNeedActivation).Count();
+                var countOfInActiveTokens = tokenList.Where(i => i.Status == "INACTIVE" && i.SafeNeedActivation).Count();
                 // The activation prompt does not block. Execution goes on to the usable-token
                 // check below while the dialog is still open.
                 if (countOfInActiveTokens > 0)
@@ -335,7 +335,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                             // Takes the first INACTIVE token that needs activation, the kind that
                             // caused the prompt.
                             _standByTokenRegisterRequest.TokenAssignmentId
-                            = tokenList.Where(i => i.Status == "INACTIVE" && (bool)i.SafeNeedActivation)
+                            = tokenList.Where(i => i.Status == "INACTIVE" && i.SafeNeedActivation)
                                .First()
                               .TokenAssignmentId;
 

@@ -401,7 +401,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     {
                         var ChangeSecurityCodesRequest = new ChangeSecurityCodesRequest
                         {
-                            ErrorCode = (int)changeResult.Data.Result.ExternalError.ExtError,
+                            ErrorCode = changeResult.Data.Result.ExternalError.ExtError,
                             TokenSerial = changeResult.Data.Result.ExternalError.TokenSerial,
                             Message = changeResult.Data.Result.ExternalError.ExtMessage,
                             TokenId = changeResult.Data.Result.ExternalError.TokenId,

@@ -176,7 +176,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
             // Error text picks the first cause: network status, then server error code, then
             // failed validation.
-            var error = registerResponse.Code != (int)HttpStatusCode.OK ? TextProvider.GetNetworkErrorMessage((int)registerResponse.Code, registerResponse.ErrorMessage) :
+            var error = registerResponse.Code != (int)HttpStatusCode.OK ? TextProvider.GetNetworkErrorMessage(registerResponse.Code, registerResponse.ErrorMessage) :
                 registerResponse.Data.Error != 0 ? TextProvider.GetServerErrorMessage(new int?((int)registerResponse.Data.Error), TextProvider.GetValue("failed_to_get_correct_data")) : TextProvider.GetValue("data_validation_error");
             LoggerService.Error(Tag, $"{registerResponse.Code}, {error}");
             LoggerService.Error(Tag, "BaseUrl, " + accountRegisterData.BaseUrl);

@@ -47,7 +47,7 @@ namespace Ralmefen.DNA.Client.Services
 
         public static async Task NavigateToModalAsync(Page page)
         {
-            await ((Page)Application.Current.MainPage).Navigation.PushModalAsync(page);
+            await Application.Current.MainPage.Navigation.PushModalAsync(page);
         }
 
         /// <summary>
@@ -855,7 +855,7 @@ namespace Ralmefen.DNA.Client.Services
 
         public static async Task NavigateFromModalAsync()
         {
-            await ((Page)Application.Current.MainPage).Navigation.PopModalAsync();
+            await Application.Current.MainPage.Navigation.PopModalAsync();
         }
 
         /// <summary>

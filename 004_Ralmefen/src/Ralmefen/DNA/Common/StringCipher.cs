@@ -227,7 +227,7 @@ namespace Ralmefen.DNA.Common
             Array.Copy(encryptedBytes, 0, combined, key_salt.Length + encrypted_iv.Length, encryptedBytes.Length);
 
             // Convert to base 64 and return
-            return Convert.ToBase64String(combined.ToArray());
+            return Convert.ToBase64String(combined);
         }
 
         /// <summary>
