@@ -12,7 +12,7 @@ namespace DNAService
         }
 
         static DevicePassFactory _devicePassFactory;
-        static object _obj = new object();
+        static object _instanceLock = new object();
 
         /// <summary>
         /// Double-checked lazy singleton. The unlocked check serves the common path. The second
@@ -26,7 +26,7 @@ namespace DNAService
                 return _devicePassFactory;
             }
 
-            lock (_obj)
+            lock (_instanceLock)
             {
                 if (_devicePassFactory != null)
                 {

@@ -18,7 +18,7 @@ namespace DNAService
 	/// </summary>
 	public class Fido2Service
 	{
-		private static volatile object Obj = new object();
+		private static volatile object InstanceLock = new object();
 		private static Fido2Service _service;
 
 		private Fido2Service()
@@ -36,7 +36,7 @@ namespace DNAService
 				return _service;
 			}
 
-			lock (Obj)
+			lock (InstanceLock)
 			{
 				if (_service != null)
 				{

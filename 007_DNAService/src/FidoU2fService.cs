@@ -16,7 +16,7 @@ namespace DNAService
 	public class FidoU2fService
 	{
 		private const string LogTag = "FidoService";
-		private static volatile object Obj = new object();
+		private static volatile object InstanceLock = new object();
 		private static FidoU2fService _service;
 		private CancellationTokenSource _cancellationTokenSource;
 		/// <summary>
@@ -36,7 +36,7 @@ namespace DNAService
 				return _service;
 			}
 
-			lock (Obj)
+			lock (InstanceLock)
 			{
 				if (_service != null)
 				{

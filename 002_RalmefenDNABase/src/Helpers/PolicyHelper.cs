@@ -76,7 +76,7 @@ namespace Ralmefen.DNA.Base.Helpers
         /// Folds one account's policy into activePolicy. The per-setting lists record which account
         /// imposed each requirement.
         /// </summary>
-        public static void GetMergePolicy(ActivePolicy activePolicy, DNAPolicy policy, string accountName, string accountId)
+        public static void MergePolicy(ActivePolicy activePolicy, DNAPolicy policy, string accountName, string accountId)
         {
             // A policy that does not require the app lock contributes nothing at all, not even its
             // PIN rules.
@@ -323,7 +323,7 @@ namespace Ralmefen.DNA.Base.Helpers
             // Rebuilds the merge without this account's stored entry and then adds its new policy,
             // so the account's old version is not counted as well.
             var policy = GetMergePolicyWithSkipingForAccountId(dbPolicyItems, accountId);
-            GetMergePolicy( policy, accountPolicy, accountName, accountId.ToString());
+            MergePolicy( policy, accountPolicy, accountName, accountId.ToString());
 
             if (accountPolicy.LockAppRequired)
             {
@@ -397,11 +397,11 @@ namespace Ralmefen.DNA.Base.Helpers
 			InitializePolicyObject(localPolicy);
 			// Merges the local policy into itself so that its own values appear in the per-setting
 			// lists under a fixed id.
-			GetMergePolicy(localPolicy, localPolicy, "Local DNA Policy", "d62d6d9f-ecc6-49c7-8699-a74510e8a422");
+			MergePolicy(localPolicy, localPolicy, "Local DNA Policy", "d62d6d9f-ecc6-49c7-8699-a74510e8a422");
 
-			foreach (var mit in accountPolicyList)
+			foreach (var accountPolicy in accountPolicyList)
 			{
-				GetMergePolicy(localPolicy, mit.Policy, mit.AccountName, mit.AccountId);
+				MergePolicy(localPolicy, accountPolicy.Policy, accountPolicy.AccountName, accountPolicy.AccountId);
 			}
 
             return localPolicy;

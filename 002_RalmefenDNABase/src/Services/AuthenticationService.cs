@@ -33,10 +33,10 @@ namespace Ralmefen.DNA.Base.Services
         public LogonProcedure LogonProcedure { get; set; } = null;
         public string Host{ get; private set; }
         public List<AvailableMsgChannel> AvailableMsgChannels { get; private set; } = null;
-        public bool IsEmailChannelAvailable { get  { return IsChannelAvailableDept(MessageChannelEnum.EMAIL); } }
-        public bool IsSMSChannelAvailable { get { return IsChannelAvailableDept(MessageChannelEnum.SMS); } }
-        public bool IsTwitterChannelAvailable { get { return IsChannelAvailableDept(MessageChannelEnum.TWITTER); } }
-        public bool IsVoiceChannelAvailable { get { return IsChannelAvailableDept(MessageChannelEnum.VOICE); } }
+        public bool IsEmailChannelAvailable { get  { return IsChannelAvailable(MessageChannelEnum.EMAIL); } }
+        public bool IsSMSChannelAvailable { get { return IsChannelAvailable(MessageChannelEnum.SMS); } }
+        public bool IsTwitterChannelAvailable { get { return IsChannelAvailable(MessageChannelEnum.TWITTER); } }
+        public bool IsVoiceChannelAvailable { get { return IsChannelAvailable(MessageChannelEnum.VOICE); } }
         /// <summary>
         /// LogonProcedure is null until a caller sets it, so this property, FirstAuthMethodList and
         /// AuthcMethods throw a NullReferenceException before then.
@@ -339,7 +339,7 @@ namespace Ralmefen.DNA.Base.Services
         /// that entry has at least one assignment, and false when the list is null or empty or the
         /// channel is absent.
         /// </summary>
-        private bool IsChannelAvailableDept(MessageChannelEnum e)
+        private bool IsChannelAvailable(MessageChannelEnum e)
         {
             if (AvailableMsgChannels == null || AvailableMsgChannels.Count == 0)
             {

@@ -392,8 +392,8 @@ namespace Ralmefen.DNA.Base.ViewModels
             var result = await _authenticationService.GetPolicyAsync(policyType).ConfigureAwait(true);
 
             // The policy counts as missing when its Options are null, even with a 200 response.
-            var count = result.Data?.Result?.ToObject<Policy<T>>();
-            if (count?.Options == null)
+            var policy = result.Data?.Result?.ToObject<Policy<T>>();
+            if (policy?.Options == null)
             {
                 // Clears the hardware result and disables verify so that nothing proceeds on a
                 // missing policy.
@@ -411,7 +411,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 LoggerService.Error(Tag, $"getting {_selectedAuthMethod.Name} policy failed: {ErrorMessage}");
                 return null;
             }
-            return count.Options;
+            return policy.Options;
         }
 
         public async Task<T> CheckTokenAsyncUI<T>(string tokenId) where T : class

@@ -258,9 +258,9 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // system notification is cleared only when a row was actually deleted.
                 if (!string.IsNullOrEmpty(_authcParameter?.PassBack))
                 {
-                   var resultRowCount = await _localDatabaseService.RemoveLoginNotificationByKey(_authcParameter.PassBack).ConfigureAwait(true);
-                    if (resultRowCount > 0)
-                        _deviceService.ClearNotification(resultRowCount, _authcParameter.PassBack);
+                   var removedId = await _localDatabaseService.RemoveLoginNotificationByKey(_authcParameter.PassBack).ConfigureAwait(true);
+                    if (removedId > 0)
+                        _deviceService.ClearNotification(removedId, _authcParameter.PassBack);
 
                     await PlatformService.UpdateAccountsDetails().ConfigureAwait(true);
                 }

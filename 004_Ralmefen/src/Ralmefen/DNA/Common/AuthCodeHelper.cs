@@ -8,7 +8,7 @@ namespace Ralmefen.DNA.Common
     /// </summary>
     public class AuthCodeHelper
     {
-        private const string _mainConstant = "DNA_AUTH_CODE";
+        private const string AuthCodePrefix = "DNA_AUTH_CODE";
 
         /// <summary>
         /// The caller's encrypt function must be the inverse of the decrypt function later passed
@@ -16,8 +16,8 @@ namespace Ralmefen.DNA.Common
         /// </summary>
         public static string GenerateAuthCode(Func<string, string> machineEncryptFunc)
         {
-            var guid = string.Format("{0}{1}", _mainConstant, Guid.NewGuid());
-            var bytes = Base64Utils.GetBytes(guid);
+            var plainCode = string.Format("{0}{1}", AuthCodePrefix, Guid.NewGuid());
+            var bytes = Base64Utils.GetBytes(plainCode);
             var encodedBytes = Base64Utils.ByteArrayToBase64StringURLSafe(bytes);
             return machineEncryptFunc(encodedBytes);
         }
@@ -34,14 +34,14 @@ namespace Ralmefen.DNA.Common
                 {
                     return false;
                 }
-                var decryptedHash = machineDecryptFunc(authCode);
-                var generatedGuidBytes = Base64Utils.Base64StringToByteArrayURLSafe(decryptedHash);
+                var decryptedCode = machineDecryptFunc(authCode);
+                var generatedGuidBytes = Base64Utils.Base64StringToByteArrayURLSafe(decryptedCode);
                 var generatedStringified = Base64Utils.GetString(generatedGuidBytes);
                 // A code passes only if its decoded text begins with the marker and the rest
                 // parses as a GUID.
-                if (!generatedStringified.StartsWith(_mainConstant)) return false;
+                if (!generatedStringified.StartsWith(AuthCodePrefix)) return false;
 
-                var guidString = generatedStringified.Substring(_mainConstant.Length);
+                var guidString = generatedStringified.Substring(AuthCodePrefix.Length);
                 if (!Guid.TryParse(guidString, out _))
                     return false;
 

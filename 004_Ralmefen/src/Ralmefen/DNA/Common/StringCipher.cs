@@ -23,8 +23,8 @@ namespace Ralmefen.DNA.Common
         {
             // Salt and IV is randomly generated each time, but is preprended to encrypted cipher text
             // so that the same Salt and IV values can be used when decrypting.  
-            var saltStringBytes = GenerateXBitsOfRandomEntropy(byteLenth);
-            var ivStringBytes = GenerateXBitsOfRandomEntropy(16);
+            var saltStringBytes = GenerateRandomBytes(byteLenth);
+            var ivStringBytes = GenerateRandomBytes(16);
             var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
             using (var password = new Rfc2898DeriveBytes(passPhrase, saltStringBytes, DerivationIterations))
             {
@@ -242,7 +242,7 @@ namespace Ralmefen.DNA.Common
             }
         }
 
-        private static byte[] GenerateXBitsOfRandomEntropy(int byteLength)
+        private static byte[] GenerateRandomBytes(int byteLength)
         {
             var randomBytes = new byte[byteLength];
             using (var rngCsp = new RNGCryptoServiceProvider())
