@@ -1,6 +1,6 @@
 // Compile-only stand-in for Xamarin.Mac (the Foundation and ObjCRuntime namespaces and the binding
 // generator's attributes), which is not available on Linux. It holds only the members that the AppCenter
-// macOS binding code in 008_Microsoft and 009_MicrosoftAppCenterCrashesMacOSBi uses, so that code
+// macOS binding code in Microsoft.AppCenter.MacOS.Bindings and Microsoft.AppCenter.Crashes.MacOS.Bindings uses, so that code
 // compiles here. It does not talk to an Objective-C runtime: everything that would needs macOS and
 // throws PlatformNotSupportedException.
 using System;

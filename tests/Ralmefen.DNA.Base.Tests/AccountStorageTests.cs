@@ -65,7 +65,7 @@ public class AccountStorageTests : IDisposable
     public void Dispose() => _listener.Close();
 
     private static string Res(object file, [CallerFilePath] string path = null) =>
-        File.Exists(path = Path.GetDirectoryName(path) + "/../../001_RalmefenDNAClientWpf/Resources/" + file) ? File.ReadAllText(path) : null;
+        File.Exists(path = Path.GetDirectoryName(path) + "/../../Ralmefen.DNA.Client.Wpf/Resources/" + file) ? File.ReadAllText(path) : null;
 
     private async Task Serve()
     {

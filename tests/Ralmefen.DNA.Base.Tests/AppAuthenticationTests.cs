@@ -88,7 +88,7 @@ namespace Ralmefen.DNA.Base.Tests.ViewModels
         public void Dispose() => _listener.Close();
 
         private static string Resources([CallerFilePath] string path = null) =>
-            Path.Combine(Path.GetDirectoryName(path), "..", "..", "001_RalmefenDNAClientWpf", "Resources");
+            Path.Combine(Path.GetDirectoryName(path), "..", "..", "Ralmefen.DNA.Client.Wpf", "Resources");
 
         private async Task Serve()
         {

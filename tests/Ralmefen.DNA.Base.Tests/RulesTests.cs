@@ -182,7 +182,7 @@ namespace Ralmefen.DNA.Base.Tests.Rules
     {
         // The resource file as the WPF head ships it (001 Resources, read by FileReaderService).
         private static string ResourceFolder([CallerFilePath] string path = null) =>
-            Path.Combine(Path.GetDirectoryName(path), "..", "..", "001_RalmefenDNAClientWpf", "Resources");
+            Path.Combine(Path.GetDirectoryName(path), "..", "..", "Ralmefen.DNA.Client.Wpf", "Resources");
 
         static TextProviderTests()
         {

@@ -1,5 +1,5 @@
 // Stand-in for the WPF head's FileReaderService (001 Services/FileReaderService.cs), which reads the head's bundled
-// Resources (001_RalmefenDNAClientWpf/Resources, copied next to this program by the csproj). Null when missing.
+// Resources (Ralmefen.DNA.Client.Wpf/Resources, copied next to this program by the csproj). Null when missing.
 using System;
 using System.IO;
 using System.Threading.Tasks;
