@@ -32,7 +32,6 @@ namespace Ralmefen.DNA.Base.Services
         /// class.
         /// </summary>
         private int _oldCount = 0;
-        private CancellationTokenSource _cancellationTokenSource;
         private List<IWebsocketNotificationService> _websocketNotificationServices;
         /// <summary>
         /// Upper bound on connect attempts in each ConnectWebSocket call.
@@ -113,24 +112,27 @@ namespace Ralmefen.DNA.Base.Services
                     {
                         await ConnectWebSocket(wssService, item.RegistrationIds, item.AccessToken, item.RefreshToken, item.BaseUrl);
                     }
-                    else if (wssService.AccessToken != item.AccessToken || item.RegistrationIds.Any(i => wssService.Ids.All(j => i.RegistrationId != j.RegistrationId)) || wssService.Ids.Any(i => item.RegistrationIds.All(j => i.RegistrationId != j.RegistrationId)))
+                    else
                     {
                         var adds = item.RegistrationIds.Where(i => wssService.Ids.All(j => i.RegistrationId != j.RegistrationId)).Select(i => i.RegistrationId).ToList();
                         var remove = wssService.Ids.Where(i => item.RegistrationIds.All(j => i.RegistrationId != j.RegistrationId)).Select(i => i.RegistrationId).ToList();
 
-                        var wssUpdateMessage = new WssUpdateMessage
+                        if (wssService.AccessToken != item.AccessToken || adds.Count > 0 || remove.Count > 0)
                         {
-                            MessageType = WssConstants.UpdateMessageType,
-                            Adds = adds,
-                            Removals = remove,
-                            AccessToken = item.AccessToken,
-                        };
+                            var wssUpdateMessage = new WssUpdateMessage
+                            {
+                                MessageType = WssConstants.UpdateMessageType,
+                                Adds = adds,
+                                Removals = remove,
+                                AccessToken = item.AccessToken,
+                            };
 
-                        // Ids is replaced before the send, so the service's stored ids match the
-                        // server view even if the send fails.
-                        wssService.Ids = item.RegistrationIds;
-                        await wssService.SendMessage(wssUpdateMessage);
-                        wssService.UpdateTokens(item.RefreshToken, item.AccessToken);
+                            // Ids is replaced before the send, so the service's stored ids match the
+                            // server view even if the send fails.
+                            wssService.Ids = item.RegistrationIds;
+                            await wssService.SendMessage(wssUpdateMessage);
+                            wssService.UpdateTokens(item.RefreshToken, item.AccessToken);
+                        }
                     }
                 }
                 else
@@ -369,15 +371,12 @@ namespace Ralmefen.DNA.Base.Services
 
         private async Task<bool> GetNewToken(IWebsocketNotificationService wssService)
         {
-            // Each refresh call gets its own cancellation source, so starting a new one does not
-            // cancel a request that may belong to a different service.
-            _cancellationTokenSource = new CancellationTokenSource();
-
+            // Nothing cancels a refresh call, so one refresh never cancels another service's request.
             var result = await _restService.Post<DCSRefreshTokenResponse>(wssService.BaseUrl, CommonAppSettings.UpdateTokenAPI, new DCSRefreshToken
             {
                 AccessToken = wssService.AccessToken,
                 RefreshToken = wssService.RefreshToken,
-            }, null, _cancellationTokenSource.Token);
+            }, null, CancellationToken.None);
 
             if (result.Data == null)
             {
