@@ -59,6 +59,19 @@ namespace Ralmefen.DNA.Client.Wpf.Services
         #region Private Methods
 
         /// <summary>
+        /// Asks the service to stop its pending device operation, using a freshly generated auth
+        /// code. Any failure is ignored, because the caller gets the canceled result anyway.
+        /// </summary>
+        private static void CancelServiceOperation(IDNAAuthServiceContract pipe)
+        {
+            try
+            {
+                pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
+            }
+            catch (Exception) { }
+        }
+
+        /// <summary>
         /// Returns the cached duplex proxy, creating it on first use. The proxy stays cached until
         /// a call through it throws; that handler sets the field back to null, so the next
         /// operation builds a fresh channel.
@@ -129,7 +142,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                 // The blocking pipe call runs on a separate task so the awaiting caller is not
                 // blocked. The token only stops a task that has not started yet. For a call already
                 // in progress, the registration below tells the service to stop it.
-                using (cancellationToken.Register(() => { try { pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue)); } catch (Exception) { } }))
+                using (cancellationToken.Register(() => CancelServiceOperation(pipe)))
                 return await Task.Factory.StartNew(
                                () =>
                                    {
@@ -210,15 +223,8 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (OperationCanceledException)
             {
-                try
-                {
-                    // Asks the service to stop its pending device operation, using a freshly
-                    // generated auth code. Any failure here is ignored because the caller already
-                    // gets the canceled result below.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
-
+                // A cancel after the request went out has already been passed to the service by
+                // the registration above; one before it sent nothing to stop.
                 // Fixed text rather than a localized string.
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
@@ -265,7 +271,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
                 fidoStr = JsonConvert.SerializeObject(requests);
                 cancellationToken.ThrowIfCancellationRequested();
 
-                using (cancellationToken.Register(() => { try { pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue)); } catch (Exception) { } }))
+                using (cancellationToken.Register(() => CancelServiceOperation(pipe)))
                 return await Task.Factory.StartNew(
                                () =>
                                    {
@@ -331,13 +337,8 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (OperationCanceledException)
             {
-                try
-                {
-                    // Tells the service to stop the pending operation; failures are ignored.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
-
+                // A cancel after the request went out has already been passed to the service by
+                // the registration above; one before it sent nothing to stop.
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
             }
@@ -444,12 +445,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (TaskCanceledException)
             {
-                try
-                {
-                    // Tells the service to stop the pending registration; failures are ignored.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
+                CancelServiceOperation(pipe);
 
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
@@ -552,12 +548,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (TaskCanceledException)
             {
-                try
-                {
-                    // Tells the service to stop the pending authentication; failures are ignored.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
+                CancelServiceOperation(pipe);
 
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
@@ -657,12 +648,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (TaskCanceledException)
             {
-                try
-                {
-                    // Tells the service to stop the pending reset; failures are ignored.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
+                CancelServiceOperation(pipe);
 
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
@@ -762,12 +748,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (TaskCanceledException)
             {
-                try
-                {
-                    // Tells the service to stop the pending PIN change; failures are ignored.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
+                CancelServiceOperation(pipe);
 
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
@@ -862,12 +843,7 @@ namespace Ralmefen.DNA.Client.Wpf.Services
             }
             catch (TaskCanceledException)
             {
-                try
-                {
-                    // Tells the service to stop the pending listing; failures are ignored.
-                    pipe.CancelOperation(AuthCodeHelper.GenerateAuthCode(MachineEncryptHelper.GetDeviceEncryptedValue));
-                }
-                catch (Exception) { }
+                CancelServiceOperation(pipe);
 
                 fidoFailedResult.ErrorMessage = "Canceled by user";
                 return fidoFailedResult;
