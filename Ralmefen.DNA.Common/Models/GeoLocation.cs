@@ -13,9 +13,9 @@ namespace Ralmefen.DNA.Common.Models
 
         [JsonProperty("cityName")] public string CityName { get; set; }
 
-        [JsonProperty("latitude")] public long? Latitude { get; set; }
+        [JsonProperty("latitude")] public double? Latitude { get; set; }
 
-        [JsonProperty("longitude")] public long? Longitude { get; set; }
+        [JsonProperty("longitude")] public double? Longitude { get; set; }
 
         /// <summary>
         /// Treats null, an empty string and a lone "-" all as no value, so a dash placeholder

@@ -189,7 +189,8 @@ namespace Ralmefen.DNA.Base.Tests.ViewModels
 
             var vm = _container.Resolve<AppAuthenticationViewModel>();
             vm.ElementVisibilityChangeCallback = (level, show) => { };
-            vm.SetupWithParam(new LoginRequest { AppName = "Portal", AppIcon = "portal", SsoUrl = _host, Sid = "sid-1", UserId = _userId });
+            vm.SetupWithParam(new LoginRequest { AppName = "Portal", AppIcon = "portal", SsoUrl = _host, Sid = "sid-1", UserId = _userId,
+                DeviceInfo = "{\"geoLocation\":{\"cityName\":\"Leeds\",\"latitude\":53.8,\"longitude\":-1.55}}" });
             await vm.InitAsyncUI();
 
             Assert.Single(Seen("startLogon"));
@@ -218,6 +219,9 @@ namespace Ralmefen.DNA.Base.Tests.ViewModels
 
             Assert.Equal("SPASS", JArray.Parse(Seen("verify").Single().Body)[0].Value<string>("authMethod"));
             AssertSignedIn();
+            // The logon's location keeps the server's fractional coordinates.
+            Assert.Equal(53.8, vm.LogonDeviceInfo.GeoLocation.Latitude);
+            Assert.Equal(-1.55, vm.LogonDeviceInfo.GeoLocation.Longitude);
         }
 
         [Fact]
