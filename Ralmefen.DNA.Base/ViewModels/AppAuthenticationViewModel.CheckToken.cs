@@ -21,15 +21,14 @@ namespace Ralmefen.DNA.Base.ViewModels
         {
             var response = await _authenticationService.CheckTokenAsync<T>(tokenId).ConfigureAwait(true);
 
-            // A missing response also enters this branch, and response.Code is then read from
-            // null.
+            // A missing response also enters this branch, and is reported as a network error.
             if (response?.Data?.Result == null)
             {
                 // Non-200 is reported as a network error; a 200 with no result is reported as a
                 // server error with a fallback text.
-                if (response.Code != 200)
+                if (response?.Code != 200)
                 {
-                    ErrorMessage = TextProvider.GetNetworkErrorMessage(response.Code, response.ErrorMessage);
+                    ErrorMessage = TextProvider.GetNetworkErrorMessage(response?.Code ?? DNARestConstants.NetworkError, response?.ErrorMessage);
                 }
                 else
                 {
