@@ -170,8 +170,8 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                     this.LoggerService.Info(Entities.Log.LogSeverity.info, this.Tag, "waiting for accesscard result");
 
-                    // The CancellationToken is passed as the task's state object. Within this
-                    // method the task ends only through TrySetCanceled, either in the logout
+                    // The CancellationToken is passed as the task's state object. The task ends
+                    // with the card reader's result, or through TrySetCanceled in the logout
                     // handler or in the finally block.
                     TaskCompletionSource<string> source = new TaskCompletionSource<string>(this._accessCardCancellationTokenSource.Token);
 
@@ -202,6 +202,8 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                     try
                     {
+                        this._accessCardService.GetNFCCardId((tagid, uuid) => source?.TrySetResult(tagid));
+
                         // The awaited value is passed as both the tag id and the uuid to the
                         // result handler.
                         var tagId = await source.Task;
@@ -278,7 +280,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     this._fidoCancellationTokenSource.Cancel();
                 }
 
-                this._fidoCancellationTokenSource = new CancellationTokenSource();
+                var fidoTokenSource = this._fidoCancellationTokenSource = new CancellationTokenSource();
 
                 this.LoggerService.Info(Entities.Log.LogSeverity.info, this.Tag, "getting fido policies");
 
@@ -407,7 +409,7 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                     var fido = DeviceServiceSelector.GetFido2();
 
-                    var fidoResult = await fido.GetDevices(this._fidoCancellationTokenSource.Token).ConfigureAwait(true);
+                    var fidoResult = await fido.GetDevices(fidoTokenSource.Token).ConfigureAwait(true);
 
                     foreach (var key in fidoResult.DeviceList.Keys)
                     {
@@ -418,11 +420,11 @@ namespace Ralmefen.DNA.Base.ViewModels
 
                     // A credential is requested only when at least one key is present and this run
                     // has not been cancelled.
-                    if (deviceList.Count > 0 && !this._fidoCancellationTokenSource.IsCancellationRequested)
+                    if (deviceList.Count > 0 && !fidoTokenSource.IsCancellationRequested)
                     {
                         this.LoggerService.Info(Entities.Log.LogSeverity.info, this.Tag, "getting fido credential from device");
 
-                        var ConnectData = await fido.GetConnectionCredential<U2FConnectResult>(endPointURL, this._authcParameter.Sid, this._fidoCancellationTokenSource.Token,
+                        var ConnectData = await fido.GetConnectionCredential<U2FConnectResult>(endPointURL, this._authcParameter.Sid, fidoTokenSource.Token,
                             (value) => { return this.PlatformService.GetDecryptDataForPlatform(value); },
                             (value) => { return this.PlatformService.GetEncryptDataForPlatform(value); },
                             (response_code, message) =>
@@ -445,11 +447,11 @@ namespace Ralmefen.DNA.Base.ViewModels
                                 return;
                             }).ConfigureAwait(true);
 
-                        // The key may answer after this run was cancelled. The answer is dropped
-                        // and the field is cleared.
-                        if (this._fidoCancellationTokenSource.IsCancellationRequested)
+                        // The key may answer after this run was cancelled, e.g. by a newer run. The
+                        // answer is dropped and the field is cleared unless a newer run holds it.
+                        if (fidoTokenSource.IsCancellationRequested)
                         {
-                            this._fidoCancellationTokenSource = null;
+                            Interlocked.CompareExchange(ref this._fidoCancellationTokenSource, null, fidoTokenSource);
 
                             this.LoggerService.Info(Entities.Log.LogSeverity.report, this.Tag, "fido u2f cancel requested");
 
@@ -1311,9 +1313,7 @@ namespace Ralmefen.DNA.Base.ViewModels
             else
             {
                 this.LoggerService.Info(Ralmefen.DNA.Base.Entities.Log.LogSeverity.report, "", "Open Auth Method View:");
-                // string.Join on a null list throws ArgumentNullException when _matchedAssignments
-                // is null.
-                this.LoggerService.Info(Ralmefen.DNA.Base.Entities.Log.LogSeverity.report, "", string.Join(",", this._matchedAssignments?.Select(i => i.Token.TokenType).ToList()));
+                this.LoggerService.Info(Ralmefen.DNA.Base.Entities.Log.LogSeverity.report, "", this._matchedAssignments == null ? "" : string.Join(",", this._matchedAssignments.Select(i => i.Token.TokenType).ToList()));
 
                 ResetView();
 
