@@ -153,7 +153,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // from an earlier attempt before this one starts.
                 if (_fidoTaskCancellationTokenSource != null) _fidoTaskCancellationTokenSource.Cancel();
 
-                _fidoTaskCancellationTokenSource = new CancellationTokenSource();
+                var fidoTokenSource = _fidoTaskCancellationTokenSource = new CancellationTokenSource();
 
                 //Get connected device
                 var deviceListResult = await _fidoU2FService.Fido2GetDeviceList(_fidoTaskCancellationTokenSource.Token).ConfigureAwait(true);
@@ -161,7 +161,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                 // The token can be cancelled from outside while the device list call is awaited;
                 // in that case the attempt ends here and the user is asked to enter the PIN and
                 // retry.
-                if (_fidoTaskCancellationTokenSource.IsCancellationRequested)
+                if (fidoTokenSource.IsCancellationRequested)
                 {
                     TryAgainVisible = true;
                     ErrorMessage = TextProvider.GetValue("enter_pin_and_try_again");
@@ -312,7 +312,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     _fidoTaskCancellationTokenSource.Cancel();
                 }
 
-                _fidoTaskCancellationTokenSource = new CancellationTokenSource();
+                fidoTokenSource = _fidoTaskCancellationTokenSource = new CancellationTokenSource();
 
                 LoggerService.Info(LogLevel.Info, Tag, "time out update starting for fido2");
                 // The on-screen timeout and the key check use the same RegisterDataTimeout, so the
@@ -342,7 +342,7 @@ namespace Ralmefen.DNA.Base.ViewModels
                     .ConfigureAwait(true);
 
                 //if it is aborted by the user (FIDO2 fatfinger), return in silence
-                if (_fidoTaskCancellationTokenSource.IsCancellationRequested)
+                if (fidoTokenSource.IsCancellationRequested)
                 {
                     LoggerService.Info(LogLevel.Info, Tag, "fido2 result received but cancellation is requested");
 
